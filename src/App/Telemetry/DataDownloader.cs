@@ -64,7 +64,7 @@ namespace App.Telemetry
 
 			// The log source is used only when printing is requested, and it is stopped once the
 			// first result is handled.
-			if (printDownload) _pmon = new ErrorLog.LogSource(StringChecks.IsNotEmpty(logName) ? logName : "DD", null, false);
+			if (printDownload) _pmon = new ErrorLog.LogSource(StringHelper.IsNotEmpty(logName) ? logName : "DD", null, false);
 
 			#region Enable strong encryption
 			WebUtils.EnableSecureProtocols();
@@ -94,19 +94,19 @@ namespace App.Telemetry
 		{
 			if (Exiting)
 			{
-				ErrorLog.Print("We are exiting.");
+				Log.Print("We are exiting.");
 				return false;
 			}
 
 			if (url == null)
 			{
-				ErrorLog.InternalWarning();
+				Log.Unexpected();
 				return false;
 			}
 
 			if (!url.StartsWith("http://") && !url.StartsWith("https://"))
 			{
-				ErrorLog.Print("Bad url: " + url);
+				Log.Print("Bad url: " + url);
 				return false;
 			}
 
@@ -133,7 +133,7 @@ namespace App.Telemetry
 			}
 			catch (Exception ex)
 			{
-				ErrorLog.Error(ex);
+				Log.Error(ex);
 				// If starting fails, the run is marked finished and the timer is stopped.
 				Finish(true);
 				return false;
@@ -215,7 +215,7 @@ namespace App.Telemetry
 			#region Cancelled
 			if (downloadCancelled)
 			{
-				ErrorLog.Debug("Download was cancelled.");
+				Log.Debug("Download was cancelled.");
 				Cancelled = true;
 			}
 			#endregion
@@ -226,20 +226,20 @@ namespace App.Telemetry
 
 				if (_asText)
 				{
-					if (StringChecks.IsNotEmpty(downloadError.Message))
+					if (StringHelper.IsNotEmpty(downloadError.Message))
 					{
-						ErrorLog.Print("Error during download: " + downloadError.Message);
+						Log.Print("Error during download: " + downloadError.Message);
 						ErrorMessage = downloadError.Message;
 					}
 					else
 					{
-						ErrorLog.Print($"Unspecified error during download: {downloadError}");
+						Log.Print($"Unspecified error during download: {downloadError}");
 						ErrorMessage = "An error occurred while downloading.";
 					}
 				}
 				else
 				{
-					ErrorLog.Print($"Error during download: {downloadError}");
+					Log.Print($"Error during download: {downloadError}");
 
 					ErrorMessage = "No response received.";
 				}
@@ -252,12 +252,12 @@ namespace App.Telemetry
 
 				if (_asText)
 				{
-					ErrorLog.Print("Error during download: " + conversionError);
+					Log.Print("Error during download: " + conversionError);
 					ErrorMessage = downloadError.Message;
 				}
 				else
 				{
-					ErrorLog.Print("Error during download: " + conversionError);
+					Log.Print("Error during download: " + conversionError);
 					ErrorMessage = "No response received.";
 				}
 
@@ -268,7 +268,7 @@ namespace App.Telemetry
 			else if (_maxSize > 0 && downloadedBytes.Length > _maxSize)
 			{
 				// The data won't be stored..
-				ErrorLog.Print("Too much data downloaded (" + downloadedBytes.Length.ToString() + " > " + _maxSize.ToString() + ").");
+				Log.Print("Too much data downloaded (" + downloadedBytes.Length.ToString() + " > " + _maxSize.ToString() + ").");
 				Failed = true;
 				ErrorMessage = "Too much data downloaded.";
 				return;
@@ -278,7 +278,7 @@ namespace App.Telemetry
 			else if (downloadedBytes == null || downloadedBytes.Length == 0)
 			{
 				// The data won't be stored..
-				ErrorLog.Print("No data received.");
+				Log.Print("No data received.");
 				Failed = true;
 				ErrorMessage = "No data received.";
 			}
@@ -316,13 +316,13 @@ namespace App.Telemetry
 		{
 			if (Exiting)
 			{
-				ErrorLog.Debug("HasCompleted() called when exiting.");
+				Log.Debug("HasCompleted() called when exiting.");
 				return true;
 			}
 			// A downloader that was never started reports itself as completed.
 			if (!Finished && !Downloading)
 			{
-				ErrorLog.Print("Not doing anything.");
+				Log.Print("Not doing anything.");
 				return true;
 			}
 			return Finished;
@@ -336,13 +336,13 @@ namespace App.Telemetry
 		{
 			if (Downloading)
 			{
-				ErrorLog.Print("GetData() called when downloading.");
+				Log.Print("GetData() called when downloading.");
 				return null;
 			}
 
 			if (_dataBytes == null)
 			{
-				ErrorLog.Print("No data");
+				Log.Print("No data");
 				return null;
 			}
 			return _dataBytes;
@@ -356,13 +356,13 @@ namespace App.Telemetry
 		{
 			if (Downloading)
 			{
-				ErrorLog.Print("GetDataAsText() called when downloading.");
+				Log.Print("GetDataAsText() called when downloading.");
 				return null;
 			}
 
 			if (_dataBytes == null)
 			{
-				ErrorLog.Print("No data");
+				Log.Print("No data");
 				return null;
 			}
 			try
@@ -371,15 +371,15 @@ namespace App.Telemetry
 				var data = Encoding.UTF8.GetString(_dataBytes);
 				if (data == null)
 				{
-					ErrorLog.Print("Could not convert data to text.");
+					Log.Print("Could not convert data to text.");
 					return null;
 				}
 				return data;
 			}
 			catch (Exception ex)
 			{
-				ErrorLog.Print("Data conversion problem:");
-				ErrorLog.Error(ex);
+				Log.Print("Data conversion problem:");
+				Log.Error(ex);
 				return null;
 			}
 		}
@@ -391,12 +391,12 @@ namespace App.Telemetry
 		public string[] GetDataLines()
 		{
 			var result = GetDataAsText2();
-			if (StringChecks.IsEmpty(result)) return null;
+			if (StringHelper.IsEmpty(result)) return null;
 			// Empty lines are kept, so text ending in a newline gives an empty last element.
 			try { return result.Split(new string[] { "\r\n", "\r", "\n" }, StringSplitOptions.None); }
 			catch (Exception ex)
 			{
-				ErrorLog.Error(ex);
+				Log.Error(ex);
 				return null;
 			}
 		}

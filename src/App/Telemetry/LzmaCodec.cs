@@ -15,7 +15,7 @@ namespace App.Telemetry
 		{
 			if (bytes == null)
 			{
-				ErrorLog.InternalWarning();
+				Log.Unexpected();
 				return null;
 			}
 
@@ -29,14 +29,14 @@ namespace App.Telemetry
 					byte[] result = CompressRaw(bytes);
 					// Sizes use integer division, so 10240 bytes compressed to 2560 logs as 10 KB
 					// to 2 KB, saving 100 - 256000/10240 = 75%.
-					ErrorLog.Verbose($"LZMA> Compressed from {bytes.Length / 1024} KB to {result.Length / 1024} KB ({100 - (result.Length * 100) / bytes.Length}%).");
+					Log.Trace($"LZMA> Compressed from {bytes.Length / 1024} KB to {result.Length / 1024} KB ({100 - (result.Length * 100) / bytes.Length}%).");
 					return result;
 				}
 				else return CompressRaw(bytes);
 			}
 			catch (Exception ex)
 			{
-				ErrorLog.Error(ex);
+				Log.Error(ex);
 				return null;
 			}
 		}
@@ -49,7 +49,7 @@ namespace App.Telemetry
 		{
 			if (bytes == null)
 			{
-				ErrorLog.InternalWarning();
+				Log.Unexpected();
 				return null;
 			}
 
@@ -62,14 +62,14 @@ namespace App.Telemetry
 					byte[] result = DecompressRaw(bytes);
 					// The percentage is the share of the output that the input saved: 2560 bytes
 					// decompressing to 10240 also logs 75%.
-					ErrorLog.Verbose($"LZMA> Decompressed from {bytes.Length / 1024} KB to {result.Length / 1024} KB ({100 - (bytes.Length * 100) / result.Length}%).");
+					Log.Trace($"LZMA> Decompressed from {bytes.Length / 1024} KB to {result.Length / 1024} KB ({100 - (bytes.Length * 100) / result.Length}%).");
 					return result;
 				}
 				else return DecompressRaw(bytes);
 			}
 			catch (Exception ex)
 			{
-				ErrorLog.Error(ex);
+				Log.Error(ex);
 				return null;
 			}
 		}
@@ -81,14 +81,14 @@ namespace App.Telemetry
 		/// <param name="outputFilename">File does not exist.</param>
 		public static bool CompressFile(string inputFilename, string outputFilename)
 		{
-			if (StringChecks.IsEmpty(inputFilename) || StringChecks.IsEmpty(outputFilename))
+			if (StringHelper.IsEmpty(inputFilename) || StringHelper.IsEmpty(outputFilename))
 			{
-				ErrorLog.InternalWarning();
+				Log.Unexpected();
 				return false;
 			}
 
 			// Make sure input file exists
-			if (!DataFile.FileExists(inputFilename, true)) return false;
+			if (!FileSystem.FileExists(inputFilename, true)) return false;
 
 			try
 			{
@@ -97,7 +97,7 @@ namespace App.Telemetry
 			}
 			catch (Exception ex)
 			{
-				ErrorLog.Error(ex);
+				Log.Error(ex);
 				return false;
 			}
 		}
@@ -109,14 +109,14 @@ namespace App.Telemetry
 		/// <param name="outputFilename">File does not exist.</param>
 		public static bool DecompressFile(string inputFilename, string outputFilename)
 		{
-			if (StringChecks.IsEmpty(inputFilename) || StringChecks.IsEmpty(outputFilename))
+			if (StringHelper.IsEmpty(inputFilename) || StringHelper.IsEmpty(outputFilename))
 			{
-				ErrorLog.InternalWarning();
+				Log.Unexpected();
 				return false;
 			}
 
 			// Make sure input file exists
-			if (!DataFile.FileExists(inputFilename, true)) return false;
+			if (!FileSystem.FileExists(inputFilename, true)) return false;
 
 			try
 			{
@@ -125,7 +125,7 @@ namespace App.Telemetry
 			}
 			catch (Exception ex)
 			{
-				ErrorLog.Error(ex);
+				Log.Error(ex);
 				return false;
 			}
 		}
@@ -151,7 +151,7 @@ namespace App.Telemetry
 		{
 			if (inBytes == null)
 			{
-				ErrorLog.InternalWarning();
+				Log.Unexpected();
 				return null;
 			}
 

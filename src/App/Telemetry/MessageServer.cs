@@ -260,9 +260,9 @@ namespace App.Telemetry {
                     if (i > offset && _data[i - 1] == 0) {
                         if (i > offset + 1) {
                             if (readData == null) {
-                                readData = global::ArrayHelper.SubArray(_data, offset, i - 1 - offset, true, 0);
+                                readData = ArrayUtil.SubArray(_data, offset, i - 1 - offset, true, 0);
                             } else {
-                                global::ArrayHelper.AppendSubArray(ref readData, _data, offset, i - 1 - offset);
+                                ArrayUtil.AppendRange(ref readData, _data, offset, i - 1 - offset);
                             }
                         }
 
@@ -273,9 +273,9 @@ namespace App.Telemetry {
                     if (i > offset && _data[i - 1] == 0xFF) {
                         if (i > offset + 1) {
                             if (readData == null) {
-                                readData = global::ArrayHelper.SubArray(_data, offset, i - 1 - offset, true, 0);
+                                readData = ArrayUtil.SubArray(_data, offset, i - 1 - offset, true, 0);
                             } else {
-                                global::ArrayHelper.AppendSubArray(ref readData, _data, offset, i - 1 - offset);
+                                ArrayUtil.AppendRange(ref readData, _data, offset, i - 1 - offset);
                             }
                         }
 
@@ -288,9 +288,9 @@ namespace App.Telemetry {
                     }
 
                     if (readData == null) {
-                        readData = global::ArrayHelper.SubArray(_data, offset, i - offset, true, 0);
+                        readData = ArrayUtil.SubArray(_data, offset, i - offset, true, 0);
                     } else {
-                        global::ArrayHelper.AppendSubArray(ref readData, _data, offset, i - offset);
+                        ArrayUtil.AppendRange(ref readData, _data, offset, i - offset);
                     }
                 }
 
@@ -462,7 +462,7 @@ namespace App.Telemetry {
             }
 
             if (length == buffer) {
-                if (!global::ArrayHelper.InsertReturnStatus(ref clientDetails.PendingData, clientDetails.BytesReceived,
+                if (!ArrayUtil.CopyInto(ref clientDetails.PendingData, clientDetails.BytesReceived,
                     input, offset, length)) {
                     return false;
                 }
@@ -472,7 +472,7 @@ namespace App.Telemetry {
             }
 
             if (length > buffer) {
-                if (!global::ArrayHelper.InsertReturnStatus(ref clientDetails.PendingData, clientDetails.BytesReceived,
+                if (!ArrayUtil.CopyInto(ref clientDetails.PendingData, clientDetails.BytesReceived,
                     input, offset, buffer)) {
                     return false;
                 }
@@ -486,7 +486,7 @@ namespace App.Telemetry {
                 return Get(clientDetails, stream, input, offset, length, ref restart, ref stop, processDetails);
             }
 
-            if (!global::ArrayHelper.InsertReturnStatus(ref clientDetails.PendingData, clientDetails.BytesReceived,
+            if (!ArrayUtil.CopyInto(ref clientDetails.PendingData, clientDetails.BytesReceived,
                 input, offset, length)) {
                 return false;
             }
@@ -682,7 +682,7 @@ namespace App.Telemetry {
             var result = new byte[8 + ArrayHelper.GetLength(payload, false)];
             WriteHeader(result, container);
             if (ArrayHelper.GetLength(payload, false) > 0 &&
-                !global::ArrayHelper.InsertReturnStatus(ref result, 8, payload, 0, payload.Length)) {
+                !ArrayUtil.CopyInto(ref result, 8, payload, 0, payload.Length)) {
                 return null;
             }
 

@@ -509,9 +509,9 @@ namespace App.Telemetry {
                 // end reached; 4 trailing zeroes
                 if (state.BytesRead > minimumSize) {
                     if (state.ResponseBytes == null) {
-                        state.ResponseBytes = global::ArrayHelper.SubArray(_longData, dataOffset, state.BytesRead - minimumSize, true, 0);
+                        state.ResponseBytes = ArrayUtil.SubArray(_longData, dataOffset, state.BytesRead - minimumSize, true, 0);
                     } else {
-                        global::ArrayHelper.SubArray(ref state.ResponseBytes, _longData, dataOffset, state.BytesRead - minimumSize);
+                        ArrayUtil.AppendRange(ref state.ResponseBytes, _longData, dataOffset, state.BytesRead - minimumSize);
                     }
                 } else {
                     // no data, data array is empty but not null
@@ -525,9 +525,9 @@ namespace App.Telemetry {
                 // ongoing, copy partial result
                 if (state.BytesRead > dataOffset) {
                     if (state.ResponseBytes == null) {
-                        state.ResponseBytes = global::ArrayHelper.SubArray(_longData, dataOffset, state.BytesRead - dataOffset, true, 0);
+                        state.ResponseBytes = ArrayUtil.SubArray(_longData, dataOffset, state.BytesRead - dataOffset, true, 0);
                     } else {
-                        global::ArrayHelper.SubArray(ref state.ResponseBytes, _longData, dataOffset, state.BytesRead - dataOffset);
+                        ArrayUtil.AppendRange(ref state.ResponseBytes, _longData, dataOffset, state.BytesRead - dataOffset);
                     }
                 }
             }

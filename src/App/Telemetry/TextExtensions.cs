@@ -14,7 +14,7 @@ namespace App.Telemetry {
             if (text == null) {
                 return null;
             }
-            return text.Value;
+            return text.Text;
         }
 
         /// <summary>
@@ -25,10 +25,10 @@ namespace App.Telemetry {
                 return 0;
             }
             // A null holder, a null value and an empty string all report length 0.
-            if (text.Value == null) {
+            if (text.Text == null) {
                 return 0;
             }
-            return text.Value.Length;
+            return text.Text.Length;
         }
 
         /// <summary>
@@ -38,7 +38,7 @@ namespace App.Telemetry {
             if (text == null) {
                 return true;
             }
-            return StringHelper.IsNullOrEmpty(text.Value);
+            return StringHelper.IsNullOrEmpty(text.Text);
         }
 
         /// <summary>
@@ -48,7 +48,7 @@ namespace App.Telemetry {
             if (text == null) {
                 return false;
             }
-            return StringHelper.HasText(text.Value);
+            return StringHelper.HasText(text.Text);
         }
 
         /// <summary>
@@ -64,7 +64,7 @@ namespace App.Telemetry {
             if (other == null) {
                 return false;
             }
-            return StringHelper.AreEqual(text.Value, other.Value);
+            return StringHelper.AreEqual(text.Text, other.Text);
         }
 
         /// <summary>
@@ -75,7 +75,7 @@ namespace App.Telemetry {
             if (text == null) {
                 return false;
             }
-            return StringHelper.AreEqual(text.Value, other);
+            return StringHelper.AreEqual(text.Text, other);
         }
 
         /// <summary>
@@ -86,7 +86,7 @@ namespace App.Telemetry {
             if (text == null) {
                 return false;
             }
-            return StringHelper.Matches(text.Value, other);
+            return StringHelper.Matches(text.Text, other);
         }
 
         /// <summary>
@@ -100,7 +100,7 @@ namespace App.Telemetry {
             if (other == null) {
                 return false;
             }
-            return StringHelper.Matches(text.Value, other.Value);
+            return StringHelper.Matches(text.Text, other.Text);
         }
 
         /// <summary>
@@ -113,7 +113,7 @@ namespace App.Telemetry {
             if (text == null) {
                 return 0;
             }
-            return StringHelper.Compare(text.Value, other);
+            return StringHelper.Compare(text.Text, other);
         }
 
         /// <summary>
@@ -129,7 +129,7 @@ namespace App.Telemetry {
             if (other == null) {
                 return 0;
             }
-            return StringHelper.Compare(text.Value, other.Value);
+            return StringHelper.Compare(text.Text, other.Text);
         }
     }
 }

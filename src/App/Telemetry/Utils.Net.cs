@@ -92,7 +92,7 @@ namespace App.Telemetry {
             socket.SendTimeout = 2000;
             socket.Ttl = 42;
 
-            if (RuntimeInfo.IsDebug()) {
+            if (PermissionChecks.IsDebug()) {
                 Log.Debug("Tcp Socket configured:");
                 Log.Debug($"  ExclusiveAddressUse {socket.ExclusiveAddressUse}");
                 Log.Debug($"  LingerState {socket.LingerState.Enabled}, {socket.LingerState.LingerTime}");

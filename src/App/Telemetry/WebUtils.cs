@@ -34,7 +34,7 @@ namespace App.Telemetry
 			}
 			catch (Exception ex)
 			{
-				ErrorLog.Error(ex);
+				Log.Error(ex);
 			}
 		}
 
@@ -64,13 +64,13 @@ namespace App.Telemetry
 			catch (WebException ex)
 			{
 				return new TextResult() {
-					Error = "(WebException) " + ErrorLog.ExceptionToString(ex, true)
+					Error = "(WebException) " + Log.ExceptionText(ex, true)
 				};
 			}
 			catch (Exception ex)
 			{
 				return new TextResult() {
-					Error = ErrorLog.ExceptionToString(ex, true)
+					Error = Log.ExceptionText(ex, true)
 				};
 			}
 		}
@@ -104,7 +104,7 @@ namespace App.Telemetry
 			catch (Exception ex)
 			{
 				return new LinesResult() {
-					Error = ErrorLog.ExceptionToString(ex, true)
+					Error = Log.ExceptionText(ex, true)
 				};
 			}
 		}
@@ -132,14 +132,14 @@ namespace App.Telemetry
 			catch (WebException ex)
 			{
 				ok = false;
-				if (logErrors) ErrorLog.Error(ex);
+				if (logErrors) Log.Error(ex);
 
 				// ProtocolError means the server sent an HTTP status reply, so the response is an
 				// HttpWebResponse.
 				if (ex.Status == WebExceptionStatus.ProtocolError)
 				{
-					if (logErrors) ErrorLog.Print("--> Code: " + ((HttpWebResponse)ex.Response).StatusCode.ToString());
-					if (logErrors) ErrorLog.Print("--> Description: " + ((HttpWebResponse)ex.Response).StatusDescription);
+					if (logErrors) Log.Print("--> Code: " + ((HttpWebResponse)ex.Response).StatusCode.ToString());
+					if (logErrors) Log.Print("--> Description: " + ((HttpWebResponse)ex.Response).StatusDescription);
 
 					// The error response may still hold JSON
 					try
@@ -159,7 +159,7 @@ namespace App.Telemetry
 			catch (Exception ex)
 			{
 				ok = false;
-				if (logErrors) ErrorLog.Error(ex);
+				if (logErrors) Log.Error(ex);
 				return null;
 			}
 		}
@@ -174,7 +174,7 @@ namespace App.Telemetry
 
 			public override string ToString()
 			{
-				if (!Succeeded && StringChecks.IsNotEmpty(Error)) return $"(Error: {Error})";
+				if (!Succeeded && StringHelper.IsNotEmpty(Error)) return $"(Error: {Error})";
 				if (!Succeeded) return "(Not OK)";
 				return Text;
 			}
@@ -267,7 +267,7 @@ namespace App.Telemetry
 			// Exits
 			if (isBusyDownloadingFile)
 			{
-				ErrorLog.Print("Already a download in progress.");
+				Log.Print("Already a download in progress.");
 				return false;
 			}
 
@@ -286,13 +286,13 @@ namespace App.Telemetry
 			}
 			catch (WebException ex)
 			{
-				ErrorLog.Error(ex);
+				Log.Error(ex);
 				isBusyDownloadingFile = false;
 				return false;
 			}
 			catch (Exception ex)
 			{
-				ErrorLog.Error(ex);
+				Log.Error(ex);
 				isBusyDownloadingFile = false;
 				return false;
 			}
@@ -308,7 +308,7 @@ namespace App.Telemetry
 			}
 			catch (Exception ex)
 			{
-				ErrorLog.Error(ex);
+				Log.Error(ex);
 				return null;
 			}
 		}
