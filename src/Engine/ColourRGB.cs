@@ -37,7 +37,7 @@ namespace Engine
             Blue = ((float)blue) / 255;
         }
 
-        public ColourRGB([In, Reference]ref ColourRGB col)
+        public ColourRGB(in ColourRGB col)
         {
             Red = col.Red;
             Green = col.Green;
@@ -48,7 +48,7 @@ namespace Engine
         /// <summary>
         /// Assign another colour.
         /// </summary>
-        public void CopyFrom([In, Reference]ref ColourRGB c)
+        public void CopyFrom(in ColourRGB c)
         {
             Red = c.Red;
             Green = c.Green;
@@ -194,7 +194,7 @@ namespace Engine
         /// <summary>
         /// Equality between two colours can produce odd results because of floating point accuracy
         /// </summary>
-        public bool IsEqualTo([In, Reference]ref ColourRGB c)
+        public bool IsEqualTo(in ColourRGB c)
         {
             return (Red == c.Red && Green == c.Green && Blue == c.Blue);
         }

@@ -50,8 +50,8 @@ namespace Engine
 		}
 
 		/// <summary>
-		/// The third and fourth coordinates are w and h divided by the image size, not x+w and y+h.
-		/// For example, x 10 and w 20 on an image 100 wide give TU1 0.1 and TU2 0.2.
+		/// The pixel rectangle's corners divided by the image size. For example, x 10 and w 20 on an
+		/// image 100 wide give TU1 0.1 and TU2 0.3.
 		/// </summary>
 		public TexCoords( float x, float y, float w, float h, float imageWidth, float imageHeight )
 		{
@@ -68,8 +68,8 @@ namespace Engine
 
 			TU1 = x / imageWidth;
 			TV1 = y / imageHeight;
-			TU2 = w / imageWidth;
-			TV2 = h / imageHeight;
+			TU2 = ( x + w ) / imageWidth;
+			TV2 = ( y + h ) / imageHeight;
 		}
 		#endregion // Public Constructors
 

@@ -1,0 +1,11 @@
+namespace Engine
+{
+	/// <summary>
+	/// An integer point.
+	/// </summary>
+	public struct IVector2d
+	{
+		public int X;
+		public int Y;
+	}
+}
