@@ -7,6 +7,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using Newtonsoft.Json;
 using ProtoBuf;
+using ProtoBuf.Meta;
 
 
 namespace App.Telemetry
@@ -679,7 +680,12 @@ namespace App.Telemetry
 			try {
 				// Required and OverwriteList make list members replace their contents on read
 				// instead of adding to them.
-				ProtoMemberAttribute.DefaultOptions = MemberSerializationOptions.Required | MemberSerializationOptions.OverwriteList;
+				RuntimeTypeModel.Default.AfterApplyDefaultBehaviour += (sender, args) => {
+					foreach (ValueMember member in args.MetaType.GetFields()) {
+						member.IsRequired = true;
+						member.OverwriteList = true;
+					}
+				};
 			} catch (Exception ex) {
 				Log.A(ex);
 			}
