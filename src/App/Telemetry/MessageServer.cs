@@ -144,7 +144,7 @@ namespace App.Telemetry {
         }
 
         public static ServerMessage CreateMessage<T>(byte type, T data) where T : new() {
-            var bytes = JsonStore.TryToGetBytes(data, true);
+            var bytes = JsonStore.ProtoSerialize(data, true);
             return bytes == null ? null : new ServerMessage(type, bytes);
         }
 
@@ -154,22 +154,22 @@ namespace App.Telemetry {
                 return null;
             }
 
-            var bytes = JsonStore.GetBytes(json, compress);
+            var bytes = JsonStore.StringToUtf8Bytes(json, compress);
             return bytes == null ? null : new ServerMessage(type, bytes);
         }
 
         public static T Deserialize<T>(byte[] bytes, out bool compressed) where T : new() {
-            return JsonStore.TryToGetObject<T>(bytes, out compressed, true);
+            return JsonStore.ProtoDeserializeOut<T>(bytes, out compressed, true);
         }
 
         public static T DeserializeUnchecked<T>(byte[] bytes, out bool compressed) {
-            var json = JsonStore.GetString(bytes, true);
+            var json = JsonStore.Utf8BytesToString(bytes, true);
             if (json == null) {
                 compressed = false;
                 return default(T);
             }
 
-            return JsonStore.TryToGetObject<T>(json, out compressed, false, false);
+            return JsonStore.FromJsonOut<T>(json, out compressed, false, false);
         }
 
         private void DropDeadClients() {
@@ -309,7 +309,7 @@ namespace App.Telemetry {
                 return !failed;
             }
 
-            byte[] partData = CipherHelper.DecryptAndDecompress(_password, readData);
+            byte[] partData = CipherHelper.DecryptAndDecompressBytes(_password, readData);
             if (partData == null) {
                 LogError("Could not decode data.");
                 restart = true;
@@ -322,7 +322,7 @@ namespace App.Telemetry {
                 if (result != null) {
                     try {
                         if (ArrayHelper.IsNotNullOrEmpty(result.Payload, false)) {
-                            byte[] encoded = CipherHelper.CompressAndEncrypt(_password, result.Payload, false);
+                            byte[] encoded = CipherHelper.EncryptAndCompressBytes(_password, result.Payload, false);
                             if (encoded != null) {
                                 var reply = new byte[1 + encoded.Length + emptyPayload.Length];
                                 reply[0] = result.MessageId2;
@@ -519,12 +519,12 @@ namespace App.Telemetry {
             if (ArrayHelper.IsNotNullOrEmpty(clientDetails.PendingData, false)) {
                 if (clientDetails.CurrentType ==
                     ContainerMessageType.EncryptedAndCompressed) {
-                    readData = CipherHelper.DecryptAndDecompress(processDetails.Key, clientDetails.PendingData);
+                    readData = CipherHelper.DecryptAndDecompressBytes(processDetails.Key, clientDetails.PendingData);
                 } else if (clientDetails.CurrentType ==
                            ContainerMessageType.LzmaCompressed) {
                     readData = LzmaCodec.Decompress(clientDetails.PendingData, false, true);
                 } else if (clientDetails.CurrentType == ContainerMessageType.Encrypted) {
-                    readData = CipherHelper.Decrypt(processDetails.Key, clientDetails.PendingData);
+                    readData = CipherHelper.DecryptCopiedBytes(processDetails.Key, clientDetails.PendingData);
                 } else if (clientDetails.CurrentType == ContainerMessageType.Plain) {
                     readData = clientDetails.PendingData;
                 } else {
@@ -659,11 +659,11 @@ namespace App.Telemetry {
             byte[] payload = null;
             if (size > 0) {
                 if (type == ContainerMessageType.EncryptedAndCompressed) {
-                    payload = CipherHelper.CompressAndEncrypt(key, data, true);
+                    payload = CipherHelper.EncryptAndCompressBytes(key, data, true);
                 } else if (type == ContainerMessageType.LzmaCompressed) {
                     payload = LzmaCodec.Compress(data, false, true);
                 } else if (type == ContainerMessageType.Encrypted) {
-                    payload = CipherHelper.Encrypt(key, data, 0);
+                    payload = CipherHelper.EncryptBytesFromOffset(key, data, 0);
                 } else if (type == ContainerMessageType.Plain) {
                     payload = data;
                 } else {
@@ -705,7 +705,7 @@ namespace App.Telemetry {
             };
 
             if (data != null) {
-                result.Data = binary ? JsonStore.TryToGetBinaryBytes(data) : JsonStore.TryToGetBytes(data, true);
+                result.Data = binary ? JsonStore.StructToBytes(data) : JsonStore.ProtoSerialize(data, true);
                 if (result.Data == null) {
                     return null;
                 }

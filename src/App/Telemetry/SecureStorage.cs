@@ -124,7 +124,7 @@ namespace App.Telemetry
         }
 
         public byte[] EncryptString(string text) => 
-            this.Encrypt(JsonStore.a(text, true));
+            this.Encrypt(JsonStore.StringToUtf8Bytes(text, true));
 
         public string DecryptToString(byte[] data)
         {
@@ -133,12 +133,12 @@ namespace App.Telemetry
             {
                 return null;
             }
-            return JsonStore.a(plain, true);
+            return JsonStore.Utf8BytesToString(plain, true);
         }
 
         public string EncryptToBase64(string text, bool encode)
         {
-            byte[] encrypted = this.Encrypt(JsonStore.a(text, true));
+            byte[] encrypted = this.Encrypt(JsonStore.StringToUtf8Bytes(text, true));
             if (encrypted == null)
             {
                 return null;
@@ -161,7 +161,7 @@ namespace App.Telemetry
             {
                 return base64;
             }
-            return CipherHelper.B(base64);
+            return CipherHelper.MakeUrlSafe(base64);
         }
 
         public string DecryptFromBase64(string text, bool encoded)
@@ -171,7 +171,7 @@ namespace App.Telemetry
                 string base64;
                 if (encoded)
                 {
-                    base64 = CipherHelper.b(text);
+                    base64 = CipherHelper.RestoreBase64(text);
                 }
                 else
                 {
@@ -183,7 +183,7 @@ namespace App.Telemetry
                     Log.h("Could not decode data.");
                     return null;
                 }
-                return JsonStore.a(this.Decrypt(data), true);
+                return JsonStore.Utf8BytesToString(this.Decrypt(data), true);
             }
             catch (Exception exception)
             {
@@ -235,7 +235,7 @@ namespace App.Telemetry
             {
                 return false;
             }
-            if (!file.A(ref buffer, 0, null))
+            if (!file.WriteBytes(in buffer, 0, null))
             {
                 return false;
             }
@@ -259,7 +259,7 @@ namespace App.Telemetry
             {
                 return false;
             }
-            if (!FileSystem.A(path, buffer, false))
+            if (!FileSystem.WriteAllBytes(path, buffer, false))
             {
                 return false;
             }
@@ -274,31 +274,31 @@ namespace App.Telemetry
                 return false;
             }
             FileSystem file = new FileSystem();
-            if (!file.b(path, false))
+            if (!file.CreateFile(path, false))
             {
                 return false;
             }
-            byte[] data = JsonStore.A(value);
+            byte[] data = JsonStore.StructToBytes(value);
             if (data == null)
             {
-                file.F();
-                FileSystem.G(path, true);
+                file.Close();
+                FileSystem.DeleteFile(path, true);
                 return false;
             }
             byte[] buffer = this.Encrypt(data);
             if (buffer == null)
             {
-                file.F();
-                FileSystem.G(path, true);
+                file.Close();
+                FileSystem.DeleteFile(path, true);
                 return false;
             }
-            if (!file.A(ref buffer, 0, null))
+            if (!file.WriteBytes(in buffer, 0, null))
             {
-                file.F();
-                FileSystem.G(path, true);
+                file.Close();
+                FileSystem.DeleteFile(path, true);
                 return false;
             }
-            file.F();
+            file.Close();
             return true;
         }
 
@@ -309,7 +309,7 @@ namespace App.Telemetry
                 Log.K(null);
                 return false;
             }
-            byte[] data = JsonStore.A(value);
+            byte[] data = JsonStore.StructToBytes(value);
             if (data == null)
             {
                 return false;
@@ -319,7 +319,7 @@ namespace App.Telemetry
             {
                 return false;
             }
-            if (!file.A(ref buffer, 0, null))
+            if (!file.WriteBytes(in buffer, 0, null))
             {
                 return false;
             }
@@ -333,7 +333,7 @@ namespace App.Telemetry
                 Log.K(null);
                 return null;
             }
-            byte[] buffer = JsonStore.A<T>(value, true);
+            byte[] buffer = JsonStore.ProtoSerialize<T>(value, true);
             if (buffer == null)
             {
                 return null;
@@ -359,7 +359,7 @@ namespace App.Telemetry
             {
                 return default(T);
             }
-            return JsonStore.A<T>(buffer, out success, true);
+            return JsonStore.ProtoDeserializeOut<T>(buffer, out success, true);
         }
 
         public bool SaveObjectToPath<T>(string path, T value) where T: new()
@@ -375,16 +375,16 @@ namespace App.Telemetry
                 return false;
             }
             FileSystem file = new FileSystem();
-            if (!file.b(path, false))
+            if (!file.CreateFile(path, false))
             {
                 return false;
             }
-            if (!file.A(ref buffer, 0, null))
+            if (!file.WriteBytes(in buffer, 0, null))
             {
-                file.F();
+                file.Close();
                 return false;
             }
-            file.F();
+            file.Close();
             return true;
         }
 
@@ -410,7 +410,7 @@ namespace App.Telemetry
                 Log.K(null);
                 return false;
             }
-            byte[] data = JsonStore.A<T>(value, true);
+            byte[] data = JsonStore.ProtoSerialize<T>(value, true);
             if (data == null)
             {
                 return false;
@@ -420,7 +420,7 @@ namespace App.Telemetry
             {
                 return false;
             }
-            if (!file.A(ref buffer, 0, null))
+            if (!file.WriteBytes(in buffer, 0, null))
             {
                 return false;
             }
@@ -439,7 +439,7 @@ namespace App.Telemetry
                 Log.K(null);
                 return null;
             }
-            byte[] buffer = file.A(length + SaltSize);
+            byte[] buffer = file.ReadBytes(length + SaltSize);
             if (buffer == null)
             {
                 return null;
@@ -455,17 +455,17 @@ namespace App.Telemetry
                 return null;
             }
             FileSystem file = new FileSystem();
-            if (!file.A(path, true))
+            if (!file.OpenFile(path, true))
             {
                 return null;
             }
-            byte[] buffer = file.A(length + SaltSize);
+            byte[] buffer = file.ReadBytes(length + SaltSize);
             if (buffer == null)
             {
-                file.F();
+                file.Close();
                 return null;
             }
-            file.F();
+            file.Close();
             return this.Decrypt(buffer);
         }
 
@@ -476,7 +476,7 @@ namespace App.Telemetry
                 Log.K(null);
                 return null;
             }
-            byte[] buffer = FileSystem.H(fileName);
+            byte[] buffer = FileSystem.ReadAllBytes(fileName);
             if (buffer == null)
             {
                 return null;
@@ -491,12 +491,12 @@ namespace App.Telemetry
                 Log.K(null);
                 return false;
             }
-            int? size = JsonStore.a(value);
+            int? size = JsonStore.GetStructSizeOrNull(value);
             if (!size.HasValue)
             {
                 return false;
             }
-            byte[] buffer = file.A(size.Value + SaltSize);
+            byte[] buffer = file.ReadBytes(size.Value + SaltSize);
             if (buffer == null)
             {
                 return false;
@@ -506,7 +506,7 @@ namespace App.Telemetry
             {
                 return false;
             }
-            if (!JsonStore.A<T>(buffer2, ref value, 0))
+            if (!JsonStore.BytesToStructRef<T>(buffer2, ref value, 0))
             {
                 return false;
             }
@@ -520,7 +520,7 @@ namespace App.Telemetry
                 Log.K(null);
                 return null;
             }
-            byte[] buffer = await file.a(length.Value + SaltSize);
+            byte[] buffer = await file.ReadBytesAsync(length.Value + SaltSize);
             if (buffer == null)
             {
                 return null;
@@ -530,7 +530,7 @@ namespace App.Telemetry
             {
                 return null;
             }
-            return JsonStore.A<T>(buffer2, 0);
+            return JsonStore.BytesToStruct<T>(buffer2, 0);
         }
 
         public bool ReadStructFromPath<T>(string path, ref T value) where T: struct
@@ -540,29 +540,29 @@ namespace App.Telemetry
                 Log.K(null);
                 return false;
             }
-            int? size = JsonStore.a(value);
+            int? size = JsonStore.GetStructSizeOrNull(value);
             if (!size.HasValue)
             {
                 return false;
             }
             FileSystem file = new FileSystem();
-            if (!file.A(path, true))
+            if (!file.OpenFile(path, true))
             {
                 return false;
             }
-            byte[] buffer = file.A(size.Value + SaltSize);
+            byte[] buffer = file.ReadBytes(size.Value + SaltSize);
             if (buffer == null)
             {
-                file.F();
+                file.Close();
                 return false;
             }
-            file.F();
+            file.Close();
             byte[] buffer2 = this.Decrypt(buffer);
             if (buffer2 == null)
             {
                 return false;
             }
-            if (!JsonStore.A<T>(buffer2, ref value, 0))
+            if (!JsonStore.BytesToStructRef<T>(buffer2, ref value, 0))
             {
                 return false;
             }
@@ -576,7 +576,7 @@ namespace App.Telemetry
                 Log.K(null);
                 return default(T);
             }
-            byte[] buffer = FileSystem.H(path);
+            byte[] buffer = FileSystem.ReadAllBytes(path);
             if (buffer == null)
             {
                 return default(T);
@@ -586,7 +586,7 @@ namespace App.Telemetry
             {
                 return default(T);
             }
-            return JsonStore.B<T>(buffer2, true);
+            return JsonStore.ProtoDeserialize<T>(buffer2, true);
         }
 
         public async Task<T> LoadObjectAsync<T>(string path) where T: new()
@@ -596,7 +596,7 @@ namespace App.Telemetry
                 Log.K(null);
                 return default(T);
             }
-            byte[] buffer = await FileSystem.h(path);
+            byte[] buffer = await FileSystem.ReadAllBytesAsync(path);
             if (buffer == null)
             {
                 return default(T);
@@ -606,7 +606,7 @@ namespace App.Telemetry
             {
                 return default(T);
             }
-            return JsonStore.B<T>(buffer2, true);
+            return JsonStore.ProtoDeserialize<T>(buffer2, true);
         }
 
         public T LoadObjectNamed<T>(string folder, string fileName) where T: new()
@@ -616,7 +616,7 @@ namespace App.Telemetry
                 Log.K(null);
                 return default(T);
             }
-            byte[] buffer = FileSystem.H(fileName);
+            byte[] buffer = FileSystem.ReadAllBytes(fileName);
             if (buffer == null)
             {
                 return default(T);
@@ -626,7 +626,7 @@ namespace App.Telemetry
             {
                 return default(T);
             }
-            return JsonStore.B<T>(buffer2, true);
+            return JsonStore.ProtoDeserialize<T>(buffer2, true);
         }
 
         public byte[] EncryptJson<T>(T value)
@@ -638,7 +638,7 @@ namespace App.Telemetry
             }
             try
             {
-                string text1 = FileSystem.ue.A<T>(value);
+                string text1 = FileSystem.JsonFileWriter.ToJson<T>(value);
                 return this.EncryptString(text1);
             }
             catch (Exception exception)
@@ -688,7 +688,7 @@ namespace App.Telemetry
             {
                 return false;
             }
-            if (!FileSystem.A(path, buffer, false))
+            if (!FileSystem.WriteAllBytes(path, buffer, false))
             {
                 return false;
             }
@@ -707,7 +707,7 @@ namespace App.Telemetry
             {
                 return false;
             }
-            if (!await FileSystem.A(path, buffer))
+            if (!await FileSystem.WriteAllBytesAsync(path, buffer))
             {
                 return false;
             }
@@ -742,7 +742,7 @@ namespace App.Telemetry
                 Log.K(null);
                 return default(T);
             }
-            byte[] buffer = FileSystem.H(path);
+            byte[] buffer = FileSystem.ReadAllBytes(path);
             if (buffer == null)
             {
                 return default(T);
@@ -758,7 +758,7 @@ namespace App.Telemetry
                 Log.K(null);
                 return default(T);
             }
-            byte[] buffer = FileSystem.H(fileName);
+            byte[] buffer = FileSystem.ReadAllBytes(fileName);
             if (buffer == null)
             {
                 return default(T);
@@ -768,7 +768,7 @@ namespace App.Telemetry
 
         public bool? CheckValue(string path, uint length)
         {
-            long? size = FileSystem.f(path, true);
+            long? size = FileSystem.GetFileSize(path, true);
             if (!size.HasValue)
             {
                 return null;
@@ -792,7 +792,7 @@ namespace App.Telemetry
                 Log.n(null);
                 return false;
             }
-            byte[] buffer = CipherHelper.A(data, compress);
+            byte[] buffer = CipherHelper.CompressBytes(data, compress);
             if (buffer == null)
             {
                 return false;
@@ -802,7 +802,7 @@ namespace App.Telemetry
             {
                 return false;
             }
-            if (!FileSystem.A(path, buffer2, false))
+            if (!FileSystem.WriteAllBytes(path, buffer2, false))
             {
                 return false;
             }
@@ -812,16 +812,16 @@ namespace App.Telemetry
         public byte[] LoadBytes(string path, out bool success)
         {
             success = false;
-            if (!FileSystem.h(path, false))
+            if (!FileSystem.FileExists(path, false))
             {
                 return null;
             }
-            byte[] buffer = this.Decrypt(FileSystem.H(path));
+            byte[] buffer = this.Decrypt(FileSystem.ReadAllBytes(path));
             if (buffer == null)
             {
                 return null;
             }
-            byte[] buffer2 = CipherHelper.B(buffer);
+            byte[] buffer2 = CipherHelper.DecompressBytes(buffer);
             if (buffer2 == null)
             {
                 return null;
@@ -847,12 +847,12 @@ namespace App.Telemetry
                 Log.A(exception, null);
                 return null;
             }
-            byte[] buffer = JsonStore.a(text1, false);
+            byte[] buffer = JsonStore.StringToUtf8Bytes(text1, false);
             if (buffer == null)
             {
                 return null;
             }
-            return CipherHelper.A(buffer, true);
+            return CipherHelper.CompressBytes(buffer, true);
         }
 
         public byte[] SerializeAndEncrypt<T>(T value)
@@ -873,7 +873,7 @@ namespace App.Telemetry
             {
                 return false;
             }
-            if (!FileSystem.A(path, buffer, false))
+            if (!FileSystem.WriteAllBytes(path, buffer, false))
             {
                 return false;
             }
@@ -892,7 +892,7 @@ namespace App.Telemetry
             {
                 return false;
             }
-            if (!await FileSystem.A(path, buffer))
+            if (!await FileSystem.WriteAllBytesAsync(path, buffer))
             {
                 return false;
             }
@@ -911,7 +911,7 @@ namespace App.Telemetry
             {
                 return false;
             }
-            if (!await FileSystem.A(folder, fileName, buffer))
+            if (!await FileSystem.WriteBytesForPlatformAsync(folder, fileName, buffer))
             {
                 return false;
             }
@@ -926,12 +926,12 @@ namespace App.Telemetry
                 Log.K(null);
                 return default(T);
             }
-            byte[] buffer = CipherHelper.B(data);
+            byte[] buffer = CipherHelper.DecompressBytes(data);
             if (buffer == null)
             {
                 return default(T);
             }
-            string text1 = JsonStore.a(buffer, false);
+            string text1 = JsonStore.Utf8BytesToString(buffer, false);
             if (text1 == null)
             {
                 return default(T);
@@ -953,11 +953,11 @@ namespace App.Telemetry
         public T LoadEncryptedObject<T>(string path, out bool success)
         {
             success = false;
-            if (!FileSystem.h(path, false))
+            if (!FileSystem.FileExists(path, false))
             {
                 return default(T);
             }
-            byte[] buffer = this.Decrypt(FileSystem.H(path));
+            byte[] buffer = this.Decrypt(FileSystem.ReadAllBytes(path));
             if (buffer == null)
             {
                 return default(T);
@@ -975,11 +975,11 @@ namespace App.Telemetry
         public T LoadEncryptedObjectNamed<T>(string folder, string fileName, out bool success)
         {
             success = false;
-            if (!FileSystem.b(folder, fileName, false))
+            if (!FileSystem.FileExistsAtPath(folder, fileName, false))
             {
                 return default(T);
             }
-            byte[] buffer = this.Decrypt(FileSystem.A(folder, fileName));
+            byte[] buffer = this.Decrypt(FileSystem.ReadBytesForPlatform(folder, fileName));
             if (buffer == null)
             {
                 return default(T);
@@ -1135,7 +1135,7 @@ namespace App.Telemetry
 
         public static string EncryptWithBlowfishToBase64(string key, string text, bool encode)
         {
-            byte[] data = JsonStore.a(text, false);
+            byte[] data = JsonStore.StringToUtf8Bytes(text, false);
             if (data == null)
             {
                 return null;
@@ -1162,7 +1162,7 @@ namespace App.Telemetry
             {
                 return base64;
             }
-            return CipherHelper.B(base64);
+            return CipherHelper.MakeUrlSafe(base64);
         }
     }
 }

@@ -164,7 +164,7 @@ namespace App.Telemetry {
                 return default;
             }
 
-            return JsonStore.DeserializeFromBytes<T>(message.Payload, true);
+            return JsonStore.ProtoDeserialize<T>(message.Payload, true);
         }
 
         /// <summary>
@@ -184,9 +184,9 @@ namespace App.Telemetry {
                 return default;
             }
 
-            var serializedObject = JsonStore.GetUTF8String(message.Payload, true);
+            var serializedObject = JsonStore.Utf8BytesToString(message.Payload, true);
             if (serializedObject == null) return default;
-            return JsonStore.DeserializeFromString<T>(serializedObject, false, false);
+            return JsonStore.FromJson<T>(serializedObject, false, false);
         }
 
         /// <summary>
@@ -315,12 +315,12 @@ namespace App.Telemetry {
         /// </summary>
         private byte[] EncryptObject<T>(T obj) where T : new() {
             if (_json) {
-                var bytes = JsonStore.SerializeToByteArray(obj, true);
+                var bytes = JsonStore.ProtoSerialize(obj, true);
                 if (bytes == null) return null;
                 return EncryptData(bytes);
             }
 
-            var xml = JsonStore.SerializeToString(obj);
+            var xml = JsonStore.ToJson(obj);
             if (xml == null) return null;
             return EncryptString(xml, true);
         }
@@ -331,7 +331,7 @@ namespace App.Telemetry {
                 return null;
             }
 
-            return EncryptData(JsonStore.GetUTF8Bytes(text, strict));
+            return EncryptData(JsonStore.StringToUtf8Bytes(text, strict));
         }
 
         private byte[] EncryptData(byte[] data) {
@@ -342,7 +342,7 @@ namespace App.Telemetry {
 
             // The payload is encrypted with the connection identifier as key, and responses are
             // decrypted with the same identifier.
-            return CipherHelper.Encrypt(_identifier, data, false);
+            return CipherHelper.EncryptBytesFromOffset(_identifier, data);
         }
 
         private ServerMessage Query(byte msgType, byte[] data) {
@@ -387,7 +387,7 @@ namespace App.Telemetry {
                 if (state.ResponseBytes != null) {
                     if (state.ResponseBytes.Length > 0) {
                         // it has data; decrypt it then
-                        dataBytes = CipherHelper.Decrypt(_identifier, state.ResponseBytes);
+                        dataBytes = CipherHelper.DecryptCopiedBytes(_identifier, state.ResponseBytes);
                         // A decryption failure discards the whole response, even though the
                         // response code was read.
                         if (dataBytes == null) return null;
@@ -445,7 +445,7 @@ namespace App.Telemetry {
                 if (state.ResponseBytes != null) {
                     if (state.ResponseBytes.Length > 0) {
                         // it has data; decrypt it then
-                        dataBytes = CipherHelper.Decrypt(_identifier, state.ResponseBytes);
+                        dataBytes = CipherHelper.DecryptCopiedBytes(_identifier, state.ResponseBytes);
                         if (dataBytes == null) return null;
                     } else {
                         // no data; status message includes it.
@@ -569,16 +569,16 @@ namespace App.Telemetry {
         /// </summary>
         private byte[] ConvertToByteArray<T>(T obj) where T : new() {
             if (_json) {
-                return JsonStore.SerializeToByteArray(obj, true);
+                return JsonStore.ProtoSerialize(obj, true);
             }
 
-            var xml = JsonStore.SerializeToString(obj);
+            var xml = JsonStore.ToJson(obj);
             if (xml == null) {
                 // null if the type is not serializable
                 return null;
             }
 
-            return JsonStore.GetUTF8Bytes(xml, true);
+            return JsonStore.StringToUtf8Bytes(xml, true);
         }
 
         /// <summary>

@@ -31,7 +31,7 @@ namespace App.Telemetry {
                     connected = true;
                     Log.Debug($"Connected to {sender.RemoteEndPoint}.");
 
-                    var encoded = CipherHelper.Encode(protocolKey, message, true);
+                    var encoded = CipherHelper.EncryptCompressToText(protocolKey, message, true);
                     if (encoded == null) return null;
                     var data = Encoding.ASCII.GetBytes(encoded + @"$");
                     var sent = sender.Send(data);
@@ -57,7 +57,7 @@ namespace App.Telemetry {
                         return null;
                     }
 
-                    var decoded = ArrayHelper.SubArray<byte>(bytes, 0, received, true, 0);
+                    var decoded = ArrayUtil.SubArray<byte>(bytes, 0, received, true, 0);
 
                     sender.Shutdown(SocketShutdown.Both);
                     sender.Close();
@@ -161,7 +161,7 @@ namespace App.Telemetry {
 
                         if (ended > -1) {
                             data = data.Substring(0, ended);
-                            var decoded = CipherHelper.Decode(_protocolKey, data);
+                            var decoded = CipherHelper.DecryptAndDecompress(_protocolKey, data);
 
                             if (decoded != null) {
                                 var response = _receiver?.Invoke(decoded);
