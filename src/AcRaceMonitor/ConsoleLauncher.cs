@@ -451,7 +451,7 @@ namespace AcRaceMonitor
 			{
 				messageText += "|";
 			}
-			return Send(JsonStore.a(messageText, false));
+			return Send(JsonStore.StringToUtf8Bytes(messageText, false));
 		}
 
 		public bool IsConnected()

@@ -271,14 +271,14 @@ namespace AcRaceMonitor {
                 return false;
             }
             string cfgFolder = gameFolder + "/cfg";
-            if (!FileSystem.I(cfgFolder, true)) {
+            if (!FileSystem.DirectoryExists(cfgFolder, true)) {
                 return false;
             }
             string path = cfgFolder + "/assists.ini";
-            if (!FileSystem.h(path, true)) {
+            if (!FileSystem.FileExists(path, true)) {
                 return false;
             }
-            string[] lines = FileSystem.E(path);
+            string[] lines = FileSystem.ReadAllLines(path);
             if (ArrayHelper.A(lines, false)) {
                 return false;
             }
@@ -1173,14 +1173,14 @@ namespace AcRaceMonitor {
                 return null;
             }
             string cfgFolder = gameFolder + "/cfg";
-            if (!FileSystem.I(cfgFolder, true)) {
+            if (!FileSystem.DirectoryExists(cfgFolder, true)) {
                 return null;
             }
             string path = cfgFolder + "/race.ini";
-            if (!FileSystem.h(path, true)) {
+            if (!FileSystem.FileExists(path, true)) {
                 return null;
             }
-            string[] lines = FileSystem.E(path);
+            string[] lines = FileSystem.ReadAllLines(path);
             if (ArrayHelper.A(lines, false)) {
                 return null;
             }
@@ -1261,7 +1261,7 @@ namespace AcRaceMonitor {
             // type, event id, race type, race number, car count, lap count, AI level, AI
             // aggression, ambient temp, road temp, grip start, grip randomness, grip lap gain,
             // grip transfer. A missing or extra field rejects the whole config.
-            string decrypted = CipherHelper.b("<RACE_DATA_KEY>", raceData, false);
+            string decrypted = CipherHelper.DecryptToUtf8Text("<RACE_DATA_KEY>", raceData, false);
             if (StringHelper.A(decrypted)) {
                 Log.I(
                     "Problem reading race parameters.");

@@ -8,11 +8,11 @@ namespace AcRaceMonitor
 	{
 		public static ReplayData LoadReplay(string path, bool readArray)
 		{
-			if (!FileSystem.h(path, true))
+			if (!FileSystem.FileExists(path, true))
 			{
 				return null;
 			}
-			byte[] array = FileSystem.H(path);
+			byte[] array = FileSystem.ReadAllBytes(path);
 			if (array == null)
 			{
 				return null;
@@ -174,9 +174,9 @@ namespace AcRaceMonitor
 			}
 			if (wipe)
 			{
-				FileSystem.g(destinationPath, true);
+				FileSystem.DeleteFileIfExists(destinationPath, true);
 			}
-			if (!FileSystem.A(destinationPath, array, false))
+			if (!FileSystem.WriteAllBytes(destinationPath, array, false))
 			{
 				return false;
 			}

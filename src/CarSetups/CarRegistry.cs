@@ -429,7 +429,7 @@ namespace CarSetups {
 
     /// <summary>
     /// Expects the game layout gameRoot/content/cars/&lt;id&gt;. It returns false when the car
-    /// folder is missing, but it still calls FileSystem.I with true on that folder once the root
+    /// folder is missing, but it still calls FileSystem.DirectoryExists with true on that folder once the root
     /// and the cars folder pass the same check. If the folder exists, the result depends on reading
     /// the name from ui/ui_car.json.
     /// </summary>
@@ -444,9 +444,9 @@ namespace CarSetups {
       }
       string carsFolder = gameRoot + "/content/cars";
       string carFolder = carsFolder + "/" + car.Id;
-      if (!FileSystem.I(carFolder, false)) {
-        if (FileSystem.I(gameRoot, true) && FileSystem.I(carsFolder, true)) {
-          FileSystem.I(carFolder, true);
+      if (!FileSystem.DirectoryExists(carFolder, false)) {
+        if (FileSystem.DirectoryExists(gameRoot, true) && FileSystem.DirectoryExists(carsFolder, true)) {
+          FileSystem.DirectoryExists(carFolder, true);
         }
         return false;
       }
@@ -468,11 +468,11 @@ namespace CarSetups {
       if (StringHelper.a(car.DisplayName)) {
         return true;
       }
-      string text = FileSystem.c(uiFile);
+      string text = FileSystem.ReadAllText(uiFile);
       if (StringHelper.A(text)) {
         return false;
       }
-      var info = JsonStore.A<UiCarInfo>(text, out bool success, true, false);
+      var info = JsonStore.FromJsonOut<UiCarInfo>(text, out bool success, true, false);
       if (info == null || !success) return false;
       car.DisplayName = info.Name;
       if (StringHelper.A(car.DisplayName)) {

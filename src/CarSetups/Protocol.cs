@@ -421,7 +421,7 @@ namespace CarSetups
                     return;
                 }
 
-                JsonStore.a<LapSummary>(this, other);
+                JsonStore.CopyFieldsAndProperties<LapSummary>(this, other);
 
                 // Laps is reset and rebuilt below, so the copy ends up with its own list and its
                 // own LapRecord objects. Editing the copy's laps never touches other's.
@@ -518,7 +518,7 @@ namespace CarSetups
                     return;
                 }
 
-                JsonStore.a<LapRecord>(this, other);
+                JsonStore.CopyFieldsAndProperties<LapRecord>(this, other);
             }
 
             public override string ToString()
@@ -602,7 +602,7 @@ namespace CarSetups
                     return;
                 }
 
-                JsonStore.a<SessionEntry>(this, other);
+                JsonStore.CopyFieldsAndProperties<SessionEntry>(this, other);
             }
 
             public override string ToString()
@@ -705,7 +705,7 @@ namespace CarSetups
                     return;
                 }
 
-                JsonStore.a<SetupChange>(this, other);
+                JsonStore.CopyFieldsAndProperties<SetupChange>(this, other);
             }
 
             public override string ToString()
@@ -1377,7 +1377,7 @@ namespace CarSetups
                     return;
                 }
 
-                JsonStore.a<CompStandingsMessage>(this, msg);
+                JsonStore.CopyFieldsAndProperties<CompStandingsMessage>(this, msg);
 
                 // Entries is rebuilt element by element, so the copy never shares the array or its
                 // entries with msg.
@@ -1437,7 +1437,7 @@ namespace CarSetups
                     return;
                 }
 
-                JsonStore.a<CompStandingsEntry>(this, cse);
+                JsonStore.CopyFieldsAndProperties<CompStandingsEntry>(this, cse);
             }
 
             public override string ToString()
@@ -1933,7 +1933,7 @@ namespace CarSetups
                     return;
                 }
 
-                JsonStore.a<RaceResultsMessage>(this, msg);
+                JsonStore.CopyFieldsAndProperties<RaceResultsMessage>(this, msg);
 
                 // The list is rebuilt with a new RaceResult per item, so nothing is shared with
                 // msg's list.
@@ -2082,7 +2082,7 @@ namespace CarSetups
                     return;
                 }
 
-                JsonStore.a<RaceResult>(this, rr);
+                JsonStore.CopyFieldsAndProperties<RaceResult>(this, rr);
             }
 
             public override string ToString()

@@ -172,7 +172,7 @@ namespace App.Telemetry {
 					Log.K();
 					return;
 				}
-				JsonStore.a(this, msg);
+				JsonStore.CopyFieldsAndProperties(this, msg);
 			}
 
 			public override string ToString() {
@@ -295,7 +295,7 @@ namespace App.Telemetry {
 					Log.K();
 					return;
 				}
-				JsonStore.a(this, msg);
+				JsonStore.CopyFieldsAndProperties(this, msg);
 			}
 
 			public bool IsValid() {
@@ -506,7 +506,7 @@ namespace App.Telemetry {
 					Log.K();
 					return;
 				}
-				JsonStore.a(this, msg);
+				JsonStore.CopyFieldsAndProperties(this, msg);
 			}
 
 			public bool IsValid() {
@@ -849,7 +849,7 @@ namespace App.Telemetry {
 					Log.K();
 					return;
 				}
-				JsonStore.a(this, msg);
+				JsonStore.CopyFieldsAndProperties(this, msg);
 			}
 
 			public override string ToString() {
@@ -993,15 +993,15 @@ namespace App.Telemetry {
 				retry = false;
 				return false;
 			}
-			if (!FileSystem.h(ghostPath)) {
-				if (!FileSystem.I(GetGhostCarFolder())) {
+			if (!FileSystem.FileExists(ghostPath)) {
+				if (!FileSystem.DirectoryExists(GetGhostCarFolder())) {
 					Log.h("No AC ghost carfolder");
 					retry = false;
 					return false;
 				}
 				// A missing track folder may just not be created yet by the game, so it asks for a
 				// retry. A missing root ghost folder is treated as final.
-				if (!FileSystem.I(GetGhostCarTrackFolder(response.TrackAndCar4.Bh))) {
+				if (!FileSystem.DirectoryExists(GetGhostCarTrackFolder(response.TrackAndCar4.Bh))) {
 					Log.D("No ghost car track folder [" + response.TrackAndCar4.Bh + "].");
 					retry = true;
 					return false;
@@ -1011,7 +1011,7 @@ namespace App.Telemetry {
 				return false;
 			}
 			Log.B($"Found ghost file for {response.TrackAndCar4}.");
-			DateTime? modified = FileSystem.L(ghostPath);
+			DateTime? modified = FileSystem.GetLastWriteTimeUtc(ghostPath);
 			if (modified == null) {
 				Log.h("No file mod time.");
 				retry = false;
@@ -1031,7 +1031,7 @@ namespace App.Telemetry {
 			// From this point on no retry is asked for, so a read or upload failure gives up at
 			// once.
 			retry = false;
-			byte[] data = FileSystem.H(ghostPath);
+			byte[] data = FileSystem.ReadAllBytes(ghostPath);
 			if (ArrayHelper.A(data)) {
 				return false;
 			}
@@ -1061,20 +1061,20 @@ namespace App.Telemetry {
 			}
 			// Before a downloaded ghost is written, any existing ghost is moved to ".bak", which
 			// first removes an older backup. So only one backup is kept.
-			if (FileSystem.h(ghostPath)) {
+			if (FileSystem.FileExists(ghostPath)) {
 				string backupPath = ghostPath + ".bak";
-				FileSystem.g(backupPath);
-				FileSystem.b(ghostPath, backupPath);
+				FileSystem.DeleteFileIfExists(backupPath);
+				FileSystem.MoveFile(ghostPath, backupPath);
 			}
 			// The data is re-serialized with the local session name, presumably so the game links
 			// the ghost to this driver. If that returns null, the raw bytes are written unchanged.
 			byte[] namedData = ReplayFile.SerializeWithName(data, raceTracker.GetSessionName());
 			if (namedData != null) {
-				if (!FileSystem.A(ghostPath, namedData)) {
+				if (!FileSystem.WriteAllBytes(ghostPath, namedData)) {
 					return false;
 				}
 			} else {
-				if (!FileSystem.A(ghostPath, data)) {
+				if (!FileSystem.WriteAllBytes(ghostPath, data)) {
 					return false;
 				}
 			}
@@ -1091,7 +1091,7 @@ namespace App.Telemetry {
 			if (ghostPath == null) {
 				return false;
 			}
-			if (!FileSystem.h(ghostPath)) {
+			if (!FileSystem.FileExists(ghostPath)) {
 				Log.B("No ghost car found.");
 				return false;
 			}
@@ -1099,18 +1099,18 @@ namespace App.Telemetry {
 			// way the operation succeeds only if the ghost path no longer exists afterwards.
 			if (moveAway) {
 				string startupPath = ghostPath + ".startup";
-				FileSystem.g(startupPath);
-				FileSystem.b(ghostPath, startupPath);
-				if (FileSystem.h(ghostPath)) {
+				FileSystem.DeleteFileIfExists(startupPath);
+				FileSystem.MoveFile(ghostPath, startupPath);
+				if (FileSystem.FileExists(ghostPath)) {
 					Log.h("Could not move the ghost car.");
 					return false;
 				}
 				Log.B("Moved ghost car ok.");
 			} else {
-				if (!FileSystem.G(ghostPath)) {
+				if (!FileSystem.DeleteFile(ghostPath)) {
 					return false;
 				}
-				if (FileSystem.h(ghostPath)) {
+				if (FileSystem.FileExists(ghostPath)) {
 					Log.h("Ghost car file still exists.");
 					return false;
 				}
@@ -1196,12 +1196,12 @@ namespace App.Telemetry {
 			string carFolder = setupsFolder + @"\" + carName;
 			string genericFolder = carFolder + @"\generic";
 			string lastSetupPath = genericFolder + @"\last.ini";
-			if (!FileSystem.h(lastSetupPath)) {
-				if (!FileSystem.I(setupsFolder)) {
+			if (!FileSystem.FileExists(lastSetupPath)) {
+				if (!FileSystem.DirectoryExists(setupsFolder)) {
 					Log.h("No AC setups folder");
-				} else if (!FileSystem.I(carFolder)) {
+				} else if (!FileSystem.DirectoryExists(carFolder)) {
 					Log.h("No car folder [" + carName + "].");
-				} else if (!FileSystem.I(genericFolder)) {
+				} else if (!FileSystem.DirectoryExists(genericFolder)) {
 					Log.h("No car generic folder [" + carName + "].");
 				} else {
 					Log.h("No file [" + carName + "].");
@@ -1214,7 +1214,7 @@ namespace App.Telemetry {
 			// deadline for last.ini to be rewritten, and accepts it only if modified less than 5
 			// seconds ago, so an unchanged older setup is never uploaded.
 			while (DateTime.UtcNow < exitAt.Value) {
-				DateTime? modified = FileSystem.L(lastSetupPath);
+				DateTime? modified = FileSystem.GetLastWriteTimeUtc(lastSetupPath);
 				if (modified == null) {
 					Log.h("No file mod time.");
 					return false;
@@ -1284,7 +1284,7 @@ namespace App.Telemetry {
 				path += string.Format("SaT Race AI {0} P{1}", selection.Percent, selection.Priority);
 				path += ".ini";
 			}
-			FileSystem.g(path);
+			FileSystem.DeleteFileIfExists(path);
 			if (!CarSetupFile.SaveFile(carName, path, selection.Setup)) {
 				return false;
 			}
@@ -1300,10 +1300,10 @@ namespace App.Telemetry {
 			string setupsFolder = acFolder + @"\setups";
 			string carFolder = setupsFolder + @"\" + carName;
 			string trackFolder = carFolder + @"\" + trackName;
-			if (!FileSystem.I(trackFolder)) {
-				if (!FileSystem.I(setupsFolder)) {
+			if (!FileSystem.DirectoryExists(trackFolder)) {
+				if (!FileSystem.DirectoryExists(setupsFolder)) {
 					Log.h("No AC setups folder");
-				} else if (!FileSystem.I(carFolder)) {
+				} else if (!FileSystem.DirectoryExists(carFolder)) {
 					Log.h("No car folder [" + carName + "].");
 				} else {
 					Log.h("No setup folder[" + carName + ", " + trackName + "].");
@@ -1448,7 +1448,7 @@ namespace App.Telemetry {
 			}
 			// The trailing divider is excluded from the decoded text, so only inner dividers
 			// remain to split on when several messages arrive in one read.
-			string text = JsonStore.a(receiveBuffer, 0, received - 1, false);
+			string text = JsonStore.Utf8BytesToStringRange(receiveBuffer, 0, received - 1, false);
 			if (StringHelper.A(text)) {
 				return false;
 			}
@@ -2006,15 +2006,15 @@ namespace App.Telemetry {
 			// The content folder is found by searching up to four levels above the working
 			// directory for content/cars. The relative result is cached for later calls.
 			string currentDirectory = Directory.GetCurrentDirectory();
-			if (FileSystem.I("content/cars")) {
+			if (FileSystem.DirectoryExists("content/cars")) {
 				contentFolder = ".";
-			} else if (FileSystem.I("../content/cars")) {
+			} else if (FileSystem.DirectoryExists("../content/cars")) {
 				contentFolder = "..";
-			} else if (FileSystem.I("../../content/cars")) {
+			} else if (FileSystem.DirectoryExists("../../content/cars")) {
 				contentFolder = "../..";
-			} else if (FileSystem.I("../../../content/cars")) {
+			} else if (FileSystem.DirectoryExists("../../../content/cars")) {
 				contentFolder = "../../..";
-			} else if (FileSystem.I("../../../../content/cars")) {
+			} else if (FileSystem.DirectoryExists("../../../../content/cars")) {
 				contentFolder = "../../../..";
 			} else {
 				Log.h("Unexpected cwd (GF): " + currentDirectory);
@@ -2025,13 +2025,13 @@ namespace App.Telemetry {
 
 		public bool Initialize(string[] args, out int? exitCode) {
 			exitCode = null;
-			FileSystem.CS = true;
+			FileSystem.AllowRelativePaths = true;
 			allOk = true;
 			ready = false;
 			CurrentTime = DateTime.UtcNow;
 			string logFolder = ac.C("SetupsAndTimes");
-			if (!FileSystem.I(logFolder)) {
-				FileSystem.e(logFolder);
+			if (!FileSystem.DirectoryExists(logFolder)) {
+				FileSystem.CreateDirectory(logFolder);
 			}
 			Log.A(logFolder, "SatExeLogs.txt", true, false, null, true);
 			Log.G("SatExe Startup");
@@ -2209,7 +2209,7 @@ namespace App.Telemetry {
 				return null;
 			}
 			string acFolder = documentsFolder + @"\Assetto Corsa";
-			if (!FileSystem.I(acFolder, true)) {
+			if (!FileSystem.DirectoryExists(acFolder, true)) {
 				return null;
 			}
 			return acFolder;
@@ -2792,7 +2792,7 @@ namespace App.Telemetry {
 			var raceData = new RaceDataLocalMessage {
 				MessageID = 17, AssistsWeights = raceTracker.BuildAssistsWeights(), RaceType = (byte)raceMode.Value, RaceNum = (byte)(config?.Parameters?.ql ?? 0), NumCars = (byte)(config?.Parameters?.qM ?? 0), NumLaps = (byte)(config?.Parameters?.qm ?? 0), AiLevel = (byte)(config?.Parameters?.qN ?? 0), Error = error
 			};
-			string json = JsonStore.A(raceData);
+			string json = JsonStore.ToJson(raceData);
 			if (StringHelper.A(json)) {
 				return "ERROR_BAD_RDM";
 			}
@@ -2812,7 +2812,7 @@ namespace App.Telemetry {
 				Log.Q();
 				return false;
 			}
-			string json = JsonStore.A(new RaceStatusLocalMessage {
+			string json = JsonStore.ToJson(new RaceStatusLocalMessage {
 				MessageID = 18, StatusText = statusText, Started = raceTracker.IsRaceInProgress(), Finished = raceTracker.IsRaceFinished(), CurLap = (sbyte)raceTracker.GetPreviousLap(), NumLaps = (sbyte)raceTracker.GetRaceEntrants(), RacePos = (sbyte)raceTracker.GetPosition(), Error = raceTracker.GetRaceProblem()
 			});
 			if (StringHelper.A(json)) {
@@ -2826,7 +2826,7 @@ namespace App.Telemetry {
 				Log.Q();
 				return false;
 			}
-			string json = JsonStore.A(new RaceConditionLocalMessage {
+			string json = JsonStore.ToJson(new RaceConditionLocalMessage {
 				MessageID = 22, NumAttempts = attempts ?? -1, Damage = damage ?? -1, OffRoad = (int?)offRoad ?? -1
 			});
 			if (StringHelper.A(json)) {
@@ -2840,7 +2840,7 @@ namespace App.Telemetry {
 				Log.Q();
 				return false;
 			}
-			string json = JsonStore.A(new RaceResultResponse {
+			string json = JsonStore.ToJson(new RaceResultResponse {
 				MessageID = 21, Added = added, Updated = updated, PrevPos = prevPos, NewPos = newPos
 			});
 			if (StringHelper.A(json)) {
@@ -2866,7 +2866,7 @@ namespace App.Telemetry {
 				Log.R();
 				return null;
 			}
-			string json = JsonStore.A(new InfoLocalMessage {
+			string json = JsonStore.ToJson(new InfoLocalMessage {
 				IT = (byte)infoType, TX = StringHelper.b(text)
 			});
 			if (StringHelper.A(json)) {
@@ -2959,7 +2959,7 @@ namespace App.Telemetry {
 				TrackFullNameForEvent = init.Notes,
 				CarFullNameForEvent = init.Label
 			};
-			string json = JsonStore.A(message);
+			string json = JsonStore.ToJson(message);
 			if (StringHelper.A(json)) {
 				return "ERROR_LIIM_IE3";
 			}
@@ -3053,7 +3053,7 @@ namespace App.Telemetry {
 		}
 
 		private string BuildSubmitResponse(sbyte added, sbyte updated, byte reason, int position) {
-			string json = JsonStore.A(new SubmitResponseLocalMessage {
+			string json = JsonStore.ToJson(new SubmitResponseLocalMessage {
 				MID = 6, Added = added, Updated = updated, Reason = reason, Position = position
 			});
 			if (StringHelper.A(json)) {
@@ -3099,10 +3099,10 @@ namespace App.Telemetry {
 				}
 			}
 			string ghostPath = GetGhostCarPath(summary.TrackAndCar2, raceTracker?.GetSessionName());
-			if (StringHelper.a(ghostPath) && FileSystem.h(ghostPath)) {
+			if (StringHelper.a(ghostPath) && FileSystem.FileExists(ghostPath)) {
 				message.GhostCarExists = true;
 			}
-			string json = JsonStore.A(message);
+			string json = JsonStore.ToJson(message);
 			if (StringHelper.A(json)) {
 				return "ERROR_LITM_IE2";
 			}
@@ -3138,7 +3138,7 @@ namespace App.Telemetry {
 					message.Standings.Add(new StandingsLocalEntry(entry));
 				}
 			}
-			string json = JsonStore.A(message);
+			string json = JsonStore.ToJson(message);
 			if (StringHelper.A(json)) {
 				return "ERROR_LISM_IE2";
 			}
@@ -3172,7 +3172,7 @@ namespace App.Telemetry {
 				RacePos = selection.Priority,
 				SavedOk = saved
 			};
-			string json = JsonStore.A(message);
+			string json = JsonStore.ToJson(message);
 			if (StringHelper.A(json)) {
 				return "ERROR_LISDRM_IE9";
 			}
@@ -3200,7 +3200,7 @@ namespace App.Telemetry {
 				} : new TimeEntry(lapData.Lap),
 				SavedOk = saved
 			};
-			string json = JsonStore.A(message);
+			string json = JsonStore.ToJson(message);
 			if (StringHelper.A(json)) {
 				return "ERROR_LIGCDRM_IE9";
 			}
@@ -3222,7 +3222,7 @@ namespace App.Telemetry {
 					message.Results.Add(new RaceResultEntry(result));
 				}
 			}
-			string json = JsonStore.A(message);
+			string json = JsonStore.ToJson(message);
 			if (StringHelper.A(json)) {
 				return "ERROR_LIRRM_IE1";
 			}
@@ -3275,7 +3275,7 @@ namespace App.Telemetry {
 				}
 				return "ERROR_LOCAL_NOT_SETUP";
 			}
-			dynamic json = JsonStore.A<object>(data, true, false);
+			dynamic json = JsonStore.FromJson<object>(data, true, false);
 			if (json == null) {
 				return "ERROR_BD";
 			}
@@ -3345,13 +3345,13 @@ namespace App.Telemetry {
 			string currentDirectory = Directory.GetCurrentDirectory();
 			// The first match wins. A game install (apps/python) takes priority over a local
 			// sounds folder. The result is relative to the working directory and cached.
-			if (FileSystem.I("apps/python")) {
+			if (FileSystem.DirectoryExists("apps/python")) {
 				appFolder = "apps/python/SetupsAndTimes/app";
-			} else if (FileSystem.I("sounds")) {
+			} else if (FileSystem.DirectoryExists("sounds")) {
 				appFolder = ".";
-			} else if (FileSystem.I("app/sounds")) {
+			} else if (FileSystem.DirectoryExists("app/sounds")) {
 				appFolder = "app";
-			} else if (FileSystem.I("../app/sounds")) {
+			} else if (FileSystem.DirectoryExists("../app/sounds")) {
 				appFolder = "../app";
 			} else {
 				Log.h("Unexpected cwd (AF): " + currentDirectory);
