@@ -1,6 +1,7 @@
 // Stand-in for Simias.Encryption.Blowfish (the Simias/iFolder Blowfish class, a source file that no
 // package serves): the members SecureStorage calls. The cipher itself is BouncyCastle's BlowfishEngine;
-// whole 8-byte blocks are coded in place in ECB mode, a trailing partial block is left as it is.
+// whole 8-byte blocks are coded in place in ECB mode, a trailing partial block is left as it is. Keys may
+// be 4 to 56 bytes long (BouncyCastle's range; Blowfish itself allows up to 72).
 using Org.BouncyCastle.Crypto.Engines;
 using Org.BouncyCastle.Crypto.Parameters;
 

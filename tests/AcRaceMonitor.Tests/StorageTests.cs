@@ -1,0 +1,180 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using App.Telemetry;
+using ProtoBuf;
+using Xunit;
+
+namespace AcRaceMonitor.Tests
+{
+	[ProtoContract]
+	public class StoredLap
+	{
+		[ProtoMember(1)] public string Track;
+		[ProtoMember(2)] public int LapTime;
+		[ProtoMember(3)] public List<int> Sectors = new List<int>();
+	}
+
+	public sealed class TempFolder : IDisposable
+	{
+		public readonly string Path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "acrm-" + Guid.NewGuid().ToString("N"));
+		public TempFolder() { Directory.CreateDirectory(Path); }
+		public string File(string name) { return System.IO.Path.Combine(Path, name); }
+		public void Dispose() { try { Directory.Delete(Path, true); } catch (IOException) { } }
+	}
+
+	public class StorageTests
+	{
+		private static StoredLap Lap() { return new StoredLap { Track = "spa/gp", LapTime = 138250, Sectors = new List<int> { 40100, 52000, 46150 } }; }
+
+		private static void AssertLap(StoredLap expected, StoredLap actual)
+		{
+			Assert.NotNull(actual);
+			Assert.Equal(expected.Track, actual.Track);
+			Assert.Equal(expected.LapTime, actual.LapTime);
+			Assert.Equal(expected.Sectors, actual.Sectors);
+		}
+
+		[Fact]
+		public void SecureStorageSavesAndLoadsAnObjectWithItsPasswordOnly()
+		{
+			using (var folder = new TempFolder()) {
+				string path = folder.File("lap.bin");
+				Assert.True(new SecureStorage("pa55word", false).SaveObjectToPath(path, Lap()));
+				Assert.NotEqual(JsonStore.ProtoSerialize(Lap()), File.ReadAllBytes(path).Skip(SecureStorage.SaltSize).ToArray());
+
+				AssertLap(Lap(), new SecureStorage("pa55word", false).LoadObject<StoredLap>(path));
+				StoredLap wrong = new SecureStorage("other-pw", false).LoadObject<StoredLap>(path);
+				Assert.True(wrong == null || wrong.Track != Lap().Track);
+
+				// The JSON path (EncryptJson/DecryptJson) and the encoded password form.
+				Assert.True(new SecureStorage("pa55word", false).SaveObject(folder.File("lap.json"), Lap()));
+				AssertLap(Lap(), new SecureStorage("rc77yqtf", true).LoadObjectFromPath<StoredLap>(folder.File("lap.json"), out bool ok));
+				Assert.True(ok);
+			}
+		}
+
+		[Fact]
+		public void BlowfishHelpersCodeWholeBlocksInPlace()
+		{
+			byte[] plain = Enumerable.Range(1, 21).Select(i => (byte)i).ToArray();
+			byte[] data = (byte[])plain.Clone();
+			Assert.True(SecureStorage.EncryptWithBlowfish("blowfish-key", data));
+			Assert.NotEqual(plain.Take(16), data.Take(16));
+			Assert.Equal(plain.Skip(16), data.Skip(16));
+			Assert.True(SecureStorage.DecryptWithBlowfish("blowfish-key", data));
+			Assert.Equal(plain, data);
+			Assert.False(SecureStorage.EncryptWithBlowfish("short", data));
+		}
+
+		[Theory]
+		[InlineData(16)]
+		[InlineData(13)]
+		public void WireCipherPairsRoundTrip(int length)
+		{
+			byte[] data = Enumerable.Range(0, length).Select(i => (byte)(i * 7 + 3)).ToArray();
+			const string key = "wire-key-1";
+
+			byte[] packed = CipherHelper.EncryptAndCompressBytes(key, data, true);
+			Assert.Equal(data, CipherHelper.DecryptAndDecompressBytes(key, packed));
+			Assert.NotEqual(data, CipherHelper.DecryptAndDecompressBytes("wrong-key-2", packed));
+
+			byte[] encrypted = CipherHelper.EncryptBytesFromOffset(key, data);
+			Assert.NotEqual(data, encrypted);
+			Assert.Equal(data, CipherHelper.DecryptCopiedBytes(key, encrypted));
+
+			string text = CipherHelper.EncryptCompressToText(key, data);
+			Assert.DoesNotContain("+", text);
+			Assert.DoesNotContain("/", text);
+			Assert.Equal(data, CipherHelper.DecryptAndDecompress(key, text));
+		}
+
+		[Fact]
+		public void LzmaRoundTripsBytesTextAndFiles()
+		{
+			byte[] bytes = Enumerable.Range(0, 5000).Select(i => (byte)(i % 251)).ToArray();
+			byte[] packed = LzmaCodec.Compress(bytes);
+			Assert.True(packed.Length < bytes.Length);
+			Assert.Equal(bytes, LzmaCodec.Decompress(packed));
+			// 5 property bytes, then the size as eight bytes (-1: the end marker closes the data).
+			Assert.Equal(Enumerable.Repeat((byte)0xFF, 8), packed.Skip(5).Take(8));
+
+			string text = "Nürburgring " + string.Concat(Enumerable.Repeat("lap ", 300));
+			Assert.Equal(text, LzmaCodec.DecompressText(LzmaCodec.CompressText(text)));
+
+			using (var folder = new TempFolder()) {
+				File.WriteAllBytes(folder.File("in.bin"), bytes);
+				Assert.True(LzmaCodec.CompressFile(folder.File("in.bin"), folder.File("in.lzma")));
+				Assert.True(LzmaCodec.DecompressFile(folder.File("in.lzma"), folder.File("out.bin")));
+				Assert.Equal(bytes, File.ReadAllBytes(folder.File("out.bin")));
+				Assert.False(LzmaCodec.CompressFile(folder.File("missing.bin"), folder.File("x.lzma")));
+			}
+		}
+
+		[Fact]
+		public async Task FilesAndObjectsOnDisk()
+		{
+			using (var folder = new TempFolder()) {
+				string sub = Path.Combine(folder.Path, "setups", "spa");
+				Assert.False(FileSystem.DirectoryExists(sub));
+				Assert.True(FileSystem.CreateDirectory(sub));
+
+				string a = Path.Combine(sub, "a.bin"), b = Path.Combine(sub, "b.bin");
+				Assert.True(FileSystem.WriteAllBytes(a, new byte[] { 1, 2, 3 }));
+				Assert.Equal(new byte[] { 1, 2, 3 }, FileSystem.ReadAllBytes(a));
+				Assert.Equal(new byte[] { 1, 2, 3 }, await FileSystem.ReadAllBytesAsync(a));
+				Assert.Equal(3L, FileSystem.GetFileSize(a));
+				Assert.True(FileSystem.MoveFile(a, b));
+				Assert.False(FileSystem.FileExists(a));
+				Assert.True(FileSystem.FileExists(b));
+				Assert.True(FileSystem.DeleteFile(b));
+				Assert.False(FileSystem.FileExists(b));
+				Assert.True(FileSystem.DeleteFileIfExists(b));
+
+				string lines = Path.Combine(sub, "setup.ini");
+				Assert.True(FileSystem.WriteListLines(lines, new List<string> { "[FUEL]", "VALUE=40" }));
+				Assert.Equal(new[] { "[FUEL]", "VALUE=40" }, FileSystem.ReadAllLines(lines));
+				Assert.Equal(new[] { "[FUEL]", "VALUE=40" }, await FileSystem.ReadAllLinesAsync(lines));
+
+				string proto = folder.File("lap.pb"), json = folder.File("lap.json");
+				Assert.True(FileSystem.SaveObject(proto, Lap()));
+				AssertLap(Lap(), FileSystem.LoadObject<StoredLap>(proto));
+				Assert.True(FileSystem.WriteJsonFile(json, Lap()));
+				AssertLap(Lap(), FileSystem.ReadJson<StoredLap>(json));
+
+				// Lists are replaced, not appended to, when protobuf reads into a filled object.
+				var filled = Lap();
+				Serializer.Merge(new MemoryStream(JsonStore.ProtoSerialize(Lap())), filled);
+				Assert.Equal(3, filled.Sectors.Count);
+			}
+		}
+
+		[Fact]
+		public void ContentPathsAreRelativeOnesUnlessMarkedNative()
+		{
+			bool saved = FileSystem.AllowRelativePaths;
+			try {
+				FileSystem.AllowRelativePaths = false;
+				Assert.False(FileSystem.IsContentPath("/tmp/a.bin"));
+				Assert.False(FileSystem.IsContentPath("C:\\a.bin"));
+				Assert.False(FileSystem.IsContentPath("\\a.bin"));
+				Assert.True(FileSystem.IsContentPath("content/cars/a.json"));
+				Assert.True(FileSystem.IsContentPath("Content/a.xnb"));
+				Assert.True(FileSystem.IsContentPath("setup.json"));
+				Assert.True(FileSystem.IsContentPath("./a.bin"));
+				Assert.False(FileSystem.WriteAllBytes("./acrm-never-written.bin", new byte[] { 1 }));
+				Assert.False(File.Exists("acrm-never-written.bin"));
+
+				FileSystem.AllowRelativePaths = true;
+				Assert.False(FileSystem.IsContentPath("./a.bin"));
+				Assert.False(FileSystem.IsContentPath(".\\a.bin"));
+				Assert.True(FileSystem.IsContentPath("setup.json"));
+				Assert.True(FileSystem.IsContentPath("content/cars/a.json"));
+			} finally {
+				FileSystem.AllowRelativePaths = saved;
+			}
+		}
+	}
+}

@@ -1,0 +1,96 @@
+using System;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using App.Telemetry;
+using ProtoBuf;
+using Xunit;
+
+namespace AcRaceMonitor.Tests
+{
+	[ProtoContract]
+	public class WireText
+	{
+		[ProtoMember(1)] public string Text;
+		[ProtoMember(2)] public int Number;
+	}
+
+	public class WireTests
+	{
+		private static ushort FreePort()
+		{
+			var probe = new TcpListener(IPAddress.Loopback, 0);
+			probe.Start();
+			var port = (ushort)((IPEndPoint)probe.LocalEndpoint).Port;
+			probe.Stop();
+			return port;
+		}
+
+		private static Thread Serve(Func<bool> step, Func<bool> running)
+		{
+			var thread = new Thread(() => { while (running()) { if (!step()) { Thread.Sleep(2); } } }) { IsBackground = true };
+			thread.Start();
+			return thread;
+		}
+
+		[Fact]
+		public void ContainerServerAndClientExchangeEncryptedObjects()
+		{
+			const string key = "container-key";
+			ushort port = FreePort();
+			byte? seenType = null;
+			MessageServer.ContainerHandler handler = (byte id, byte[] data, out bool stopClient) => {
+				stopClient = false;
+				seenType = id;
+				WireText request = MessageServer.Deserialize<WireText>(data, out bool ok);
+				if (!ok || request?.Text == null) { return null; }
+				return MessageServer.BuildContainerWithData(id, new WireText { Text = "re: " + request.Text, Number = request.Number + 1 });
+			};
+			var server = new MessageServer(true, key, port, null, handler);
+			Assert.True(server.StartListening());
+			bool running = true;
+			Thread thread = Serve(() => server.Poll() && server.ProcessClients(out _), () => running);
+			try {
+				var client = new SocketConnection(true, "127.0.0.1", port, key, true, 5);
+				Assert.True(client.Connect(out string error), error);
+				MessageServer.ServerMessage reply = client.SendContainerObject(42, new WireText { Text = "hello from the client", Number = 7 });
+				Assert.Equal((byte)42, seenType);
+				Assert.Equal((byte)42, reply.MessageId2);
+				WireText answer = SocketConnection.ParseResult<WireText>(reply);
+				Assert.Equal("re: hello from the client", answer.Text);
+				Assert.Equal(8, answer.Number);
+				client.Disconnect();
+
+				var stranger = new SocketConnection(true, "127.0.0.1", port, "another-key", true, 1);
+				Assert.True(stranger.Connect(out error), error);
+				reply = stranger.SendContainerObject(42, new WireText { Text = "hello from the client", Number = 7 });
+				Assert.True(reply == null || SocketConnection.ParseResult<WireText>(reply)?.Text != "re: hello from the client");
+				stranger.Disconnect();
+			} finally {
+				running = false;
+				thread.Join(2000);
+				server.Stop();
+			}
+		}
+
+		[Fact]
+		public void OneShotExchangeCarriesAMessageAndItsAnswer()
+		{
+			const string key = "exchange-key";
+			ushort port = FreePort();
+			var server = new TcpServer(key, port, request => Encoding.UTF8.GetBytes("ack " + Encoding.UTF8.GetString(request)));
+			Assert.True(server.Start());
+			bool handled = false;
+			var thread = new Thread(() => handled = server.HandleConnection()) { IsBackground = true };
+			thread.Start();
+
+			byte[] answer = TcpExchange.Exchange("127.0.0.1", port, key, Encoding.UTF8.GetBytes("lap 1:58.331"));
+			thread.Join(5000);
+			// TcpServer has no Stop: its listening socket is closed here.
+			((Socket)typeof(TcpServer).GetField("_listener", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(server)).Close();
+			Assert.True(handled);
+			Assert.Equal("ack lap 1:58.331", Encoding.UTF8.GetString(answer));
+		}
+	}
+}
