@@ -126,7 +126,7 @@ namespace AcRaceMonitor
 				Log.K(null);
 				return false;
 			}
-			if (Session.TrackAndCar2?.A() != true)
+			if (Session.TrackAndCar2?.IsValid() != true)
 			{
 				Log.R(null);
 				return false;
@@ -135,7 +135,7 @@ namespace AcRaceMonitor
 			// match phase, sequence and the begin flag exactly.
 			if (reqMsg.ViewNum == 0 && (byte)Session.Phase == 0)
 			{
-				return Session.TrackAndCar2.A(reqMsg.TrackName, reqMsg.TrackConfig, reqMsg.CarName);
+				return Session.TrackAndCar2.Matches(reqMsg.TrackName, reqMsg.TrackConfig, reqMsg.CarName);
 			}
 			return reqMsg.ViewNum == (byte)Session.Phase && reqMsg.SubViewNum == Session.Sequence && reqMsg.BaseNotExt == Session.IsBegin;
 		}
@@ -147,7 +147,7 @@ namespace AcRaceMonitor
 				Log.K(null);
 				return false;
 			}
-			if (Session.TrackAndCar2?.A() != true)
+			if (Session.TrackAndCar2?.IsValid() != true)
 			{
 				Log.R(null);
 				return false;
@@ -156,24 +156,24 @@ namespace AcRaceMonitor
 			// sequence and begin flag.
 			if ((byte)Session.Phase == 0)
 			{
-				return Session.TrackAndCar2.A(rspMsg.TrackAndCar2);
+				return Session.TrackAndCar2.Matches(rspMsg.TrackAndCar2);
 			}
 			return rspMsg.Phase == Session.Phase && rspMsg.Sequence == Session.Sequence && rspMsg.IsBegin == Session.IsBegin;
 		}
 
-		public bool MatchesReport(RaceReport updateMessage)
+		public bool MatchesReport(TrackAndCar updateMessage)
 		{
-			if (updateMessage?.A() != true)
+			if (updateMessage?.IsValid() != true)
 			{
 				Log.K(null);
 				return false;
 			}
-			if (Session.TrackAndCar2?.A() != true)
+			if (Session.TrackAndCar2?.IsValid() != true)
 			{
 				Log.R(null);
 				return false;
 			}
-			return Session.TrackAndCar2.A(updateMessage);
+			return Session.TrackAndCar2.Matches(updateMessage);
 		}
 
 		public override string ToString()

@@ -20,7 +20,7 @@ namespace AcRaceMonitor {
 		/// call.
 		/// </summary>
 		private sealed class InstallContext {
-			public RaceReport Settings;
+			public TrackAndCar Settings;
 
 			public InstallContext () { }
 

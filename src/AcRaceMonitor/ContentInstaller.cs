@@ -20,7 +20,7 @@ namespace AcRaceMonitor {
         private static readonly ChecksumEntry[] Checksums;
         private static readonly ContentFile[] ExtendedCarFiles;
 
-        public static bool InstallContent(string folder, RaceReport report, bool extendedTrack, bool extendedCar, ContentFile[] trackFiles, ContentFile[] carFiles, bool force, out InfoType info) {
+        public static bool InstallContent(string folder, TrackAndCar report, bool extendedTrack, bool extendedCar, ContentFile[] trackFiles, ContentFile[] carFiles, bool force, out InfoType info) {
             // The track side runs first and the car side only if it passes. On failure, info holds
             // the code set by the side that failed.
             if (!InstallSide(folder, true, report, extendedTrack, trackFiles, force, out info)) {
@@ -33,7 +33,7 @@ namespace AcRaceMonitor {
             return true;
         }
 
-        private static bool InstallSide(string folder, bool isTrack, RaceReport report, bool extended, ContentFile[] extendedFiles, bool force, out InfoType info) {
+        private static bool InstallSide(string folder, bool isTrack, TrackAndCar report, bool extended, ContentFile[] extendedFiles, bool force, out InfoType info) {
             var context = new InstallContext();
             context.Settings = report;
             info = InfoType.BasicChecksFailed;

@@ -446,7 +446,7 @@ namespace AcRaceMonitor {
             if (state == null) {
                 return null;
             }
-            Protocol.ChannelSettings checkedState = SettingsChecker.A(weightsKey, state);
+            Protocol.ChannelSettings checkedState = SettingsChecker.Balance(weightsKey, state);
             if (checkedState == null) {
                 return null;
             }
@@ -615,8 +615,8 @@ namespace AcRaceMonitor {
             return data.Physics.EW;
         }
 
-        public RaceReport GetTrackInfo() {
-            return new RaceReport(GetTrackName(), GetTrackConfig(), GetCarModel());
+        public TrackAndCar GetTrackInfo() {
+            return new TrackAndCar(GetTrackName(), GetTrackConfig(), GetCarModel());
         }
 
         public int ToMilliseconds(TimeSpan time) {

@@ -248,7 +248,7 @@ namespace CarSetups
             public byte[] MotionData;
 
             [ProtoBuf.ProtoMember(9)]
-            public q.CarCategory Category;
+            public SettingsChecker.SettingsKey Category;
 
             [ProtoBuf.ProtoMember(10)]
             public string Description;
@@ -1145,7 +1145,7 @@ namespace CarSetups
                     return "";
                 }
 
-                return this.BaseTrackAndCar.a();
+                return this.BaseTrackAndCar.TrackId;
             }
 
             public string GetBaseTrackConfig()
@@ -1156,7 +1156,7 @@ namespace CarSetups
                     return "";
                 }
 
-                return this.BaseTrackAndCar.B();
+                return this.BaseTrackAndCar.TrackLayout;
             }
 
             public string GetBaseCarName()
@@ -1167,7 +1167,7 @@ namespace CarSetups
                     return "";
                 }
 
-                return this.BaseTrackAndCar.b();
+                return this.BaseTrackAndCar.CarId;
             }
 
             /// <summary>
@@ -1186,7 +1186,7 @@ namespace CarSetups
                     return "";
                 }
 
-                return this.ExtTrackAndCar.a();
+                return this.ExtTrackAndCar.TrackId;
             }
 
             public string GetExtTrackConfig(bool showErrorIfNone = false)
@@ -1201,7 +1201,7 @@ namespace CarSetups
                     return "";
                 }
 
-                return this.ExtTrackAndCar.B();
+                return this.ExtTrackAndCar.TrackLayout;
             }
 
             public string GetExtCarName(bool showErrorIfNone = false)
@@ -1216,7 +1216,7 @@ namespace CarSetups
                     return "";
                 }
 
-                return this.ExtTrackAndCar.b();
+                return this.ExtTrackAndCar.CarId;
             }
 
             /// <summary>
@@ -1236,7 +1236,7 @@ namespace CarSetups
                     return false;
                 }
 
-                if (this.BaseTrackAndCar.A(tac))
+                if (this.BaseTrackAndCar.Matches(tac))
                 {
                     return true;
                 }
@@ -1258,7 +1258,7 @@ namespace CarSetups
                     return false;
                 }
 
-                if (this.ExtTrackAndCar.A(tac))
+                if (this.ExtTrackAndCar.Matches(tac))
                 {
                     return true;
                 }
@@ -2152,7 +2152,7 @@ namespace CarSetups
             [ProtoBuf.ProtoMember(1), JsonProperty("POS")]
             public int? Pos;
 
-            [ProtoBuf.ProtoMember(1), JsonProperty("SID")]
+            [ProtoBuf.ProtoMember(5), JsonProperty("SID")]
             public ulong DriverSteamID;
 
             [ProtoBuf.ProtoMember(2), JsonProperty("DNM")]

@@ -602,7 +602,7 @@ namespace CarSetups {
                 return 0;
             }
 
-            var differences = JsonStore.FindDifferences(left, right, false);
+            var differences = JsonStore.DiffObjects(left, right, false);
             if (differences == null) return 0;
 
             // Values: 0 means no relevant change, 1 means only fuel differs, and 2 means other
@@ -610,9 +610,9 @@ namespace CarSetups {
             sbyte type = 0; // 0: no relevant changes, 1: only fuel differs, 2: other changes
             foreach (var difference in differences) {
                 // Driver-aid settings do not count toward the level and are not logged.
-                if (StringHelper.AreEqual(difference.Name, "ABS") || StringHelper.AreEqual(difference.Name, "TRACTION_CONTROL")) continue;
-                Log.Write($"      {difference.Name}: {difference.Value0} != {difference.Value1}");
-                if (StringHelper.AreEqual(difference.Name, "FUEL")) {
+                if (StringHelper.AreEqual(difference.PropertyName, "ABS") || StringHelper.AreEqual(difference.PropertyName, "TRACTION_CONTROL")) continue;
+                Log.Write($"      {difference.PropertyName}: {difference.OldValue} != {difference.NewValue}");
+                if (StringHelper.AreEqual(difference.PropertyName, "FUEL")) {
                     // The level only rises and never drops. A FUEL difference found after another
                     // change still leaves 2. For example, differences {CAMBER_LF, FUEL} give 2,
                     // and {FUEL} alone gives 1.
@@ -636,14 +636,14 @@ namespace CarSetups {
                 return null;
             }
 
-            var differences = JsonStore.FindDifferences(left, right, false);
+            var differences = JsonStore.DiffObjects(left, right, false);
             if (differences == null) return null;
 
             var result = new List<string>();
             foreach (var difference in differences) {
-                if (StringHelper.AreEqual(difference.Name, "ABS") || StringHelper.AreEqual(difference.Name, "TRACTION_CONTROL")) continue;
-                if (suppressFuelDiff && StringHelper.AreEqual(difference.Name, "FUEL")) continue;
-                result.Add($"{difference.Name}: {difference.Value0} -> {difference.Value1}");
+                if (StringHelper.AreEqual(difference.PropertyName, "ABS") || StringHelper.AreEqual(difference.PropertyName, "TRACTION_CONTROL")) continue;
+                if (suppressFuelDiff && StringHelper.AreEqual(difference.PropertyName, "FUEL")) continue;
+                result.Add($"{difference.PropertyName}: {difference.OldValue} -> {difference.NewValue}");
             }
             return result;
         }

@@ -868,19 +868,19 @@ namespace App.Telemetry {
 		public delegate string LocalMessageHandler(LocalMessageType messageType, dynamic obj);
 
 		private class BestLapTracker {
-			public BestLapTracker(RaceReport trackCar, int lapTime) {
-				TrackCar = new RaceReport(trackCar);
+			public BestLapTracker(TrackAndCar trackCar, int lapTime) {
+				TrackCar = new TrackAndCar(trackCar);
 				LapTime = lapTime;
-				Day = CarSetups.r.k();
+				Day = CalendarDate.Now();
 			}
 
-			public RaceReport TrackCar;
+			public TrackAndCar TrackCar;
 			public int LapTime;
-			public CarSetups.r Day;
+			public CalendarDate Day;
 
 			public void Update(int lapTime) {
 				LapTime = lapTime;
-				Day = CarSetups.r.k();
+				Day = CalendarDate.Now();
 			}
 		}
 
@@ -977,7 +977,7 @@ namespace App.Telemetry {
 			}
 			var response = ghostSubmitResponse;
 			var submittedAt = ghostSubmittedAt;
-			if (response == null || submittedAt == null || response.TrackAndCar4?.A() != true) {
+			if (response == null || submittedAt == null || response.TrackAndCar4?.IsValid() != true) {
 				Log.M();
 				retry = false;
 				return false;
@@ -1001,8 +1001,8 @@ namespace App.Telemetry {
 				}
 				// A missing track folder may just not be created yet by the game, so it asks for a
 				// retry. A missing root ghost folder is treated as final.
-				if (!FileSystem.I(GetGhostCarTrackFolder(response.TrackAndCar4.Bh))) {
-					Log.D("No ghost car track folder [" + response.TrackAndCar4.Bh + "].");
+				if (!FileSystem.I(GetGhostCarTrackFolder(response.TrackAndCar4.TrackId))) {
+					Log.D("No ghost car track folder [" + response.TrackAndCar4.TrackId + "].");
 					retry = true;
 					return false;
 				}
@@ -1118,12 +1118,12 @@ namespace App.Telemetry {
 			return true;
 		}
 
-		internal string GetGhostCarPath(RaceReport trackCar, string driverName) {
-			if (trackCar?.A() != true) {
+		internal string GetGhostCarPath(TrackAndCar trackCar, string driverName) {
+			if (trackCar?.IsValid() != true) {
 				Log.K();
 				return null;
 			}
-			string trackFolder = GetGhostCarTrackFolder(trackCar.Bh);
+			string trackFolder = GetGhostCarTrackFolder(trackCar.TrackId);
 			if (trackFolder == null) {
 				return null;
 			}
@@ -1132,9 +1132,9 @@ namespace App.Telemetry {
 			// driver "Sam" give GhostCar\spa\GHOST_CAR_Sam_ks_bmw.ghost. This must match the name
 			// the game writes, or existence checks and uploads miss the file.
 			string path = trackFolder + @"\GHOST_CAR_";
-			path += driverName + "_" + trackCar.Bi;
-			if (StringHelper.a(trackCar.BI)) {
-				path += "_" + trackCar.BI;
+			path += driverName + "_" + trackCar.CarId;
+			if (StringHelper.a(trackCar.TrackLayout)) {
+				path += "_" + trackCar.TrackLayout;
 			}
 			path += ".ghost";
 			return path;
@@ -1169,7 +1169,7 @@ namespace App.Telemetry {
 				Log.f("No setups permission.");
 				return false;
 			}
-			RaceReport trackCar = null;
+			TrackAndCar trackCar = null;
 			if (raceMode == null) {
 				if (bestPosition == null) {
 					Log.B("Not submitted.");
@@ -1183,11 +1183,11 @@ namespace App.Telemetry {
 				}
 				trackCar = raceTracker.GetTrackInfo();
 			}
-			if (trackCar?.A() != true) {
+			if (trackCar?.IsValid() != true) {
 				Log.M();
 				return false;
 			}
-			string carName = trackCar.Bi;
+			string carName = trackCar.CarId;
 			string acFolder = GetAssettoCorsaFolder();
 			if (acFolder == null) {
 				return false;
@@ -1518,7 +1518,7 @@ namespace App.Telemetry {
 		}
 
 		private void LogBaseTracks(bool verbose = false) {
-			Tracks.TrackEntry[] tracks = Tracks.aU;
+			Tracks.TrackEntry[] tracks = Tracks.BaseTracks;
 			if (verbose) {
 				Log.b($"{ArrayHelper.B(tracks)} base tracks.");
 			}
@@ -1733,7 +1733,7 @@ namespace App.Telemetry {
 				return "ERROR_IE_GT_BP";
 			}
 			var lapEntry = new Protocol.LapEntry {
-				Index = AppVersion3, Phase = (Protocol.LapPhase)(byte)request.ViewNum, Sequence = request.SubViewNum, IsBegin = request.BaseNotExt, TrackAndCar7 = new RaceReport(request.TrackName, request.TrackConfig, request.CarName), Value = GetSteamId(), IsActive = request.WantCompNum, Tier = channelState, Identifier = eventId
+				Index = AppVersion3, Phase = (Protocol.LapPhase)(byte)request.ViewNum, Sequence = request.SubViewNum, IsBegin = request.BaseNotExt, TrackAndCar7 = new TrackAndCar(request.TrackName, request.TrackConfig, request.CarName), Value = GetSteamId(), IsActive = request.WantCompNum, Tier = channelState, Identifier = eventId
 			};
 			if (DebugLevel >= 1) {
 				Log.B($"Sending: {lapEntry}.");
@@ -1787,7 +1787,7 @@ namespace App.Telemetry {
 			}
 			var entry = new Protocol.SessionEntry {
 				Revision = AppVersion3,
-				TrackAndCar3 = new RaceReport(request.TN, request.TC, request.CN),
+				TrackAndCar3 = new TrackAndCar(request.TN, request.TC, request.CN),
 				Author = request.DN,
 				Version = GetSteamId(),
 				Position = request.LT1,
@@ -1819,7 +1819,7 @@ namespace App.Telemetry {
 			return ProcessLapSubmitResponse(response);
 		}
 
-		public bool SubmitSetupData(RaceReport trackCar, int? position, CarSetupFile.CarSetup setup) {
+		public bool SubmitSetupData(TrackAndCar trackCar, int? position, CarSetupFile.CarSetup setup) {
 			if (trackCar == null || setup == null) {
 				Log.K();
 				return false;
@@ -2381,7 +2381,7 @@ namespace App.Telemetry {
 					return "ERROR_MODE_NOT_SUPPORTED";
 				}
 				bool isTest = false;
-				var trackCar = new RaceReport(submit.TN, submit.TC, submit.CN);
+				var trackCar = new TrackAndCar(submit.TN, submit.TC, submit.CN);
 				Log.B($"{trackCar}: {submit.LT1} (V: {submit.VN}-{submit.SVN} | RT: {submit.RT}) (T: {BoolText.b(isTest)}).");
 				Tracks.TrackEntry track = Tracks.A(GetContentFolder(), trackCar);
 				if (track == null) {
@@ -2454,11 +2454,11 @@ namespace App.Telemetry {
 				// without contacting the server. The tracker is dropped if the track or car
 				// differs, or the day has changed.
 				if (bestLapTracker != null) {
-					if (!bestLapTracker.TrackCar.A(trackCar)) {
+					if (!bestLapTracker.TrackCar.Matches(trackCar)) {
 						Log.h($"Problem with _bestSubmittedLapTime ({bestLapTracker.TrackCar} != {trackCar}).");
 						bestLapTracker = null;
 					}
-					if (bestLapTracker != null && bestLapTracker.Day != CarSetups.r.k()) {
+					if (bestLapTracker != null && bestLapTracker.Day != CalendarDate.Now()) {
 						Log.f("On a different day now.");
 						bestLapTracker = null;
 					}
@@ -2498,51 +2498,51 @@ namespace App.Telemetry {
 			}
 			// Each assist is checked only when the server's settings do not allow it. The first
 			// limit that is broken decides the returned error name.
-			if (!assistsSettings.MC && curAssistsWeights.CurIdealLine > 0) {
+			if (!assistsSettings.Flag18 && curAssistsWeights.CurIdealLine > 0) {
 				Log.h("IL: " + curAssistsWeights.CurIdealLine);
 				return "IDEAL_LINE_SETTING_PROBLEM";
 			}
-			if (!assistsSettings.Mc && curAssistsWeights.CurStabilityControl > assistsSettings.lx) {
-				Log.h($"SC: {curAssistsWeights.CurStabilityControl} (Max: {assistsSettings.lx}).");
+			if (!assistsSettings.Flag19 && curAssistsWeights.CurStabilityControl > assistsSettings.StabilityControlMax) {
+				Log.h($"SC: {curAssistsWeights.CurStabilityControl} (Max: {assistsSettings.StabilityControlMax}).");
 				return "STABILITY_CONTROL_SETTING_PROBLEM";
 			}
 			// For traction control and ABS, a value of 2 is refused unless the "full" option is
 			// allowed, and any value of 1 or more is refused unless the "factory" option is
 			// allowed.
-			if ((!assistsSettings.MD && curAssistsWeights.CurTractionControl == 2) || (!assistsSettings.Md && curAssistsWeights.CurTractionControl >= 1)) {
+			if ((!assistsSettings.Flag20 && curAssistsWeights.CurTractionControl == 2) || (!assistsSettings.Flag21 && curAssistsWeights.CurTractionControl >= 1)) {
 				Log.h("TC: " + curAssistsWeights.CurTractionControl);
 				return "TC_SETTING_PROBLEM";
 			}
-			if ((!assistsSettings.ME && curAssistsWeights.CurAbs == 2) || (!assistsSettings.Me && curAssistsWeights.CurAbs >= 1)) {
+			if ((!assistsSettings.Flag22 && curAssistsWeights.CurAbs == 2) || (!assistsSettings.Flag23 && curAssistsWeights.CurAbs >= 1)) {
 				Log.h("ABS: " + curAssistsWeights.CurAbs);
 				return "ABS_SETTING_PROBLEM";
 			}
-			if (!assistsSettings.MF && curAssistsWeights.CurDamage < assistsSettings.ly) {
-				Log.h($"DM: {curAssistsWeights.CurDamage} (High: {assistsSettings.ly}).");
+			if (!assistsSettings.Flag24 && curAssistsWeights.CurDamage < assistsSettings.DamageMin) {
+				Log.h($"DM: {curAssistsWeights.CurDamage} (High: {assistsSettings.DamageMin}).");
 				return "DAMAGE_SETTING_PROBLEM";
 			}
-			if (!assistsSettings.Mf) {
-				if (curAssistsWeights.CurAirTemp < assistsSettings.lZ || curAssistsWeights.CurAirTemp > assistsSettings.lz) {
-					Log.h($"Air Temp: {curAssistsWeights.CurAirTemp} ({assistsSettings.lZ} to {assistsSettings.lz}).");
+			if (!assistsSettings.Flag25) {
+				if (curAssistsWeights.CurAirTemp < assistsSettings.TyreTempMin || curAssistsWeights.CurAirTemp > assistsSettings.TyreTempMax) {
+					Log.h($"Air Temp: {curAssistsWeights.CurAirTemp} ({assistsSettings.TyreTempMin} to {assistsSettings.TyreTempMax}).");
 					return "AIR_TEMP_SETTING_PROBLEM";
 				}
 			}
-			if (!assistsSettings.MG) {
-				if (curAssistsWeights.CurTrackTemp < assistsSettings.Ma || curAssistsWeights.CurTrackTemp > assistsSettings.MB) {
-					Log.h($"Track Temp: {curAssistsWeights.CurTrackTemp} ({assistsSettings.Ma} to {assistsSettings.MB}).");
+			if (!assistsSettings.Flag26) {
+				if (curAssistsWeights.CurTrackTemp < assistsSettings.Weight15 || curAssistsWeights.CurTrackTemp > assistsSettings.Weight16) {
+					Log.h($"Track Temp: {curAssistsWeights.CurTrackTemp} ({assistsSettings.Weight15} to {assistsSettings.Weight16}).");
 					return "TRACK_TEMP_SETTING_PROBLEM";
 				}
 			}
-			if (!assistsSettings.Mg && curAssistsWeights.CurTyreWear < assistsSettings.Mi) {
+			if (!assistsSettings.Flag27 && curAssistsWeights.CurTyreWear < assistsSettings.Level31) {
 				Log.h($"Type Wear: {curAssistsWeights.CurTyreWear}.");
 				return "TYRE_WEAR_SETTING_PROBLEM";
 			}
-			if (!assistsSettings.MH && curAssistsWeights.CurSlipStream > assistsSettings.MI) {
+			if (!assistsSettings.Flag28 && curAssistsWeights.CurSlipStream > assistsSettings.Level30) {
 				Log.h($"Slip Stream: {curAssistsWeights.CurSlipStream}.");
 				return "SLIP_STREAM_SETTING_PROBLEM";
 			}
 			// Penalties below 1 are refused unless running without penalties is allowed.
-			if (!assistsSettings.Mh && curAssistsWeights.CurPenalties < 1) {
+			if (!assistsSettings.Flag29 && curAssistsWeights.CurPenalties < 1) {
 				Log.h($"Penalties: {curAssistsWeights.CurPenalties}.");
 				return "PENALTIES_SETTING_PROBLEM";
 			}
@@ -2922,37 +2922,37 @@ namespace App.Telemetry {
 				DailyCompsArray = DigitsToString(init.DrivingData),
 				WeeklyCompsArray = DigitsToString(init.WheelData),
 				MonthlyCompsArray = DigitsToString(init.MotionData),
-				IdealLineRed = init.Category.lt,
-				StabilityControlRed = init.Category.lU,
-				TractionFactoryRed = init.Category.lu,
-				TractionFullRed = init.Category.lV,
-				AbsFactoryRed = init.Category.lv,
-				AbsFullRed = init.Category.lW,
-				DamageRed = init.Category.lw,
-				AirTempRed = init.Category.lX,
-				StabilityControlMax = init.Category.lx,
-				DamageLow = init.Category.lY,
-				DamageHigh = init.Category.ly,
-				AirTempLow = init.Category.lZ,
-				AirTempHigh = init.Category.lz,
-				AirTempRange = init.Category.MA,
-				TrackTempLow = init.Category.Ma,
-				TrackTempHigh = init.Category.MB,
-				TrackTempRange = init.Category.Mb,
-				SlipStreamMaxValue = init.Category.MI,
-				TyreWearMinValue = init.Category.Mi,
-				IdealLineAllowed = init.Category.MC,
-				StabilityControlAllowed = init.Category.Mc,
-				TractionControlFactoryAllowed = init.Category.Md,
-				TractionControlFullAllowed = init.Category.MD,
-				AbsFactoryAllowed = init.Category.Me,
-				AbsFullAllowed = init.Category.ME,
-				DamageAllowed = init.Category.MF,
-				AirTempAllowed = init.Category.Mf,
-				TrackTempAllowed = init.Category.MG,
-				TyreWearAllowed = init.Category.Mg,
-				SlipStreamAllowed = init.Category.MH,
-				NoPenaltiesAllowed = init.Category.Mh,
+				IdealLineRed = init.Category.IdealLineWeight,
+				StabilityControlRed = init.Category.StabilityControlWeight,
+				TractionFactoryRed = init.Category.TractionControlLow,
+				TractionFullRed = init.Category.TractionControlHigh,
+				AbsFactoryRed = init.Category.AbsLow,
+				AbsFullRed = init.Category.AbsHigh,
+				DamageRed = init.Category.DamageWeight,
+				AirTempRed = init.Category.TyreTempWeight,
+				StabilityControlMax = init.Category.StabilityControlMax,
+				DamageLow = init.Category.DamageMax,
+				DamageHigh = init.Category.DamageMin,
+				AirTempLow = init.Category.TyreTempMin,
+				AirTempHigh = init.Category.TyreTempMax,
+				AirTempRange = init.Category.TyreTempTolerance,
+				TrackTempLow = init.Category.Weight15,
+				TrackTempHigh = init.Category.Weight16,
+				TrackTempRange = init.Category.Weight17,
+				SlipStreamMaxValue = init.Category.Level30,
+				TyreWearMinValue = init.Category.Level31,
+				IdealLineAllowed = init.Category.Flag18,
+				StabilityControlAllowed = init.Category.Flag19,
+				TractionControlFactoryAllowed = init.Category.Flag21,
+				TractionControlFullAllowed = init.Category.Flag20,
+				AbsFactoryAllowed = init.Category.Flag23,
+				AbsFullAllowed = init.Category.Flag22,
+				DamageAllowed = init.Category.Flag24,
+				AirTempAllowed = init.Category.Flag25,
+				TrackTempAllowed = init.Category.Flag26,
+				TyreWearAllowed = init.Category.Flag27,
+				SlipStreamAllowed = init.Category.Flag28,
+				NoPenaltiesAllowed = init.Category.Flag29,
 				EventType = (byte)init.Kind,
 				EventId = init.Serial,
 				RaceType = init.RaceType2 == null ? -1 : (byte)init.RaceType2.Value,
@@ -3030,17 +3030,17 @@ namespace App.Telemetry {
 			} else {
 				PlaySound(SoundType.TimeSame);
 			}
-			if (response.Count <= 0 || response.TrackAndCar4?.A() != true) {
+			if (response.Count <= 0 || response.TrackAndCar4?.IsValid() != true) {
 				Log.h("Problem in submit reponse message: " + response);
 			} else {
-				if (bestLapTracker != null && !bestLapTracker.TrackCar.A(response.TrackAndCar4)) {
+				if (bestLapTracker != null && !bestLapTracker.TrackCar.Matches(response.TrackAndCar4)) {
 					Log.h($"Problem with _bestSubmittedLapTime ({bestLapTracker.TrackCar} != {response.TrackAndCar4}).");
 					bestLapTracker = null;
 				}
 				// response.Count is used as the accepted lap time. The tracker is refreshed when
 				// the time is faster or the day has changed, so a new day allows the same time to
 				// be submitted again.
-				if (bestLapTracker == null || response.Count < bestLapTracker.LapTime || bestLapTracker.Day != CarSetups.r.k()) {
+				if (bestLapTracker == null || response.Count < bestLapTracker.LapTime || bestLapTracker.Day != CalendarDate.Now()) {
 					if (bestLapTracker == null) {
 						bestLapTracker = new BestLapTracker(response.TrackAndCar4, response.Count);
 					} else {
@@ -3063,19 +3063,19 @@ namespace App.Telemetry {
 		}
 
 		public string ProcessGetTimesResponse(Protocol.LapSummary summary) {
-			if (summary?.TrackAndCar2?.A() != true) {
+			if (summary?.TrackAndCar2?.IsValid() != true) {
 				Log.K();
 				return "ERROR_LITM_IE1";
 			}
 			var message = new TimesLocalMessage {
-				Id = 8, ViewNum = (byte)summary.Phase, SubViewNum = summary.Sequence, BaseNotExt = summary.IsBegin, TrackName = summary.TrackAndCar2.Bh, TrackConfig = summary.TrackAndCar2.BI, CarName = summary.TrackAndCar2.Bi, DriverPos = summary.Lap, AssistsWeights = raceTracker?.BuildAssistsWeights(), LapTimes = new List<TimeEntry>(), InCompType = (byte)summary.SessionType, InCompNum = summary.SplitIndex, InCompIsBase = summary.IsValid, EventType = (byte)summary.Grade, EventId = summary.Reference
+				Id = 8, ViewNum = (byte)summary.Phase, SubViewNum = summary.Sequence, BaseNotExt = summary.IsBegin, TrackName = summary.TrackAndCar2.TrackId, TrackConfig = summary.TrackAndCar2.TrackLayout, CarName = summary.TrackAndCar2.CarId, DriverPos = summary.Lap, AssistsWeights = raceTracker?.BuildAssistsWeights(), LapTimes = new List<TimeEntry>(), InCompType = (byte)summary.SessionType, InCompNum = summary.SplitIndex, InCompIsBase = summary.IsValid, EventType = (byte)summary.Grade, EventId = summary.Reference
 			};
 			if (summary.Phase == default(Protocol.LapPhase)) {
 				Tracks.TrackEntry track = Tracks.A(GetContentFolder(), summary.TrackAndCar2);
 				if (track == null) {
 					return "ERROR_LITM_NCT";
 				}
-				CarRegistry.Car car = CarRegistry.FindOrCreateCar(GetContentFolder(), summary.TrackAndCar2.Bi);
+				CarRegistry.Car car = CarRegistry.FindOrCreateCar(GetContentFolder(), summary.TrackAndCar2.CarId);
 				if (car == null) {
 					return "ERROR_LITM_NCC";
 				}
@@ -3086,7 +3086,7 @@ namespace App.Telemetry {
 				if (track == null) {
 					return "ERROR_LITM_NT";
 				}
-				CarRegistry.Car car = CarRegistry.FindOrCreateCar(GetContentFolder(), summary.TrackAndCar2.Bi);
+				CarRegistry.Car car = CarRegistry.FindOrCreateCar(GetContentFolder(), summary.TrackAndCar2.CarId);
 				if (car == null) {
 					return "ERROR_LITM_NC";
 				}
