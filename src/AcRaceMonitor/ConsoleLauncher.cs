@@ -13,6 +13,11 @@ namespace AcRaceMonitor
 {
 	internal class ConsoleLauncher
 	{
+		private static int Main(string[] args)
+		{
+			return Run(args);
+		}
+
 		/// <summary>
 		/// Returns the exit code given by the bridge when setup fails, -1 if it gives none, and 0
 		/// once Update reports that it is finished.
@@ -21,7 +26,7 @@ namespace AcRaceMonitor
 		{
 			LocalMessageBridge bridge = new LocalMessageBridge();
 			int? num;
-			if (!bridge.A(args, out num))
+			if (!bridge.Initialize(args, out num))
 			{
 				if (num.HasValue)
 				{

@@ -17,8 +17,22 @@ namespace AcRaceMonitor {
         private static string appFolder;
         public static ContentFile[] CarFiles;
         public static ContentFile[] TrackFiles;
-        private static readonly ChecksumEntry[] Checksums;
-        private static readonly ContentFile[] ExtendedCarFiles;
+        /// <summary>
+        /// The files the program's own install ships in its app folder, with their sizes.
+        /// </summary>
+        private static readonly ChecksumEntry[] Checksums = {
+            new ChecksumEntry("app/sounds/TimeNotAdded.wav", 444),
+            new ChecksumEntry("app/sounds/TimeSame.wav", 444),
+            new ChecksumEntry("app/sounds/TimeAdded.wav", 444),
+            new ChecksumEntry("app/sounds/TimeGood.wav", 444),
+            new ChecksumEntry("app/sounds/TimeGreat.wav", 444),
+            new ChecksumEntry("app/sounds/TimeTop.wav", 444),
+            new ChecksumEntry("app/sounds/LapInvalid.wav", 444),
+            new ChecksumEntry("app/sounds/RaceNotAdded.wav", 444),
+            new ChecksumEntry("app/sounds/RaceAdded.wav", 444),
+            new ChecksumEntry("app/sounds/RaceGreat.wav", 444),
+        };
+        private static readonly ContentFile[] ExtendedCarFiles = new ContentFile[0];
 
         public static bool InstallContent(string folder, TrackAndCar report, bool extendedTrack, bool extendedCar, ContentFile[] trackFiles, ContentFile[] carFiles, bool force, out InfoType info) {
             // The track side runs first and the car side only if it passes. On failure, info holds

@@ -154,6 +154,112 @@ namespace AcRaceMonitor
 		public Vector3 LocalVelocity;
 	}
 	/// <summary>
+	/// The game's graphics page. Sequential with Pack 4, like its siblings: fields and sizes must
+	/// stay in this order to match the shared-memory layout.
+	/// </summary>
+	[global::System.Serializable]
+	[global::System.Runtime.InteropServices.StructLayout(global::System.Runtime.InteropServices.LayoutKind.Sequential, Pack = 4, CharSet = global::System.Runtime.InteropServices.CharSet.Unicode)]
+	public struct GraphicsPage
+	{
+		public int PacketId;
+
+		/// <summary>
+		/// Game status: 0 off, 1 replay, 2 live (Yellow), 3 paused.
+		/// </summary>
+		public LapFlag eX;
+
+		/// <summary>
+		/// Session type: -1 unknown, 0 practice, 1 qualify, 2 race, 3 hotlap, 4 time attack, 5 drift, 6 drag.
+		/// </summary>
+		public GearState ex;
+
+		[global::System.Runtime.InteropServices.MarshalAs(global::System.Runtime.InteropServices.UnmanagedType.ByValTStr, SizeConst = 15)]
+		public string CurrentTime;
+
+		[global::System.Runtime.InteropServices.MarshalAs(global::System.Runtime.InteropServices.UnmanagedType.ByValTStr, SizeConst = 15)]
+		public string LastTime;
+
+		[global::System.Runtime.InteropServices.MarshalAs(global::System.Runtime.InteropServices.UnmanagedType.ByValTStr, SizeConst = 15)]
+		public string BestTime;
+
+		[global::System.Runtime.InteropServices.MarshalAs(global::System.Runtime.InteropServices.UnmanagedType.ByValTStr, SizeConst = 15)]
+		public string Split;
+
+		/// <summary>
+		/// Completed laps.
+		/// </summary>
+		public int FA;
+
+		/// <summary>
+		/// Position.
+		/// </summary>
+		public int Fa;
+
+		/// <summary>
+		/// Current lap time in ms.
+		/// </summary>
+		public int FB;
+
+		/// <summary>
+		/// Last lap time in ms.
+		/// </summary>
+		public int Fb;
+
+		/// <summary>
+		/// Best lap time in ms.
+		/// </summary>
+		public int FC;
+
+		/// <summary>
+		/// Session time left in ms; negative before the start of a race.
+		/// </summary>
+		public float Fc;
+
+		public float DistanceTraveled;
+
+		public int IsInPit;
+
+		public int CurrentSectorIndex;
+
+		public int LastSectorTime;
+
+		/// <summary>
+		/// Number of laps of the session.
+		/// </summary>
+		public int FF;
+
+		[global::System.Runtime.InteropServices.MarshalAs(global::System.Runtime.InteropServices.UnmanagedType.ByValTStr, SizeConst = 33)]
+		public string TyreCompound;
+
+		public float ReplayTimeMultiplier;
+
+		/// <summary>
+		/// Normalized car position on the track, 0 to 1.
+		/// </summary>
+		public float Fg;
+
+		[global::System.Runtime.InteropServices.MarshalAs(global::System.Runtime.InteropServices.UnmanagedType.ByValArray, SizeConst = 3)]
+		public float[] CarCoordinates;
+
+		/// <summary>
+		/// Penalty time.
+		/// </summary>
+		public float Fh;
+
+		/// <summary>
+		/// Flag shown: 0 none, 1 blue, 2 yellow, 3 black, 4 white, 5 chequered (RainAlt), 6 penalty.
+		/// </summary>
+		public WeatherKind FI;
+
+		public int IdealLineOn;
+
+		public int IsInPitLane;
+
+		public float SurfaceGrip;
+
+		public int MandatoryPitDone;
+	}
+	/// <summary>
 	/// Strings are fixed-size UTF-16 fields of SizeConst characters; changing a size moves every
 	/// field after it.
 	/// </summary>

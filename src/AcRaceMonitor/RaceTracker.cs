@@ -145,12 +145,12 @@ namespace AcRaceMonitor {
             // whole session. CheckLapTimeValid then rejects every lap.
             if (data.Graphics.eX == LapFlag.Yellow) {
                 if (!autoPilotUsed) {
-                    if (data.Physics.et > 0) {
-                        Log.B("Auto Pilot: " + data.Physics.et.ToString());
+                    if (data.Physics.IsAiControlled > 0) {
+                        Log.B("Auto Pilot: " + data.Physics.IsAiControlled.ToString());
                         autoPilotUsed = true;
                         bridge.SendInfo(LocalMessageBridge.InfoType.Code12, null);
                     }
-                } else if (data.Physics.et == 0) {
+                } else if (data.Physics.IsAiControlled == 0) {
                     Log.D("Auto Pilot is not on anymore.");
                 }
             }
@@ -245,7 +245,7 @@ namespace AcRaceMonitor {
             // An ef value of 3 or more invalidates the lap once. UpdateRace treats ef <= 2 as on
             // track. Before the first lap of a Second-type session the invalidation is recorded
             // but not announced.
-            if (lapValid && data.Physics.ef >= 3) {
+            if (lapValid && data.Physics.NumberOfTyresOut >= 3) {
                 Log.B("Lap is invalid.");
                 lapValid = false;
                 if (firstLapStarted || session != GearState.Second) {
@@ -490,16 +490,16 @@ namespace AcRaceMonitor {
                 (assists.Damage ?? (-1));
             weights.CurAirTemp =
             (sbyte)data.Physics.
-            ek;
+            AirTemp;
             weights.CurTrackTemp =
                 (sbyte)data
-                    .Physics.eL;
+                    .Physics.RoadTemp;
             weights.CurTyreWear =
                 assists.TyreWear ?? (-1f);
             weights.CurSlipStream =
                 assists.Slipstream ?? (-1f);
             weights.CurPenalties =
-            (sbyte)data.Static.FU;
+            (sbyte)data.Static.Slots;
             return weights;
         }
 
@@ -529,9 +529,9 @@ namespace AcRaceMonitor {
             state.Channel5 =
             (byte)assists.Damage.Value;
             state.Channel6 =
-            (byte)data.Physics.ek;
+            (byte)data.Physics.AirTemp;
             state.Channel7 =
-            (byte)data.Physics.eL;
+            (byte)data.Physics.RoadTemp;
             // TyreWear and Slipstream are read with .Value even though LoadAssists does not
             // require them. A missing TYRE_WEAR or SLIPSTREAM throws here.
             state.Channel9 =
@@ -542,7 +542,7 @@ namespace AcRaceMonitor {
         }
 
         public string GetTrackName() {
-            string name = StringHelper.b(data.Static.FN);
+            string name = StringHelper.b(data.Static.Subtitle);
             if (StringHelper.A(name, "0")) {
                 Log.H("Using alt. track name.");
                 LocalMessageBridge.SettingsLocalMessage settings = bridge.LocalSettings;
@@ -556,7 +556,7 @@ namespace AcRaceMonitor {
         }
 
         public string GetTrackConfig() {
-            string config = StringHelper.b(data.Static.fb);
+            string config = StringHelper.b(data.Static.Summary);
             if (StringHelper.A(config, "0")) {
                 Log.H("Using alt. track config.");
                 LocalMessageBridge.SettingsLocalMessage settings = bridge.LocalSettings;
@@ -570,7 +570,7 @@ namespace AcRaceMonitor {
         }
 
         public string GetCarModel() {
-            string model = StringHelper.b(data.Static.Fm);
+            string model = StringHelper.b(data.Static.Title);
             if (StringHelper.A(model, "0")) {
                 Log.H("Using alt. car model.");
                 LocalMessageBridge.SettingsLocalMessage settings = bridge.LocalSettings;
@@ -584,15 +584,15 @@ namespace AcRaceMonitor {
         }
 
         public string GetSessionName() {
-            return StringHelper.b(data.Static.Fn);
+            return StringHelper.b(data.Static.Description);
         }
 
         public string GetDriverName() {
-            return data.Static.FO;
+            return data.Static.Label;
         }
 
         public string GetSessionGuid() {
-            return data.Static.Fo;
+            return data.Static.Note;
         }
 
         public int GetCurrentLap() {
@@ -612,7 +612,7 @@ namespace AcRaceMonitor {
         }
 
         public float GetSpeedKmh() {
-            return data.Physics.EW;
+            return data.Physics.SpeedKmh;
         }
 
         public TrackAndCar GetTrackInfo() {
@@ -762,7 +762,7 @@ namespace AcRaceMonitor {
         }
 
         public int GetRaceLapCount() {
-            return data.Static.FM;
+            return data.Static.Flags;
         }
 
         public bool IsRaceInProgress() {
@@ -808,7 +808,7 @@ namespace AcRaceMonitor {
                 Log.B(string.Format("Now in P{0}.", position));
                 changed = true;
             }
-            UpdateSlowTime(data.Physics.ef <= 2);
+            UpdateSlowTime(data.Physics.NumberOfTyresOut <= 2);
             if (!raceStarted && !float.IsNaN(data.Graphics.Fc)) {
                 if (data.Graphics.Fc < 0f) {
                     Log.B("Starting race now.");
@@ -839,15 +839,15 @@ namespace AcRaceMonitor {
             }
             // Damage is reported only when element 4 is positive and has changed. GetDamageScore
             // scales it so that 120 or more maps to 100, for example 60 gives 50.
-            if (ArrayHelper.a(data.Physics.eF, 4, true, true) > 0f &&
-                data.Physics.eF[4] != damage) {
-                damage = data.Physics.eF[4];
-                bridge.A(null, GetDamageScore(), null);
+            if (ArrayHelper.a(data.Physics.CarDamage, 4, true, true) > 0f &&
+                data.Physics.CarDamage[4] != damage) {
+                damage = data.Physics.CarDamage[4];
+                bridge.SendRaceCondition(null, GetDamageScore(), null);
             }
             // Slow-time updates are sent at most once a second. Time still running in slowSince is
             // not counted until that interval closes.
             if (slowTimeChanged && bridge.CurrentTime >= nextSlowTimeSend) {
-                bridge.A(null, null, GetSlowTimeMs());
+                bridge.SendRaceCondition(null, null, GetSlowTimeMs());
                 nextSlowTimeSend = bridge.CurrentTime.AddSeconds(1.0);
                 slowTimeChanged = false;
             }
@@ -1081,7 +1081,7 @@ namespace AcRaceMonitor {
                         bridge.PlaySound(LocalMessageBridge.SoundType.RaceNotAdded);
                     }
                 } else if (raceCount > 0) {
-                    bridge.A(raceCount, null, null);
+                    bridge.SendRaceCondition(raceCount, null, null);
                 }
                 return true;
             }
@@ -1094,7 +1094,7 @@ namespace AcRaceMonitor {
                 return 0;
             }
             try {
-                float value = data.Physics.eF[4];
+                float value = data.Physics.CarDamage[4];
                 if (value < 0f) {
                     Log.h(
                         "Bad damage value:" +

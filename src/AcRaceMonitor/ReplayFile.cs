@@ -1,4 +1,4 @@
-using CarSetups.R;
+using static CarSetups.BinarySerializer;
 using AcTools.Numerics;
 using App.Telemetry;
 
@@ -30,8 +30,8 @@ namespace AcRaceMonitor
 			PacketReader reader = new PacketReader(bytes);
 			ReplayData replay = new ReplayData(readArray)
 			{
-				HeaderOne = reader.b(),
-				HeaderTwo = reader.b()
+				HeaderOne = reader.ReadUInt32(),
+				HeaderTwo = reader.ReadUInt32()
 			};
 			// Unexpected header values are only logged; parsing continues, and ToBytes writes them
 			// back unchanged.
@@ -43,49 +43,49 @@ namespace AcRaceMonitor
 			{
 				Log.g("H2 is: " + replay.HeaderTwo);
 			}
-			int num = reader.B();
-			replay.DriverName = reader.a(num);
+			int num = reader.ReadInt32();
+			replay.DriverName = reader.ReadString(num);
 			if (StringHelper.A(replay.DriverName))
 			{
 				return null;
 			}
-			int num2 = reader.B();
-			replay.TrackName = reader.a(num2);
+			int num2 = reader.ReadInt32();
+			replay.TrackName = reader.ReadString(num2);
 			if (StringHelper.A(replay.TrackName))
 			{
 				return null;
 			}
-			int num3 = reader.B();
+			int num3 = reader.ReadInt32();
 			// Track config is optional: a zero length leaves it empty rather than reading a
 			// string, unlike the other three names, which must be non-empty.
 			replay.TrackConfig = "";
 			if (num3 > 0)
 			{
-				replay.TrackConfig = reader.a(num3);
+				replay.TrackConfig = reader.ReadString(num3);
 				if (StringHelper.A(replay.TrackConfig))
 				{
 					return null;
 				}
 			}
-			int num4 = reader.B();
-			replay.CarModel = reader.a(num4);
+			int num4 = reader.ReadInt32();
+			replay.CarModel = reader.ReadString(num4);
 			if (StringHelper.A(replay.CarModel))
 			{
 				return null;
 			}
-			replay.LapTimeMs = reader.b();
-			replay.EntryCount = reader.b();
+			replay.LapTimeMs = reader.ReadUInt32();
+			replay.EntryCount = reader.ReadUInt32();
 			// A replay with no entries is still valid, but only if nothing follows the lap time
 			// and entry count.
 			if (replay.EntryCount == 0)
 			{
-				if (!reader.i())
+				if (!reader.IsFullyConsumed())
 				{
 					return null;
 				}
 				return replay;
 			}
-			int num5 = reader.J();
+			int num5 = reader.Remaining();
 			if (num5 <= 0)
 			{
 				Log.h("No data remaining.");
@@ -120,22 +120,22 @@ namespace AcRaceMonitor
 						// The reference writes the fields straight into the array element; a copy
 						// of the struct would lose them.
 						ref Mat4x4 result = ref replay.Entries[i].Matrices[j];
-						result.M11 = reader.D();
-						result.M12 = reader.D();
-						result.M13 = reader.D();
-						result.M14 = reader.D();
-						result.M21 = reader.D();
-						result.M22 = reader.D();
-						result.M23 = reader.D();
-						result.M24 = reader.D();
-						result.M31 = reader.D();
-						result.M32 = reader.D();
-						result.M33 = reader.D();
-						result.M34 = reader.D();
-						result.M41 = reader.D();
-						result.M42 = reader.D();
-						result.M43 = reader.D();
-						result.M44 = reader.D();
+						result.M11 = reader.ReadSingle();
+						result.M12 = reader.ReadSingle();
+						result.M13 = reader.ReadSingle();
+						result.M14 = reader.ReadSingle();
+						result.M21 = reader.ReadSingle();
+						result.M22 = reader.ReadSingle();
+						result.M23 = reader.ReadSingle();
+						result.M24 = reader.ReadSingle();
+						result.M31 = reader.ReadSingle();
+						result.M32 = reader.ReadSingle();
+						result.M33 = reader.ReadSingle();
+						result.M34 = reader.ReadSingle();
+						result.M41 = reader.ReadSingle();
+						result.M42 = reader.ReadSingle();
+						result.M43 = reader.ReadSingle();
+						result.M44 = reader.ReadSingle();
 					}
 				}
 			}
@@ -143,11 +143,11 @@ namespace AcRaceMonitor
 			{
 				// Without readArray the entry block is kept as raw bytes, so ToBytes can write it
 				// back without building the matrices.
-				replay.RawData = reader.A(num5);
+				replay.RawData = reader.ReadBytes(num5);
 			}
 			// Parsing fails unless the reader's end check passes, so trailing bytes after the last
 			// entry make the whole replay null.
-			if (!reader.i())
+			if (!reader.IsFullyConsumed())
 			{
 				return null;
 			}
@@ -238,23 +238,23 @@ namespace AcRaceMonitor
 				// The capacity is a size hint: two headers, one length field per string, then lap
 				// time, entry count and 576 bytes per entry.
 				PacketWriter writer = new PacketWriter(12 + StringHelper.B(DriverName) + 4 + StringHelper.B(TrackName) + 4 + StringHelper.B(TrackConfig) + 4 + StringHelper.B(CarModel) + 4 + 4 + (int)EntryCount * 576);
-				writer.A(HeaderOne);
-				writer.A(HeaderTwo);
-				writer.A(StringHelper.B(DriverName));
-				writer.A(DriverName, StringHelper.B(DriverName));
-				writer.A(StringHelper.B(TrackName));
-				writer.A(TrackName, StringHelper.B(TrackName));
-				writer.A(StringHelper.B(TrackConfig));
+				writer.WriteUInt32(HeaderOne);
+				writer.WriteUInt32(HeaderTwo);
+				writer.WriteInt32(StringHelper.B(DriverName));
+				writer.WriteString(DriverName, StringHelper.B(DriverName));
+				writer.WriteInt32(StringHelper.B(TrackName));
+				writer.WriteString(TrackName, StringHelper.B(TrackName));
+				writer.WriteInt32(StringHelper.B(TrackConfig));
 				// Matches the reader: a zero-length track config writes only its length, with no
 				// string bytes.
 				if (StringHelper.B(TrackConfig) > 0)
 				{
-					writer.A(TrackConfig, StringHelper.B(TrackConfig));
+					writer.WriteString(TrackConfig, StringHelper.B(TrackConfig));
 				}
-				writer.A(StringHelper.B(CarModel));
-				writer.A(CarModel, StringHelper.B(CarModel));
-				writer.A(LapTimeMs);
-				writer.A(EntryCount);
+				writer.WriteInt32(StringHelper.B(CarModel));
+				writer.WriteString(CarModel, StringHelper.B(CarModel));
+				writer.WriteUInt32(LapTimeMs);
+				writer.WriteUInt32(EntryCount);
 				// Writes from whichever form the data was parsed into, so _readArray must match
 				// how Entries or RawData was filled. If that array is empty, only the header is
 				// written.
@@ -271,9 +271,9 @@ namespace AcRaceMonitor
 				}
 				else if (ArrayHelper.a(RawData, false))
 				{
-					writer.A(RawData, null);
+					writer.WriteBytes(RawData, null);
 				}
-				return writer.b();
+				return writer.GetBuffer();
 			}
 
 			public string FormatLapTime()
@@ -320,22 +320,22 @@ namespace AcRaceMonitor
 		/// </summary>
 		public static void WriteTo(this in Mat4x4 mat, PacketWriter b)
 		{
-			b.A(mat.M11);
-			b.A(mat.M12);
-			b.A(mat.M13);
-			b.A(mat.M14);
-			b.A(mat.M21);
-			b.A(mat.M22);
-			b.A(mat.M23);
-			b.A(mat.M24);
-			b.A(mat.M31);
-			b.A(mat.M32);
-			b.A(mat.M33);
-			b.A(mat.M34);
-			b.A(mat.M41);
-			b.A(mat.M42);
-			b.A(mat.M43);
-			b.A(mat.M44);
+			b.WriteSingle(mat.M11);
+			b.WriteSingle(mat.M12);
+			b.WriteSingle(mat.M13);
+			b.WriteSingle(mat.M14);
+			b.WriteSingle(mat.M21);
+			b.WriteSingle(mat.M22);
+			b.WriteSingle(mat.M23);
+			b.WriteSingle(mat.M24);
+			b.WriteSingle(mat.M31);
+			b.WriteSingle(mat.M32);
+			b.WriteSingle(mat.M33);
+			b.WriteSingle(mat.M34);
+			b.WriteSingle(mat.M41);
+			b.WriteSingle(mat.M42);
+			b.WriteSingle(mat.M43);
+			b.WriteSingle(mat.M44);
 		}
 
 		/// <summary>

@@ -2029,7 +2029,7 @@ namespace App.Telemetry {
 			allOk = true;
 			ready = false;
 			CurrentTime = DateTime.UtcNow;
-			string logFolder = ac.C("SetupsAndTimes");
+			string logFolder = FolderPaths.GetLocalAppDataSubPath("SetupsAndTimes");
 			if (!FileSystem.I(logFolder)) {
 				FileSystem.e(logFolder);
 			}
@@ -2204,7 +2204,7 @@ namespace App.Telemetry {
 		}
 
 		internal string GetAssettoCorsaFolder() {
-			string documentsFolder = ac.a(true);
+			string documentsFolder = FolderPaths.GetDocumentsPath(true);
 			if (StringHelper.A(documentsFolder)) {
 				return null;
 			}
@@ -2739,13 +2739,13 @@ namespace App.Telemetry {
 			if (StringHelper.A(error)) {
 				config = raceTracker.LoadRaceConfig(true);
 				if (config?.IsValid() == true) {
-					if (config.Parameters.qK != channelState) {
+					if (config.Parameters.EventType != channelState) {
 						error = "BAD_RI_ET";
 					}
-					if (config.Parameters.qk != eventId) {
+					if (config.Parameters.EventId != eventId) {
 						error = "BAD_RI_EID";
 					}
-					if (config.Parameters.qL != raceMode) {
+					if (config.Parameters.RaceType != raceMode) {
 						error = "BAD_RI_RT";
 					}
 					if (config.CarCount != request.NumCars) {
@@ -2754,10 +2754,10 @@ namespace App.Telemetry {
 					if (StringHelper.A(error) && config.Penalties <= 0) {
 						error = "BAD_RI_NP";
 					}
-					if (StringHelper.A(error) && config.Parameters.qm != raceTracker.GetRaceEntrants()) {
+					if (StringHelper.A(error) && config.Parameters.LapCount != raceTracker.GetRaceEntrants()) {
 						error = "BAD_RI_NL";
 					}
-					if (StringHelper.A(error) && config.Parameters.qN < 80) {
+					if (StringHelper.A(error) && config.Parameters.AiLevel < 80) {
 						error = "BAD_RI_AIL";
 					}
 					if (StringHelper.A(error)) {
@@ -2774,10 +2774,10 @@ namespace App.Telemetry {
 							RaceTracker.CarConfig car = config.Cars[carIndex];
 							// An opponent's AI level must equal the event level once rounded. For
 							// events set above 100, a car at 100 is also accepted.
-							if (car.AiLevel != null && MathHelper.a(car.AiLevel.Value) == config.Parameters.qN) {
+							if (car.AiLevel != null && MathHelper.a(car.AiLevel.Value) == config.Parameters.AiLevel) {
 								continue;
 							}
-							if (config.Parameters.qN > 100 && car.AiLevel == 100) {
+							if (config.Parameters.AiLevel > 100 && car.AiLevel == 100) {
 								continue;
 							}
 							error = "BAD_CAI_" + carIndex;
@@ -2790,7 +2790,7 @@ namespace App.Telemetry {
 			// Race data is sent even when there is an error, with config values set to 0, so the
 			// client can show the error text. This line needs raceMode to be set.
 			var raceData = new RaceDataLocalMessage {
-				MessageID = 17, AssistsWeights = raceTracker.BuildAssistsWeights(), RaceType = (byte)raceMode.Value, RaceNum = (byte)(config?.Parameters?.ql ?? 0), NumCars = (byte)(config?.Parameters?.qM ?? 0), NumLaps = (byte)(config?.Parameters?.qm ?? 0), AiLevel = (byte)(config?.Parameters?.qN ?? 0), Error = error
+				MessageID = 17, AssistsWeights = raceTracker.BuildAssistsWeights(), RaceType = (byte)raceMode.Value, RaceNum = (byte)(config?.Parameters?.RaceNumber ?? 0), NumCars = (byte)(config?.Parameters?.CarCount ?? 0), NumLaps = (byte)(config?.Parameters?.LapCount ?? 0), AiLevel = (byte)(config?.Parameters?.AiLevel ?? 0), Error = error
 			};
 			string json = JsonStore.A(raceData);
 			if (StringHelper.A(json)) {
