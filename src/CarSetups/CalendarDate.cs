@@ -26,5 +26,25 @@ namespace CarSetups
             DateTime now = DateTime.Now;
             return new CalendarDate(now.Year, (sbyte)now.Month, (sbyte)now.Day);
         }
+
+        public static bool operator ==(CalendarDate left, CalendarDate right)
+        {
+            return left.Year == right.Year && left.Month == right.Month && left.Day == right.Day;
+        }
+
+        public static bool operator !=(CalendarDate left, CalendarDate right)
+        {
+            return !(left == right);
+        }
+
+        public override bool Equals(object obj)
+        {
+            return obj is CalendarDate other && this == other;
+        }
+
+        public override int GetHashCode()
+        {
+            return (Year * 13 + Month) * 32 + Day;
+        }
     }
 }

@@ -4,6 +4,9 @@ using System.IO;
 using App.Telemetry;
 using Xunit;
 
+// The log, the shared memory and the local port are process-wide: tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace AcRaceMonitor.Tests
 {
 	public class StringHelperTests
@@ -81,7 +84,7 @@ namespace AcRaceMonitor.Tests
 				Log.h("through the facade");
 				new Logger2("Module", null).Info("through a Logger2");
 				NLog.LogManager.Flush();
-				string text = File.ReadAllText(folder + "\\" + "Test.txt");
+				string text = File.ReadAllText(Path.Combine(folder, "Test.txt"));
 				Assert.Contains("through the facade", text);
 				Assert.Contains("through a Logger2", text);
 			} finally {

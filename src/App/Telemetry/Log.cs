@@ -91,15 +91,15 @@ namespace App.Telemetry
 		}
 
 		/// <summary>
-		/// Sends the log to folder\fileName from now on (joined with a backslash, like every path
-		/// of the program). A new file replaces the old one when overwrite is set.
+		/// Sends the log to the file fileName in folder from now on. A new file replaces the old
+		/// one when overwrite is set.
 		/// </summary>
 		public static void A(string folder, string fileName, bool overwrite, bool consoleOutput, string layout, bool showModuleName)
 		{
 			ConsoleOutput = consoleOutput;
 			ShowModuleName = showModuleName;
 			if (consoleOutput) { logger.AttachConsoleWriter(); }
-			string path = StringHelper.IsNullOrEmpty(folder) ? fileName : folder + "\\" + fileName;
+			string path = StringHelper.IsNullOrEmpty(folder) ? fileName : Path.Combine(folder, fileName);
 			try
 			{
 				if (overwrite && File.Exists(path)) { File.Delete(path); }
