@@ -143,7 +143,7 @@ namespace AcRaceMonitor
 			{
 				// Without readArray the entry block is kept as raw bytes, so ToBytes can write it
 				// back without building the matrices.
-				replay.RawData = reader.ReadBytes(num5);
+				replay.RawData = reader.ReadBytes(num6 * 576);
 			}
 			// Parsing fails unless the reader's end check passes, so trailing bytes after the last
 			// entry make the whole replay null.
