@@ -132,7 +132,10 @@ namespace GameHost {
 		/// faster than the session's best is recorded as the ghost car in a hotlap session.
 		/// </summary>
 		public void DriveLap(int lapTime, bool leaveTrack) {
-			Change(() => Graphics.FB = lapTime / 2);
+			Change(() => {
+				Graphics.FB = lapTime / 2;
+				Graphics.Fg = 0.5f;
+			});
 			Thread.Sleep(HoldMs);
 			if (leaveTrack) {
 				Change(() => Physics.NumberOfTyresOut = 4);
@@ -144,6 +147,7 @@ namespace GameHost {
 				Graphics.FA++;
 				Graphics.Fb = lapTime;
 				Graphics.FB = 0;
+				Graphics.Fg = 0;
 				if (best) {
 					Graphics.FC = lapTime;
 				}
