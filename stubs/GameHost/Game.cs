@@ -1,3 +1,4 @@
+// Stand-in for the racing game and the player's account client (GameHost, see Program.cs).
 using System;
 using System.IO;
 using System.IO.MemoryMappedFiles;
@@ -14,7 +15,7 @@ namespace GameHost {
 	/// driving does to them. Paths the program joins with backslashes are joined the same way here,
 	/// so under Mono they are the same literal file names.
 	/// </summary>
-	public class Game : IDisposable {
+	public class Game {
 		public const string AppName = "SetupsAndTimes";
 		public const string ExeName = "AcRaceMonitor.exe";
 		/// <summary>How long a state is held so the program, which polls every 0.1 s, sees it.</summary>
@@ -190,12 +191,6 @@ namespace GameHost {
 			} finally {
 				AppDomain.Unload(domain);
 			}
-		}
-
-		public void Dispose() {
-			physicsFile?.Dispose();
-			graphicsFile?.Dispose();
-			staticFile?.Dispose();
 		}
 
 		private static void WriteText(string path, string text) {

@@ -1,3 +1,4 @@
+// Stand-in for the game's in-game app (GameHost, see Program.cs).
 using System;
 using System.Diagnostics;
 using System.IO;
