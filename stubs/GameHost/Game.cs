@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading;
 using AcRaceMonitor;
+using App.Telemetry;
 using Microsoft.Win32;
 
 namespace GameHost {
@@ -28,6 +29,8 @@ namespace GameHost {
 		public readonly string Layout;
 		public readonly string Car;
 		public readonly string Player;
+		/// <summary>The race event the session runs; null for a hotlap session.</summary>
+		public RaceEvent Race;
 
 		public PhysicsPage Physics;
 		public GraphicsPage Graphics;
@@ -56,6 +59,29 @@ namespace GameHost {
 		public string CarContentFolder => GameFolder + "/content/cars/" + Car;
 
 		/// <summary>
+		/// A race event as the program that sets up the race starts it in the game: the event's
+		/// numbers, the race's laps and cars (the player and the opponents "Opponent 1".."Opponent n")
+		/// and the opponents' AI level.
+		/// </summary>
+		public class RaceEvent {
+			/// <summary>The key the tracker passes to CipherHelper for SAT_RACE_DATA (RaceTracker.LoadRaceConfig).</summary>
+			public const string RaceDataKey = "<RACE_DATA_KEY>";
+			public int EventType = 1;
+			public ulong EventId;
+			public int RaceType = 1;
+			public int RaceNumber = 1;
+			public int Laps = 3;
+			public int Cars = 3;
+			public int AiLevel = 90;
+			/// <summary>The normalized car position of the player's place on the grid, behind the line.</summary>
+			public const float GridPosition = 0.97f;
+			/// <summary>The session time left while the cars wait on the grid.</summary>
+			public const float WaitMs = 60000;
+
+			public static string Opponent(int car) => "Opponent " + car;
+		}
+
+		/// <summary>
 		/// Lays out the game folder (content, the app with its sounds and the program's exe taken from
 		/// programFolder) and the documents folder (cfg, setups, ghost cars).
 		/// </summary>
@@ -75,7 +101,11 @@ namespace GameHost {
 				}
 			}
 			WriteText(AcFolder + "/cfg/assists.ini", "[ASSISTS]\nIDEAL_LINE=0\nAUTO_BLIP=1\nSTABILITY_CONTROL=0\nAUTO_BRAKE=0\nAUTO_SHIFTER=0\nABS=1\nTRACTION_CONTROL=1\nAUTO_CLUTCH=1\nVISUALDAMAGE=1\nDAMAGE=100\nFUEL_RATE=1\nTYRE_WEAR=1\nTYRE_BLANKETS=1\nSLIPSTREAM=1");
-			WriteText(AcFolder + "/cfg/race.ini", "[RACE]\nTRACK=" + Track + "\nCONFIG_TRACK=" + Layout + "\nMODEL=" + Car + "\nCARS=1\nPENALTIES=1\n\n[SESSION_0]\nNAME=Hotlap\nTYPE=4\n\n[CAR_0]\nMODEL=" + Car + "\nDRIVER_NAME=" + Player);
+			if (Race != null) {
+				WriteRaceIni(Race.Cars, Race.AiLevel);
+			} else {
+				WriteText(AcFolder + "/cfg/race.ini", "[RACE]\nTRACK=" + Track + "\nCONFIG_TRACK=" + Layout + "\nMODEL=" + Car + "\nCARS=1\nPENALTIES=1\n\n[SESSION_0]\nNAME=Hotlap\nTYPE=4\n\n[CAR_0]\nMODEL=" + Car + "\nDRIVER_NAME=" + Player);
+			}
 			Directory.CreateDirectory(AcFolder + @"\GhostCar");
 			Directory.CreateDirectory(AcFolder + @"\setups");
 			Directory.CreateDirectory(AcFolder + @"\setups\" + Car);
@@ -90,7 +120,11 @@ namespace GameHost {
 			}
 		}
 
-		/// <summary>Creates the three pages: a live hotlap session on lap 0, P1, penalties on.</summary>
+		/// <summary>
+		/// Creates the three pages: a live hotlap session on lap 0, P1, penalties on; for a race,
+		/// a race session of the race's laps and cars with the player last on the grid, waiting for
+		/// the start.
+		/// </summary>
 		public void OpenPages() {
 			physicsFile = MemoryMappedFile.CreateNew(@"Local\acpmf_physics", Marshal.SizeOf(typeof(PhysicsPage)));
 			graphicsFile = MemoryMappedFile.CreateNew(@"Local\acpmf_graphics", Marshal.SizeOf(typeof(GraphicsPage)));
@@ -109,7 +143,77 @@ namespace GameHost {
 			Graphics.Fa = 1;
 			Physics.AirTemp = 26;
 			Physics.RoadTemp = 32;
+			if (Race != null) {
+				Graphics.ex = GearState.FirstAlt;
+				Static.Flags = Race.Cars;
+				Graphics.FF = Race.Laps;
+				ToGrid();
+			}
 			Publish();
+		}
+
+		/// <summary>
+		/// Writes cfg\race.ini as the race's set-up does: the race with cars cars (the session's car
+		/// count stays), the opponents at opponentsAiLevel, and the event's numbers in SAT_RACE_DATA,
+		/// encrypted with the tracker's key.
+		/// </summary>
+		public void WriteRaceIni(int cars, int opponentsAiLevel) {
+			string data = string.Join("_", Race.EventType, Race.EventId, Race.RaceType, Race.RaceNumber, cars, Race.Laps, Race.AiLevel, 20, 26, 32, 95, 2, 10, 50);
+			string text = "[RACE]\nTRACK=" + Track + "\nCONFIG_TRACK=" + Layout + "\nMODEL=" + Car + "\nCARS=" + cars + "\nAI_LEVEL=" + Race.AiLevel + "\nPENALTIES=1\nRACE_LAPS=" + Race.Laps
+				+ "\n\n[TEMPERATURE]\nAMBIENT=26\nROAD=32\n\n[DYNAMIC_TRACK]\nSESSION_START=95\nRANDOMNESS=2\nLAP_GAIN=10\nSESSION_TRANSFER=50"
+				+ "\n\n[SESSION_0]\nNAME=Race\nTYPE=3\nLAPS=" + Race.Laps + "\nSTARTING_POSITION=" + cars
+				+ "\nSAT_RACE_DATA=" + CipherHelper.EncryptCompressToText(RaceEvent.RaceDataKey, JsonStore.StringToUtf8Bytes(data, false), false);
+			for (int car = 0; car < cars; car++) {
+				text += "\n\n[CAR_" + car + "]\nMODEL=" + Car + "\nSKIN=red_" + car + "\nDRIVER_NAME=" + (car == 0 ? Player : RaceEvent.Opponent(car))
+					+ (car == 0 ? "" : "\nAI_LEVEL=" + opponentsAiLevel + "\nAI_AGGRESSION=20") + "\nRESTRICTOR=0\nBALLAST=0";
+			}
+			WriteText(AcFolder + "/cfg/race.ini", text);
+		}
+
+		/// <summary>Puts the car on the grid, last, waiting for the start: lap 0, no time, no flag or damage.</summary>
+		private void ToGrid() {
+			Graphics.FA = 0;
+			Graphics.FB = 0;
+			Graphics.Fb = 0;
+			Graphics.FC = 0;
+			Graphics.Fa = Race.Cars;
+			Graphics.Fc = RaceEvent.WaitMs;
+			Graphics.Fg = RaceEvent.GridPosition;
+			Graphics.FI = WeatherKind.Clear;
+			Physics.CarDamage[4] = 0;
+		}
+
+		/// <summary>
+		/// The start of the race: the session time left turns negative and the car moves off the
+		/// grid, over the line and on to a tenth of the lap.
+		/// </summary>
+		public void Start() {
+			Change(() => Graphics.Fc = -1);
+			Thread.Sleep(HoldMs);
+			Change(() => { Graphics.FB = 1000; Graphics.Fg = 0.01f; Physics.SpeedKmh = 80; });
+			Thread.Sleep(HoldMs);
+			Change(() => { Graphics.FB = 4000; Graphics.Fg = 0.1f; Physics.SpeedKmh = 150; });
+			Thread.Sleep(HoldMs);
+		}
+
+		/// <summary>A restart of the race: back on the grid waiting for the start.</summary>
+		public void Restart() {
+			Change(ToGrid);
+			Thread.Sleep(HoldMs);
+		}
+
+		/// <summary>Leaves the track at speed (all four tyres out) for ms, then comes back on.</summary>
+		public void LeaveTrack(int ms) {
+			Change(() => { Physics.NumberOfTyresOut = 4; Physics.SpeedKmh = 120; });
+			Thread.Sleep(ms);
+			Change(() => Physics.NumberOfTyresOut = 0);
+			Thread.Sleep(HoldMs);
+		}
+
+		/// <summary>Shows a change (position, damage, autopilot, flag) long enough for the program to see it.</summary>
+		public void Hold(Action change) {
+			Change(change);
+			Thread.Sleep(HoldMs);
 		}
 
 		/// <summary>Changes the game's state and shows it on the pages.</summary>

@@ -4,16 +4,21 @@
 // (the logged-in account id in the registry). It runs the program's own exe in this process.
 //
 //   HOME=<folder>/home mono GameHost.exe <folder> [track=..] [layout=..] [car=..] [driver=..] [account=..]
+//       [event=<race event id> [laps=..] [cars=..] [ai=..]]
 //
 // HOME is the documents folder (Mono's Personal folder), so it must lie under <folder>; the
-// game folder is <folder>/game. Then type, one per line: a message for the program (JSON, or
-// _EXIT_), "lap <ms>" to drive a lap, "lap <ms> out" to drive one that leaves the track,
-// "lastini <fuel>" to rewrite the car's last setup, "quit" to stop. Every message the program
-// sends is printed as "< message"; the host's own lines start with "#".
+// game folder is <folder>/game. With event= the session is a race of that event (3 laps, 3 cars,
+// AI level 90 unless given), with its cfg\race.ini. Then type, one per line: a message for the
+// program (JSON, or _EXIT_), "lap <ms>" to drive a lap, "lap <ms> out" to drive one that leaves
+// the track, "lastini <fuel>" to rewrite the car's last setup, "quit" to stop; in a race also
+// "start", "restart", "position <n>", "damage <value>", "off <ms>" (off the track at speed),
+// "autopilot on|off", "flag" (the chequered flag) and "raceini <cars> [<opponents' AI level>]".
+// Every message the program sends is printed as "< message"; the host's own lines start with "#".
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;
+using AcRaceMonitor;
 using App.Telemetry;
 
 namespace GameHost {
@@ -37,6 +42,12 @@ namespace GameHost {
 				return 2;
 			}
 			var game = new Game(folder + "/game", documents, options["track"], options["layout"], options["car"], options["driver"]);
+			if (options.ContainsKey("event")) {
+				game.Race = new Game.RaceEvent { EventId = ulong.Parse(options["event"]) };
+				game.Race.Laps = options.ContainsKey("laps") ? int.Parse(options["laps"]) : game.Race.Laps;
+				game.Race.Cars = options.ContainsKey("cars") ? int.Parse(options["cars"]) : game.Race.Cars;
+				game.Race.AiLevel = options.ContainsKey("ai") ? int.Parse(options["ai"]) : game.Race.AiLevel;
+			}
 			game.LayOut(AppDomain.CurrentDomain.BaseDirectory);
 			Game.LogIn(uint.Parse(options["account"]));
 			game.OpenPages();
@@ -59,12 +70,47 @@ namespace GameHost {
 				} else if (words[0] == "lastini" && words.Length == 2) {
 					game.WriteLastIni(int.Parse(words[1]));
 					Console.WriteLine("# " + line + " done");
+				} else if (game.Race != null && RaceCommand(game, words)) {
+					Console.WriteLine("# " + line + " done");
 				} else if (line.Length > 0) {
 					Console.WriteLine("# unknown: " + line);
 				}
 			}
 			Environment.Exit(0);
 			return 0;
+		}
+
+		/// <summary>Runs a race command; false when the words are none.</summary>
+		private static bool RaceCommand(Game game, string[] words) {
+			int value = words.Length > 1 && int.TryParse(words[1], out int number) ? number : -1;
+			switch (words[0]) {
+			case "start":
+				game.Start();
+				return true;
+			case "restart":
+				game.Restart();
+				return true;
+			case "position" when value > 0:
+				game.Hold(() => game.Graphics.Fa = value);
+				return true;
+			case "damage" when value >= 0:
+				game.Hold(() => game.Physics.CarDamage[4] = value);
+				return true;
+			case "off" when value > 0:
+				game.LeaveTrack(value);
+				return true;
+			case "autopilot" when words.Length == 2:
+				game.Hold(() => game.Physics.IsAiControlled = words[1] == "on" ? 1 : 0);
+				return true;
+			case "flag":
+				game.Hold(() => game.Graphics.FI = WeatherKind.RainAlt);
+				return true;
+			case "raceini" when value > 0:
+				game.WriteRaceIni(value, words.Length > 2 ? int.Parse(words[2]) : game.Race.AiLevel);
+				return true;
+			default:
+				return false;
+			}
 		}
 	}
 }

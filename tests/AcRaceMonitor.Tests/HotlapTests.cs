@@ -37,8 +37,11 @@ namespace AcRaceMonitor.Tests
 			return board;
 		}
 
-		/// <summary>The player's machine: the game host with its game and documents folders.</summary>
-		private sealed class Player : IDisposable
+		/// <summary>
+		/// The player's machine: the game host with its game and documents folders; options are
+		/// the host's own (e.g. "event=200" for a race session).
+		/// </summary>
+		internal sealed class Player : IDisposable
 		{
 			public readonly string Folder = Path.Combine(Path.GetTempPath(), "hotlap-" + Guid.NewGuid().ToString("N"));
 			public readonly Game Game;
@@ -46,11 +49,11 @@ namespace AcRaceMonitor.Tests
 			private readonly List<string> lines = new List<string>();
 			private int next;
 
-			public Player()
+			public Player(string options = "")
 			{
 				Game = new Game(Folder + "/game", Folder + "/home", Track, "", Car, Driver);
 				Directory.CreateDirectory(Folder + "/home");
-				var start = new ProcessStartInfo("mono", "\"" + AppDomain.CurrentDomain.BaseDirectory + "/GameHost.exe" + "\" \"" + Folder + "\"") {
+				var start = new ProcessStartInfo("mono", "\"" + AppDomain.CurrentDomain.BaseDirectory + "/GameHost.exe" + "\" \"" + Folder + "\" " + options) {
 					UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true
 				};
 				start.EnvironmentVariables["HOME"] = Folder + "/home";
