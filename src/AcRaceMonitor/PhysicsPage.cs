@@ -211,7 +211,7 @@ namespace AcRaceMonitor
 		public int FC;
 
 		/// <summary>
-		/// Session time left in ms; negative before the start of a race.
+		/// Session time left in ms; positive before the start of a race, negative once it runs.
 		/// </summary>
 		public float Fc;
 
