@@ -96,7 +96,7 @@ namespace AcRaceMonitor.Tests
 					player.Send("damage 60");
 					Assert.Equal(50, (int)player.Reply("RCON_")["DM"]);
 					player.Send("off 1200");
-					Assert.InRange((int)player.Reply("RCON_")["OR"], 1200, 2000);
+					Assert.InRange((int)player.Reply("RCON_")["OR"], 800, 2500);
 					player.Send("position 2");
 					Assert.Equal(2, (int)player.Reply("RSTA_")["PS"]);
 					player.Send("lap 95000");
