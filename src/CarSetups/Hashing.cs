@@ -69,10 +69,6 @@ namespace CarSetups {
 			public bool IsSkippable() {
 				return Skippable;
 			}
-
-			public override string ToString() {
-				return GetRelativePath() + " (" + Hash + ")";
-			}
 		}
 	}
 }
