@@ -345,10 +345,11 @@ namespace AcRaceMonitor
 		}
 
 		/// <summary>
-		/// Returns bytes read, 0 when no data is waiting yet, or -1 on error or when the peer has
-		/// closed, since a zero-byte read is treated as failure.
+		/// Reads up to size bytes into buffer. Returns bytes read, 0 when no data is waiting yet, or
+		/// -1 on error or when the peer has closed (the client is then closed too), since a
+		/// zero-byte read is treated as failure.
 		/// </summary>
-		public int Receive(byte[] buffer, int offset)
+		public int Receive(byte[] buffer, int size)
 		{
 			if (_client == null)
 			{
@@ -357,10 +358,11 @@ namespace AcRaceMonitor
 			}
 			try
 			{
-				int num = _client.Receive(buffer, offset, SocketFlags.None);
+				int num = _client.Receive(buffer, size, SocketFlags.None);
 				if (num <= 0)
 				{
 					Log.h($"Receive failed: {num}");
+					CloseClient();
 					return -1;
 				}
 				return num;
@@ -599,6 +601,8 @@ namespace AcRaceMonitor
 					}
 					catch (Exception)
 					{
+						_physicsFile?.Dispose();
+						_graphicsFile?.Dispose();
 						_initialised = false;
 					}
 				}

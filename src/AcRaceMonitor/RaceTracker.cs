@@ -532,12 +532,11 @@ namespace AcRaceMonitor {
             (byte)data.Physics.AirTemp;
             state.Channel7 =
             (byte)data.Physics.RoadTemp;
-            // TyreWear and Slipstream are read with .Value even though LoadAssists does not
-            // require them. A missing TYRE_WEAR or SLIPSTREAM throws here.
+            // LoadAssists does not require TyreWear and Slipstream; a missing one counts as 0.
             state.Channel9 =
-            (byte)assists.TyreWear.Value;
+            (byte)(assists.TyreWear ?? 0f);
             state.Channel10 =
-            (byte)assists.Slipstream.Value;
+            (byte)(assists.Slipstream ?? 0f);
             return state;
         }
 
@@ -943,7 +942,7 @@ namespace AcRaceMonitor {
                 return;
             }
             if (!raceFinished) {
-                // Finish is judged against GetRaceEntrants (Graphics.FF), not the lap count.
+                // Finish is judged against GetRaceEntrants (Graphics.FF), the session's lap count.
                 // Example: with FF = 3, banking lap 2 finishes the race and sends the result.
                 if (lap >= GetRaceEntrants() - 1) {
                     Log.D(

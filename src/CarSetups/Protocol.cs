@@ -489,8 +489,8 @@ namespace CarSetups
 
             public LapRecord()
             {
-                // -1 marks "no index assigned". Protobuf does not write this value for a zero
-                // field, but it does write -1.
+                // -1 marks "no index assigned". Every member is written on the wire, zero too
+                // (JsonStore.ConfigureProtoDefaults), so a real index of 0 is read back as 0.
                 this.Index = -1;
             }
 
@@ -1299,7 +1299,7 @@ namespace CarSetups
                     "[ {0} ] & [ {1} ]", this.BaseTrackAndCar, this.ExtTrackAndCar);
                 }
 
-                return this.BaseTrackAndCar.ToString();
+                return this.BaseTrackAndCar?.ToString() ?? "";
             }
         }
 

@@ -181,6 +181,15 @@ namespace AcRaceMonitor.Tests
 			key.IdealLineWeight = 90;
 			Assert.Equal(100, SettingsChecker.Balance(key, state).Channel8);
 			Assert.Equal(0, SettingsChecker.Balance(key, new Protocol.ChannelSettings { Channel5 = 80, Channel6 = 80 }).Channel8);
+
+			// The tracker's weights from an assists file without the optional TYRE_WEAR and SLIPSTREAM.
+			var tracker = new RaceTracker(new LocalMessageBridge(), false, 0);
+			tracker.SetWeightsKey(key);
+			typeof(RaceTracker).GetField("assists", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(tracker, new RaceTracker.AssistConfig { IdealLine = 1, StabilityControl = 25, TractionControl = 2, Abs = 1, Damage = 25 });
+			typeof(RaceTracker).GetField("data", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(tracker, new SharedMemoryData());
+			LocalMessageBridge.AssistsWeightsLocalMessage weights = tracker.BuildAssistsWeights();
+			Assert.Equal(90f, weights.IdealLine);
+			Assert.Equal(-1f, weights.CurTyreWear);
 		}
 	}
 }

@@ -85,13 +85,20 @@ namespace AcRaceMonitor.Tests
 				new Logger2("Module", null).Info("through a Logger2");
 				NLog.LogManager.Flush();
 				string text = File.ReadAllText(Path.Combine(folder, "Test.txt"));
-				Assert.Contains("through the facade", text);
-				Assert.Contains("through a Logger2", text);
+				// Both name the method that logged.
+				Assert.Contains("LogTests::LogReachesTheFileThatLogANames > through the facade", text);
+				Assert.Contains("LogTests::LogReachesTheFileThatLogANames > through a Logger2", text);
 			} finally {
 				NLog.LogManager.Configuration = null;
 				Log.NLogger = null;
 				Directory.Delete(folder, true);
 			}
+		}
+
+		[Fact]
+		public void NestedDesktopPathsLieUnderTheDesktop()
+		{
+			Assert.Equal(FolderPaths.GetDesktopPath() + "/a/b", FolderPaths.GetDesktopNestedPath("a", "b"));
 		}
 	}
 }

@@ -99,10 +99,22 @@ namespace AcRaceMonitor.Tests
 					Assert.Equal("ERROR_NOT_SAME_PROCESS|ERROR_UNKNOWN_MESSAGE|PONG_OK|", exchange("{\"MID\":3,\"PID\":0}|{\"MID\":42}|{\"MID\":\"3\",\"PID\":" + Process.GetCurrentProcess().Id + "}|", 3));
 					Assert.Equal("OK_EXITING|", exchange("_EXIT_|", 1));
 					Assert.False(bridge.Update());
+					// The app closes its end: the local client is closed too.
+					client.Close();
+					var closing = Stopwatch.StartNew();
+					while (bridge.ProcessLocalMessages() && closing.ElapsedMilliseconds < 5000) { }
+					Assert.False(bridge.IsLocalClientConnected());
 				}
 			} finally {
 				server.Stop();
 			}
+		}
+
+		[Fact]
+		public void AGhostCarUploadThatIsNotSentIsNotReportedAsSent()
+		{
+			// A bridge that is not set up sends nothing to the lap server.
+			Assert.False(new LocalMessageBridge().SubmitGhostCarData(new CarSetups.Protocol.SetupChange(), new byte[] { 1, 2, 3 }));
 		}
 
 		[Fact]

@@ -68,9 +68,8 @@ namespace App.Telemetry {
                 // Day/Month
                 return date.Day.ToString() + "/" + date.Month.ToString();
             }
-            // This is the year minus its whole thousands, i.e. year modulo 1000 for non-negative
-            // years. Example: 2019 - 2000 = 19.
-            var year2Digits = date.Year - (date.Year / 1000 * 1000);
+            // The last two digits of the year. Example: 2019 gives 19, 1998 gives 98.
+            var year2Digits = date.Year % 100;
             if (forTextBox) {
                 // Month/Day/Year
                 return date.Month.ToString() + "/" + date.Day.ToString() + "/" + year2Digits.ToString();

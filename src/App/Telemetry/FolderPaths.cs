@@ -52,7 +52,7 @@ namespace App.Telemetry
 		}
 		public static string GetDesktopNestedPath(string subDirectory, string nestedDirectory, bool create = false)
 		{
-			return CombineNestedDirectory(GetDocumentsPath(), subDirectory, nestedDirectory, create);
+			return CombineNestedDirectory(GetDesktopPath(), subDirectory, nestedDirectory, create);
 		}
 
 

@@ -358,7 +358,7 @@ namespace App.Telemetry {
 					Log.h("No track name.");
 					return false;
 				}
-				if (StringHelper.A(TrackConfig)) {
+				if (StringHelper.A(CarName)) {
 					Log.h("No car name.");
 					return false;
 				}
@@ -1489,7 +1489,7 @@ namespace App.Telemetry {
 			const string valueName = "ActiveUser";
 
 			try {
-				Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(keyPath);
+				using Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(keyPath);
 				if (key == null) {
 					Log.h("Key not found.");
 					return 0;
@@ -1848,9 +1848,12 @@ namespace App.Telemetry {
 			if (DebugLevel >= 1) {
 				Log.B($"Sending ghost car data: {file}.");
 			}
-			SendRequest<Protocol.SetupFile, Protocol.OkMessage>(Protocol.ModelCode.Code23, file, null, out string error, out bool noConnection, true);
+			Protocol.OkMessage ok = SendRequest<Protocol.SetupFile, Protocol.OkMessage>(Protocol.ModelCode.Code23, file, null, out string error, out bool noConnection, true);
 			if (StringHelper.a(error)) {
 				Log.I($"WTSGCDS: {error}");
+				return false;
+			}
+			if (ok == null) {
 				return false;
 			}
 			if (DebugLevel >= 1) {

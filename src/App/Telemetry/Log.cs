@@ -52,7 +52,8 @@ namespace App.Telemetry
 		public static bool ConsoleOutput;
 		public static bool ShowModuleName = true;
 
-		private static readonly Logger2 logger = new Logger2(null, null);
+		// Each facade method adds one frame between the caller and Logger2, hence depthOffset 1.
+		private static readonly Logger2 logger = new Logger2(null, null, null, 1);
 
 		public static string ExceptionText(Exception exception, bool detailed)
 		{

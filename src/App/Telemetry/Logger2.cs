@@ -784,9 +784,9 @@ namespace App.Telemetry
 
 
         /// <summary>
-        /// The reported method is found by skipping a fixed number of frames from here. Every extra
-        /// wrapper between a public method and this call changes which frame is reported, so
-        /// wrappers compute the caller themselves and pass it down.
+        /// The reported method is found by skipping stackDepth frames (2 plus the constructor's
+        /// depthOffset) from here. Every extra wrapper between a public method and this call changes
+        /// which frame is reported, so wrappers compute the caller themselves and pass it down.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         [DebuggerStepThrough]
@@ -804,7 +804,7 @@ namespace App.Telemetry
                 // "A.B.Outer::Run -> A.B.Net::Send". Other levels get only "Net::Send".
                 if (detailed)
                 {
-                    StackTrace trace = new StackTrace(3, false);
+                    StackTrace trace = new StackTrace(stackDepth, false);
                     MethodBase method = trace.GetFrame(0).GetMethod();
                     // Only this frame is optional. If the first frame is missing, the lookup
                     // throws and "??" is returned.
@@ -817,7 +817,7 @@ namespace App.Telemetry
                 }
                 else
                 {
-                    StackTrace trace = new StackTrace(3, false);
+                    StackTrace trace = new StackTrace(stackDepth, false);
                     MethodBase method = trace.GetFrame(0).GetMethod();
                     return method.DeclaringType.Name + "::" + method.Name;
                 }
