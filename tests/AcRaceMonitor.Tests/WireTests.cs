@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -67,6 +68,15 @@ namespace AcRaceMonitor.Tests
 				reply = stranger.SendContainerObject(42, new WireText { Text = "hello from the client", Number = 7 });
 				Assert.True(reply == null || SocketConnection.ParseResult<WireText>(reply)?.Text != "re: hello from the client");
 				stranger.Disconnect();
+
+				// A container with no payload and the next one in the same write: both are handled.
+				seenType = null;
+				byte[] both = MessageServer.BuildContainer(key, MessageServer.ContainerMessageType.Plain, 7, null)
+					.Concat(MessageServer.BuildContainer(key, MessageServer.ContainerMessageType.Encrypted, 43, JsonStore.ProtoSerialize(new WireText { Text = "x" }, true))).ToArray();
+				using (var raw = new TcpClient("127.0.0.1", port)) {
+					raw.GetStream().Write(both, 0, both.Length);
+					Assert.True(SpinWait.SpinUntil(() => seenType == 43, 5000));
+				}
 			} finally {
 				running = false;
 				thread.Join(2000);

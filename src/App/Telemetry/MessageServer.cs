@@ -459,6 +459,7 @@ namespace App.Telemetry {
             if (buffer == 0) {
                 LogTrace("No more data to read for current message.");
                 Accept(clientDetails, stream, ref restart, ref stop, processDetails);
+                return Get(clientDetails, stream, input, offset, length, ref restart, ref stop, processDetails);
             }
 
             if (length == buffer) {
