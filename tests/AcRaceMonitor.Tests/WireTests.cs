@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using App.Telemetry;
 using ProtoBuf;
 using Xunit;
@@ -77,6 +78,15 @@ namespace AcRaceMonitor.Tests
 					raw.GetStream().Write(both, 0, both.Length);
 					Assert.True(SpinWait.SpinUntil(() => seenType == 43, 5000));
 				}
+
+				// A container with no payload and the next one in the same write: both are handled.
+				seenType = null;
+				byte[] both = MessageServer.BuildContainer(key, MessageServer.ContainerMessageType.Plain, 7, null)
+					.Concat(MessageServer.BuildContainer(key, MessageServer.ContainerMessageType.Encrypted, 43, JsonStore.ProtoSerialize(new WireText { Text = "x" }, true))).ToArray();
+				using (var raw = new TcpClient("127.0.0.1", port)) {
+					raw.GetStream().Write(both, 0, both.Length);
+					Assert.True(SpinWait.SpinUntil(() => seenType == 43, 5000));
+				}
 			} finally {
 				running = false;
 				thread.Join(2000);
@@ -101,6 +111,44 @@ namespace AcRaceMonitor.Tests
 			((Socket)typeof(TcpServer).GetField("_listener", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(server)).Close();
 			Assert.True(handled);
 			Assert.Equal("ack lap 1:58.331", Encoding.UTF8.GetString(answer));
+		}
+
+		[Fact]
+		public async Task LegacyQueriesReadATerminatorSplitAcrossReadsAndTimeOutAsync()
+		{
+			const string key = "legacy-key";
+			var listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			ushort port = (ushort)((IPEndPoint)listener.LocalEndpoint).Port;
+			byte[] payload = Encoding.ASCII.GetBytes("lap 1:58");
+			var thread = new Thread(() => {
+				using (TcpClient peer = listener.AcceptTcpClient()) {
+					peer.NoDelay = true;
+					NetworkStream stream = peer.GetStream();
+					stream.Read(new byte[4096], 0, 4096);
+					byte[] reply = new byte[] { 9 }.Concat(CipherHelper.EncryptBytesFromOffset(key, payload)).Concat(new byte[2]).ToArray();
+					stream.Write(reply, 0, reply.Length);
+					Thread.Sleep(200);
+					stream.Write(new byte[2], 0, 2);
+					// The second request is never answered.
+					while (stream.Read(new byte[4096], 0, 4096) > 0) { }
+				}
+			}) { IsBackground = true };
+			thread.Start();
+			try {
+				var client = new SocketConnection(false, "127.0.0.1", port, key, true, 1);
+				Assert.True(client.Connect(out string error), error);
+				MessageServer.ServerMessage reply = client.SendBytes(33, Encoding.ASCII.GetBytes("time?"));
+				Assert.Equal(payload, reply?.Payload);
+				Assert.Equal((byte)9, reply.MessageId2);
+
+				var pending = client.SendObjectAsync(34, new WireText { Text = "time?" });
+				Assert.Same(pending, await Task.WhenAny(pending, Task.Delay(5000)));
+				Assert.Null(await pending);
+				client.Disconnect();
+			} finally {
+				listener.Stop();
+			}
 		}
 	}
 }

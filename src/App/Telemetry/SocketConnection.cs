@@ -429,8 +429,9 @@ namespace App.Telemetry {
 
                 var state = new ReceiveState();
                 // The async loop follows the same rules as Query and shares the same _longData
-                // buffer, so calls on one connection must not overlap.
-                while (!state.IsComplete && (state.BytesRead = await stream.ReadAsync(_longData, 0, _longData.Length)) > 0) {
+                // buffer, so calls on one connection must not overlap. ReadAsync ignores
+                // ReadTimeout, so the blocking Read runs on a pool thread instead.
+                while (!state.IsComplete && (state.BytesRead = await Task.Run(() => stream.Read(_longData, 0, _longData.Length))) > 0) {
                     ReadDataSegment(state);
                 }
 
@@ -475,7 +476,7 @@ namespace App.Telemetry {
         /// <summary>
         /// Parses one chunk already read into _longData, with BytesRead holding its length. The
         /// first chunk of a response starts with the response code byte, and the response ends when
-        /// a chunk ends in four zero bytes. For example, a first chunk of 10 bytes holds the code
+        /// the bytes read end in four zero bytes. For example, a first chunk of 10 bytes holds the code
         /// at index 0, payload at indexes 1 to 5 (10 - 5 = 5 bytes) and the zero terminator at
         /// indexes 6 to 9.
         /// </summary>
@@ -487,7 +488,7 @@ namespace App.Telemetry {
             }
 
             // The code byte, if this is the first chunk, plus the 4-byte terminator. This is the
-            // smallest chunk that can end a response.
+            // smallest chunk that holds a whole terminator.
             var minimumSize = dataOffset + 4;
             if (state.BytesRead < dataOffset) {
                 return;
@@ -499,8 +500,8 @@ namespace App.Telemetry {
                 state.ResponseCode = _longData[0];
             }
 
-            // The terminator is only recognised when all four zeros sit at the end of the same
-            // chunk.
+            // All four zeros at the end of this chunk; a terminator split across chunks is found
+            // below.
             if (state.BytesRead >= minimumSize &&
                 _longData[state.BytesRead - 1] == 0 &&
                 _longData[state.BytesRead - 2] == 0 &&
@@ -529,6 +530,14 @@ namespace App.Telemetry {
                     } else {
                         ArrayUtil.AppendRange(ref state.ResponseBytes, _longData, dataOffset, state.BytesRead - dataOffset);
                     }
+                }
+
+                // A terminator split across chunks ends the bytes gathered so far.
+                var n = ArrayHelper.GetLength(state.ResponseBytes, false);
+                if (n >= 4 && state.ResponseBytes[n - 1] == 0 && state.ResponseBytes[n - 2] == 0 &&
+                    state.ResponseBytes[n - 3] == 0 && state.ResponseBytes[n - 4] == 0) {
+                    Array.Resize(ref state.ResponseBytes, n - 4);
+                    state.IsComplete = true;
                 }
             }
         }
