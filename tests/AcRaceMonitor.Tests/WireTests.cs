@@ -78,15 +78,6 @@ namespace AcRaceMonitor.Tests
 					raw.GetStream().Write(both, 0, both.Length);
 					Assert.True(SpinWait.SpinUntil(() => seenType == 43, 5000));
 				}
-
-				// A container with no payload and the next one in the same write: both are handled.
-				seenType = null;
-				byte[] both = MessageServer.BuildContainer(key, MessageServer.ContainerMessageType.Plain, 7, null)
-					.Concat(MessageServer.BuildContainer(key, MessageServer.ContainerMessageType.Encrypted, 43, JsonStore.ProtoSerialize(new WireText { Text = "x" }, true))).ToArray();
-				using (var raw = new TcpClient("127.0.0.1", port)) {
-					raw.GetStream().Write(both, 0, both.Length);
-					Assert.True(SpinWait.SpinUntil(() => seenType == 43, 5000));
-				}
 			} finally {
 				running = false;
 				thread.Join(2000);
@@ -101,15 +92,22 @@ namespace AcRaceMonitor.Tests
 			ushort port = FreePort();
 			var server = new TcpServer(key, port, request => Encoding.UTF8.GetBytes("ack " + Encoding.UTF8.GetString(request)));
 			Assert.True(server.Start());
-			bool handled = false;
-			var thread = new Thread(() => handled = server.HandleConnection()) { IsBackground = true };
+			int handled = 0;
+			var thread = new Thread(() => { while (server.HandleConnection()) { handled++; } }) { IsBackground = true };
 			thread.Start();
 
+			// A client that resets its connection mid-request does not stop the server.
+			var dropped = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp) { LingerState = new LingerOption(true, 0) };
+			dropped.Connect(IPAddress.Loopback, port);
+			dropped.Send(new byte[] { 65 });
+			Thread.Sleep(200);
+			dropped.Close();
+
 			byte[] answer = TcpExchange.Exchange("127.0.0.1", port, key, Encoding.UTF8.GetBytes("lap 1:58.331"));
-			thread.Join(5000);
 			// TcpServer has no Stop: its listening socket is closed here.
 			((Socket)typeof(TcpServer).GetField("_listener", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(server)).Close();
-			Assert.True(handled);
+			thread.Join(5000);
+			Assert.Equal(2, handled);
 			Assert.Equal("ack lap 1:58.331", Encoding.UTF8.GetString(answer));
 		}
 

@@ -146,8 +146,9 @@ namespace App.Telemetry {
                 return false;
             }
 
+            Socket handler = null;
             try {
-                var handler = _listener.Accept();
+                handler = _listener.Accept();
                 string data = null;
 
                 var bytes = new byte[1024];
@@ -187,7 +188,8 @@ namespace App.Telemetry {
                 return true;
             } catch (Exception e) {
                 Log.Warning(e);
-                return false;
+                // Only a failing listener ends the server; a failing client does not.
+                return handler != null;
             }
         }
 
