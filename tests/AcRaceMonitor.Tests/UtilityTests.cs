@@ -83,7 +83,7 @@ namespace AcRaceMonitor.Tests
 				Assert.Equal(42, (int)WebUtils.FetchJson(server.Url + "data", out bool ok, false, 10)["lap"]);
 				Assert.True(ok);
 				Assert.Equal("one\ntwo\r\n", await HttpTextClient.FetchTextAsync(server.Url + "page"));
-				Assert.Equal("got:{\"a\":1}", await HttpTextClient.PostTextAsync(server.Url + "echo", "{\"a\":1}"));
+				Assert.Equal("got:{\"a\":\"N\u00fcrburgring\"}", await HttpTextClient.PostTextAsync(server.Url + "echo", "{\"a\":\"N\u00fcrburgring\"}"));
 				Assert.Equal("got:xy", await HttpTextClient.PostBytesAsync(server.Url + "echo", new byte[] { 120, 121 }));
 
 				// 404: the text result fails, the JSON error body still comes back but ok is false.
@@ -109,6 +109,13 @@ namespace AcRaceMonitor.Tests
 			Assert.False(ok);
 			Assert.Null(await HttpTextClient.FetchTextAsync(url));
 			Assert.Null(await HttpTextClient.PostBytesAsync(url, new byte[] { 1 }));
+		}
+
+		[Fact]
+		public void AnUnknownHostGivesNullAndAnError()
+		{
+			Assert.Null(HostResolver.ResolveIPv4("lap-board.invalid", out string error));
+			Assert.NotNull(error);
 		}
 	}
 

@@ -9,7 +9,16 @@ namespace App.Telemetry {
                 LogDebug($"Getting host entry for: {host}");
             }
 
-            var ipHostInfo = Dns.GetHostEntry(host);
+            IPHostEntry ipHostInfo;
+            try {
+                ipHostInfo = Dns.GetHostEntry(host);
+            } catch (System.Exception exception) {
+                LogException(exception, null);
+
+                errorMessage = $"Could not resolve host: {exception.Message}";
+                return null;
+            }
+
             if (ipHostInfo == null) {
                 LogError("No ipHostInfo.");
 

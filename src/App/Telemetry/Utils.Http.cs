@@ -40,7 +40,7 @@ namespace App.Telemetry {
             WebUtils.EnableSecureProtocols();
 
             try {
-                var data = Encoding.ASCII.GetBytes(text);
+                var data = Encoding.UTF8.GetBytes(text);
                 if (data == null) return null;
             
                 return await PostBytesAsync(url, data);
