@@ -117,17 +117,33 @@ namespace AcRaceMonitor.Tests
 			Assert.Null(HostResolver.ResolveIPv4("lap-board.invalid", out string error));
 			Assert.NotNull(error);
 		}
+
+		[Fact]
+		public void AnUnknownHostGivesNullAndAnError()
+		{
+			Assert.Null(HostResolver.ResolveIPv4("lap-board.invalid", out string error));
+			Assert.NotNull(error);
+		}
 	}
 
 	public class DownloadTests
 	{
 		static readonly byte[] Payload = Enumerable.Range(0, 300000).Select(i => (byte)(i * 7)).ToArray();
 
+		static string Download(string url, string file, long atLeast)
+		{
+			bool? success = null;
+			string error = null;
+			Assert.True(WebUtils.DownloadFile(url, file, null, (s, e) => { error = e; success = s; }, atLeast, 10));
+			Assert.True(LocalServer.WaitFor(() => success.HasValue));
+			return success.Value ? null : error;
+		}
+
 		[Fact]
 		public void DownloadFileSavesAllBytesAndReportsProgressAndCompletion()
 		{
 			string file = Path.Combine(Path.GetTempPath(), "dl-" + Guid.NewGuid().ToString("N"));
-			using (var server = new LocalServer(new Dictionary<string, byte[]> { { "/file", Payload } }))
+			using (var server = new LocalServer(new Dictionary<string, byte[]> { { "/file", Payload }, { "/empty", new byte[0] } }))
 			try {
 				long? total = null;
 				bool? success = null;
@@ -145,6 +161,10 @@ namespace AcRaceMonitor.Tests
 				Assert.True(LocalServer.WaitFor(() => success.HasValue));
 				Assert.False(success.Value);
 				Assert.Equal("There was a problem downloading the file.", error);
+
+				// An HTTP error fails even with an earlier download at the path; so does an empty file.
+				Assert.NotNull(Download(server.Url + "none", file, 0));
+				Assert.Equal("There was a problem downloading the file.", Download(server.Url + "empty", file, 1));
 			} finally {
 				File.Delete(file);
 			}

@@ -220,6 +220,12 @@ namespace App.Telemetry
 					success = false;
 				}
 
+				if (success && e.Error != null)
+				{
+					error = e.Error.Message;
+					success = false;
+				}
+
 				if (success && !File.Exists(FilePath))
 				{
 					error = "The file downloaded could not be saved.";
@@ -229,9 +235,9 @@ namespace App.Telemetry
 				if (success && ExpectedSize > 0)
 				{
 					long? size = GetFileSize(FilePath);
-					// The size check fails only on a positive size below the expected size; an
-					// unreadable size passes.
-					if (size.HasValue && size > 0 && size < ExpectedSize)
+					// The size check fails on a size below the expected size; an unreadable size
+					// passes.
+					if (size.HasValue && size < ExpectedSize)
 					{
 						error = "There was a problem downloading the file.";
 						success = false;
