@@ -117,13 +117,6 @@ namespace AcRaceMonitor.Tests
 			Assert.Null(HostResolver.ResolveIPv4("lap-board.invalid", out string error));
 			Assert.NotNull(error);
 		}
-
-		[Fact]
-		public void AnUnknownHostGivesNullAndAnError()
-		{
-			Assert.Null(HostResolver.ResolveIPv4("lap-board.invalid", out string error));
-			Assert.NotNull(error);
-		}
 	}
 
 	public class DownloadTests
@@ -194,6 +187,15 @@ namespace AcRaceMonitor.Tests
 				Assert.Equal(DataDownloader.DownloadState.Failed, small.GetState());
 				Assert.Equal("Too much data downloaded.", small.ErrorMessage);
 				Assert.Null(small.GetData2());
+
+				// A server that never answers: the timeout ends the download as cancelled.
+				var silent = new TcpListener(IPAddress.Loopback, 0);
+				silent.Start();
+				var slow = new DataDownloader();
+				Assert.True(slow.StartDownload("http://127.0.0.1:" + ((IPEndPoint)silent.LocalEndpoint).Port + "/file", 1));
+				Assert.True(LocalServer.WaitFor(() => slow.HasCompleted2()));
+				Assert.Equal(DataDownloader.DownloadState.Cancelled, slow.GetState());
+				silent.Stop();
 
 				dd.Shutdown();
 				Assert.Equal(DataDownloader.DownloadState.Exiting, dd.GetState());

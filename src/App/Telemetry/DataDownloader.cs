@@ -143,7 +143,7 @@ namespace App.Telemetry
 		private void TimerThread(object obj)
 		{
 			// This runs on a thread-pool thread when the timeout expires.
-			_timeout = null;
+			Interlocked.Exchange(ref _timeout, null)?.Dispose();
 
 			// It's done..
 			if (Finished) return;
@@ -152,7 +152,7 @@ namespace App.Telemetry
 			CancelAsync();
 
 			// Make sure
-			Finish(false);
+			_IGotData(null, true, null, null);
 		}
 
 		/// <summary>
@@ -163,10 +163,9 @@ namespace App.Telemetry
 			Finished = true;
 			Downloading = false;
 
-			if (killTimeout && _timeout != null)
+			if (killTimeout)
 			{
-				_timeout.Change(Timeout.Infinite, Timeout.Infinite);
-				_timeout = null;
+				Interlocked.Exchange(ref _timeout, null)?.Dispose();
 			}
 		}
 
