@@ -83,7 +83,7 @@ namespace AcRaceMonitor.Tests
 				Assert.Equal(42, (int)WebUtils.FetchJson(server.Url + "data", out bool ok, false, 10)["lap"]);
 				Assert.True(ok);
 				Assert.Equal("one\ntwo\r\n", await HttpTextClient.FetchTextAsync(server.Url + "page"));
-				Assert.Equal("got:{\"a\":1}", await HttpTextClient.PostTextAsync(server.Url + "echo", "{\"a\":1}"));
+				Assert.Equal("got:{\"a\":\"N\u00fcrburgring\"}", await HttpTextClient.PostTextAsync(server.Url + "echo", "{\"a\":\"N\u00fcrburgring\"}"));
 				Assert.Equal("got:xy", await HttpTextClient.PostBytesAsync(server.Url + "echo", new byte[] { 120, 121 }));
 
 				// 404: the text result fails, the JSON error body still comes back but ok is false.
@@ -110,17 +110,33 @@ namespace AcRaceMonitor.Tests
 			Assert.Null(await HttpTextClient.FetchTextAsync(url));
 			Assert.Null(await HttpTextClient.PostBytesAsync(url, new byte[] { 1 }));
 		}
+
+		[Fact]
+		public void AnUnknownHostGivesNullAndAnError()
+		{
+			Assert.Null(HostResolver.ResolveIPv4("lap-board.invalid", out string error));
+			Assert.NotNull(error);
+		}
 	}
 
 	public class DownloadTests
 	{
 		static readonly byte[] Payload = Enumerable.Range(0, 300000).Select(i => (byte)(i * 7)).ToArray();
 
+		static string Download(string url, string file, long atLeast)
+		{
+			bool? success = null;
+			string error = null;
+			Assert.True(WebUtils.DownloadFile(url, file, null, (s, e) => { error = e; success = s; }, atLeast, 10));
+			Assert.True(LocalServer.WaitFor(() => success.HasValue));
+			return success.Value ? null : error;
+		}
+
 		[Fact]
 		public void DownloadFileSavesAllBytesAndReportsProgressAndCompletion()
 		{
 			string file = Path.Combine(Path.GetTempPath(), "dl-" + Guid.NewGuid().ToString("N"));
-			using (var server = new LocalServer(new Dictionary<string, byte[]> { { "/file", Payload } }))
+			using (var server = new LocalServer(new Dictionary<string, byte[]> { { "/file", Payload }, { "/empty", new byte[0] } }))
 			try {
 				long? total = null;
 				bool? success = null;
@@ -138,6 +154,10 @@ namespace AcRaceMonitor.Tests
 				Assert.True(LocalServer.WaitFor(() => success.HasValue));
 				Assert.False(success.Value);
 				Assert.Equal("There was a problem downloading the file.", error);
+
+				// An HTTP error fails even with an earlier download at the path; so does an empty file.
+				Assert.NotNull(Download(server.Url + "none", file, 0));
+				Assert.Equal("There was a problem downloading the file.", Download(server.Url + "empty", file, 1));
 			} finally {
 				File.Delete(file);
 			}
@@ -167,6 +187,15 @@ namespace AcRaceMonitor.Tests
 				Assert.Equal(DataDownloader.DownloadState.Failed, small.GetState());
 				Assert.Equal("Too much data downloaded.", small.ErrorMessage);
 				Assert.Null(small.GetData2());
+
+				// A server that never answers: the timeout ends the download as cancelled.
+				var silent = new TcpListener(IPAddress.Loopback, 0);
+				silent.Start();
+				var slow = new DataDownloader();
+				Assert.True(slow.StartDownload("http://127.0.0.1:" + ((IPEndPoint)silent.LocalEndpoint).Port + "/file", 1));
+				Assert.True(LocalServer.WaitFor(() => slow.HasCompleted2()));
+				Assert.Equal(DataDownloader.DownloadState.Cancelled, slow.GetState());
+				silent.Stop();
 
 				dd.Shutdown();
 				Assert.Equal(DataDownloader.DownloadState.Exiting, dd.GetState());
