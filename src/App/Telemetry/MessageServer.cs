@@ -13,7 +13,7 @@ namespace App.Telemetry {
         private readonly RequestHandler _processMessage;
         private readonly ContainerHandler _processNetworkingMessage;
         private readonly double? _timeout;
-        private readonly int _defaultTimeoutMs;
+        private readonly int _maxMessageSize;
         private TcpListener _server;
         private readonly List<ClientConnection> _clients;
         private DateTime _cleanupAt;
@@ -29,9 +29,14 @@ namespace App.Telemetry {
         public const int Faulted = 7;
         public const int Stopped = 8;
         public static readonly byte[] emptyPayload = new byte[4];
+        /// <summary>
+        /// A container that declares more data than this is refused before its buffer is
+        /// allocated; 0 means no limit.
+        /// </summary>
+        public const int DefaultMaxMessageSize = 16 * 1024 * 1024;
         public MessageServer(bool isNotification, string password, ushort port, RequestHandler processMessage,
             ContainerHandler processNetworkingMessage, double? timeout = null,
-            int defaultTimeoutMs = 0) {
+            int maxMessageSize = DefaultMaxMessageSize) {
             _isNotification = isNotification;
             _password = password;
             _port = port;
@@ -40,7 +45,7 @@ namespace App.Telemetry {
             _timeout = timeout;
             _clients = new List<ClientConnection>();
             if (isNotification) {
-                _defaultTimeoutMs = defaultTimeoutMs;
+                _maxMessageSize = maxMessageSize;
             } else {
                 _data = new byte[2048];
             }
@@ -110,7 +115,7 @@ namespace App.Telemetry {
                 if (_isNotification) {
                     bool stopClient;
                     if (!ReadExact(client, client.Client.Available, out bool restartClient, out stopClient,
-                             new ServerOptions(_password, _processNetworkingMessage, _defaultTimeoutMs))) {
+                             new ServerOptions(_password, _processNetworkingMessage, _maxMessageSize))) {
                         status = false;
                     }
 
