@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using App.Telemetry;
 using ProtoBuf;
@@ -15,6 +16,12 @@ namespace AcRaceMonitor.Tests
 		[ProtoMember(1)] public string Track;
 		[ProtoMember(2)] public int LapTime;
 		[ProtoMember(3)] public List<int> Sectors = new List<int>();
+	}
+
+	public struct NamedLap
+	{
+		public string Driver;
+		public int LapTime;
 	}
 
 	public sealed class TempFolder : IDisposable
@@ -53,6 +60,19 @@ namespace AcRaceMonitor.Tests
 				Assert.True(new SecureStorage("pa55word", false).SaveObject(folder.File("lap.json"), Lap()));
 				AssertLap(Lap(), new SecureStorage("rc77yqtf", true).LoadObjectFromPath<StoredLap>(folder.File("lap.json"), out bool ok));
 				Assert.True(ok);
+			}
+		}
+
+		[Fact]
+		public void SecureStorageSavesAStructWithAStringField()
+		{
+			using (var folder = new TempFolder()) {
+				var storage = new SecureStorage("pa55word", false);
+				string path = folder.File("named.bin");
+				for (int i = 0; i < 20; i++) {
+					Assert.True(storage.SaveStructToPath(path, new NamedLap { Driver = "driver " + i, LapTime = 138250 + i }));
+				}
+				Assert.Equal(true, storage.CheckValue(path, (uint)Marshal.SizeOf(typeof(NamedLap))));
 			}
 		}
 

@@ -444,7 +444,8 @@ namespace App.Telemetry
 				var size = Marshal.SizeOf(structure);
 				var bytes = new byte[size];
 				var pointer = Marshal.AllocHGlobal(size);
-				Marshal.StructureToPtr(structure, pointer, true);
+				// The memory is new, so there is no old structure in it to free.
+				Marshal.StructureToPtr(structure, pointer, false);
 				Marshal.Copy(pointer, bytes, 0, size);
 				Marshal.FreeHGlobal(pointer);
 				return bytes;
