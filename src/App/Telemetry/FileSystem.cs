@@ -52,11 +52,19 @@ namespace App.Telemetry
 
         /// <summary>
         /// Releases the handle if the owner never called Close. Close returns at once when nothing
-        /// is open, so an explicit Close before this costs nothing.
+        /// is open, so an explicit Close before this costs nothing. The stream may have been
+        /// finalized first; the writer's flush onto it then throws, and that is dropped here, as
+        /// an exception leaving a finalizer ends the process.
         /// </summary>
         ~FileSystem()
         {
-            Close();
+            try
+            {
+                Close();
+            }
+            catch (Exception)
+            {
+            }
         }
 
         /// <summary>
