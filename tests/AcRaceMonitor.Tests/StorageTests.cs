@@ -161,6 +161,10 @@ namespace AcRaceMonitor.Tests
 				string proto = folder.File("lap.pb"), json = folder.File("lap.json");
 				Assert.True(FileSystem.SaveObject(proto, Lap()));
 				AssertLap(Lap(), FileSystem.LoadObject<StoredLap>(proto));
+				AssertLap(Lap(), FileSystem.LoadObjectChecked<StoredLap>(proto, out bool error));
+				Assert.False(error);
+				Assert.Null(FileSystem.LoadObjectChecked<StoredLap>(folder.File("missing.pb"), out error));
+				Assert.True(error);
 				Assert.True(FileSystem.WriteJsonFile(json, Lap()));
 				AssertLap(Lap(), FileSystem.ReadJson<StoredLap>(json));
 

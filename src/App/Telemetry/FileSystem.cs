@@ -1824,7 +1824,7 @@ namespace App.Telemetry
         /// <returns>Loaded object.</returns>
         public static T LoadObjectChecked<T>(string file, out bool e) where T : new()
         {
-            e = false;
+            e = true;
 
             if (StringHelper.IsNullOrEmpty(file))
             {
@@ -1839,7 +1839,9 @@ namespace App.Telemetry
                 return default(T);
             }
 
-            return JsonStore.ProtoDeserializeOut<T>(bytes, out e, true);
+            T loaded = JsonStore.ProtoDeserializeOut<T>(bytes, out bool success, true);
+            e = !success;
+            return loaded;
         }
 
         /// <summary>
