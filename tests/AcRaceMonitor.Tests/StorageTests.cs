@@ -87,6 +87,14 @@ namespace AcRaceMonitor.Tests
 			Assert.True(SecureStorage.DecryptWithBlowfish("blowfish-key", data));
 			Assert.Equal(plain, data);
 			Assert.False(SecureStorage.EncryptWithBlowfish("short", data));
+
+			// A range inside the buffer: its whole blocks are encrypted, the bytes around it kept.
+			Assert.True(CipherHelper.EncryptRangeInPlace("blowfish-key", data, 2, 17));
+			Assert.Equal(plain.Take(2), data.Take(2));
+			Assert.NotEqual(plain.Skip(2).Take(16), data.Skip(2).Take(16));
+			Assert.Equal(plain.Skip(18), data.Skip(18));
+			Assert.True(SecureStorage.DecryptWithBlowfishRange("blowfish-key", data, 2, 17));
+			Assert.Equal(plain, data);
 		}
 
 		[Theory]

@@ -1476,7 +1476,14 @@ namespace App.Telemetry
 
         public static bool EncryptRangeInPlace(string cipher, byte[] data, int offset, int length)
         {
-            return SecureStorage.DecryptWithBlowfishRange(cipher, data, offset, length);
+            //---- The range is encrypted in a copy, which is then put back.
+            byte[] subset = ArrayUtil.SubArray<byte>(data, offset, length, true, 0);
+            if ((subset == null) || !SecureStorage.EncryptWithBlowfish(cipher, subset, 0))
+            {
+                return false;
+            }
+            System.Buffer.BlockCopy(subset, 0, data, offset, length);
+            return true;
         }
 
         //-----------------------------------------------------------------------------
