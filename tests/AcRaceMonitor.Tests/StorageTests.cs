@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Text;
 using System.Threading.Tasks;
 using App.Telemetry;
 using ProtoBuf;
@@ -117,6 +118,15 @@ namespace AcRaceMonitor.Tests
 			Assert.DoesNotContain("+", text);
 			Assert.DoesNotContain("/", text);
 			Assert.Equal(data, CipherHelper.DecryptAndDecompress(key, text));
+		}
+
+		[Fact]
+		public void TextRangesDecodeOnlyTheirOwnBytes()
+		{
+			byte[] data = Encoding.ASCII.GetBytes("spa\0monza");
+			Assert.Equal("spa", JsonStore.AsciiBytesToStringRange(data, 0, 4, true));
+			// No terminator at the end of the range: the range is decoded as it is.
+			Assert.Equal("monz", JsonStore.AsciiBytesToStringRange(data, 4, 4, true));
 		}
 
 		[Fact]

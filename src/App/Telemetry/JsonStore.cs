@@ -270,7 +270,7 @@ namespace App.Telemetry
 					}
 					if (text[text.Length - 1] != 0) {
 						Log.h("End char is not 0.");
-						return AsciiBytesToString(data);
+						return AsciiBytesToStringRange(data, index, count);
 					}
 					return text.Substring(0, text.Length - 1);
 				}
