@@ -19,6 +19,14 @@ namespace AcRaceMonitor.Tests
 		[ProtoMember(3)] public List<int> Sectors = new List<int>();
 	}
 
+	public class LapNote
+	{
+		public string Track;
+		public int Lap { get; set; }
+		public string Label { get { return Track + " #" + Lap; } }
+		public string Driver { get; set; }
+	}
+
 	public struct NamedLap
 	{
 		public string Driver;
@@ -127,6 +135,15 @@ namespace AcRaceMonitor.Tests
 			Assert.Equal("spa", JsonStore.AsciiBytesToStringRange(data, 0, 4, true));
 			// No terminator at the end of the range: the range is decoded as it is.
 			Assert.Equal("monz", JsonStore.AsciiBytesToStringRange(data, 4, 4, true));
+		}
+
+		[Fact]
+		public void CopyTakesFieldsAndWritablePropertiesOnly()
+		{
+			var copy = new LapNote();
+			copy.CopyFieldsAndProperties(new LapNote { Track = "spa/gp", Lap = 4, Driver = "Ana" });
+			Assert.Equal("spa/gp #4", copy.Label);
+			Assert.Equal("Ana", copy.Driver);
 		}
 
 		[Fact]

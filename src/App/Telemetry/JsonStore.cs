@@ -106,7 +106,8 @@ namespace App.Telemetry
 			}
 			foreach (var sourceProperty in sourceType.GetProperties()) {
 				var targetProperty = targetType.GetProperty(sourceProperty.Name);
-				if (targetProperty != null) {
+				// A get-only property cannot be written by SetValue, so it is skipped.
+				if (targetProperty != null && targetProperty.CanWrite) {
 					targetProperty.SetValue(target, sourceProperty.GetValue(source, null), null);
 				}
 			}
