@@ -147,6 +147,18 @@ namespace AcRaceMonitor.Tests
 		}
 
 		[Fact]
+		public void TextFileHeldOpenForReadingIsCheckedAsText()
+		{
+			using (var folder = new TempFolder()) {
+				string path = folder.File("setup.ini");
+				File.WriteAllText(path, "[FUEL]\nVALUE=40\n");
+				using (new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read)) {
+					Assert.False(JsonStore.ContainsBinaryData(path));
+				}
+			}
+		}
+
+		[Fact]
 		public void LzmaRoundTripsBytesTextAndFiles()
 		{
 			byte[] bytes = Enumerable.Range(0, 5000).Select(i => (byte)(i % 251)).ToArray();

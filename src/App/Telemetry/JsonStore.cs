@@ -1058,7 +1058,7 @@ namespace App.Telemetry
 				if (info.Length == 0) {
 					return false;
 				}
-				using (var stream = new FileStream(path, FileMode.Open)) {
+				using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read)) {
 					using (var reader = new StreamReader(stream)) {
 						var count = 0L;
 						int character;
