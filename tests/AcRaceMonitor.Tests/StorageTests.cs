@@ -173,8 +173,13 @@ namespace AcRaceMonitor.Tests
 
 			using (var folder = new TempFolder()) {
 				File.WriteAllBytes(folder.File("in.bin"), bytes);
-				Assert.True(LzmaCodec.CompressFile(folder.File("in.bin"), folder.File("in.lzma")));
-				Assert.True(LzmaCodec.DecompressFile(folder.File("in.lzma"), folder.File("out.bin")));
+				// Inputs held open for reading elsewhere are still read.
+				using (new FileStream(folder.File("in.bin"), FileMode.Open, FileAccess.Read, FileShare.Read)) {
+					Assert.True(LzmaCodec.CompressFile(folder.File("in.bin"), folder.File("in.lzma")));
+				}
+				using (new FileStream(folder.File("in.lzma"), FileMode.Open, FileAccess.Read, FileShare.Read)) {
+					Assert.True(LzmaCodec.DecompressFile(folder.File("in.lzma"), folder.File("out.bin")));
+				}
 				Assert.Equal(bytes, File.ReadAllBytes(folder.File("out.bin")));
 				Assert.False(LzmaCodec.CompressFile(folder.File("missing.bin"), folder.File("x.lzma")));
 			}

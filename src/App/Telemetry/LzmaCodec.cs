@@ -233,7 +233,7 @@ namespace App.Telemetry
 			object[] values;
 			GetCoderProperties(eos, false, out properties, out values);
 
-			using (FileStream inStream = new FileStream(inputFilename, FileMode.Open))
+			using (FileStream inStream = new FileStream(inputFilename, FileMode.Open, FileAccess.Read))
 			using (FileStream outStream = new FileStream(outputFilename, FileMode.Create))
 			{
 				var coder = new LzmaEncoder();
@@ -250,7 +250,7 @@ namespace App.Telemetry
 		// Decompress a file with LZMA
 		private static void DecompressFileRaw(string inputFilename, string outputFilename)
 		{
-			using (FileStream inStream = new FileStream(inputFilename, FileMode.Open))
+			using (FileStream inStream = new FileStream(inputFilename, FileMode.Open, FileAccess.Read))
 			using (FileStream outStream = new FileStream(outputFilename, FileMode.Create))
 			{
 				var decoder = new LzmaDecoder();
