@@ -29,7 +29,7 @@ namespace App.Telemetry
 					byte[] result = CompressRaw(bytes);
 					// Sizes use integer division, so 10240 bytes compressed to 2560 logs as 10 KB
 					// to 2 KB, saving 100 - 256000/10240 = 75%.
-					Log.Trace($"LZMA> Compressed from {bytes.Length / 1024} KB to {result.Length / 1024} KB ({100 - (result.Length * 100) / bytes.Length}%).");
+					Log.Trace($"LZMA> Compressed from {bytes.Length / 1024} KB to {result.Length / 1024} KB ({(bytes.Length == 0 ? 0 : 100 - (result.Length * 100) / bytes.Length)}%).");
 					return result;
 				}
 				else return CompressRaw(bytes);
@@ -62,7 +62,7 @@ namespace App.Telemetry
 					byte[] result = DecompressRaw(bytes);
 					// The percentage is the share of the output that the input saved: 2560 bytes
 					// decompressing to 10240 also logs 75%.
-					Log.Trace($"LZMA> Decompressed from {bytes.Length / 1024} KB to {result.Length / 1024} KB ({100 - (bytes.Length * 100) / result.Length}%).");
+					Log.Trace($"LZMA> Decompressed from {bytes.Length / 1024} KB to {result.Length / 1024} KB ({(result.Length == 0 ? 0 : 100 - (bytes.Length * 100) / result.Length)}%).");
 					return result;
 				}
 				else return DecompressRaw(bytes);
