@@ -445,10 +445,13 @@ namespace App.Telemetry
 				var size = Marshal.SizeOf(structure);
 				var bytes = new byte[size];
 				var pointer = Marshal.AllocHGlobal(size);
-				// The memory is new, so there is no old structure in it to free.
-				Marshal.StructureToPtr(structure, pointer, false);
-				Marshal.Copy(pointer, bytes, 0, size);
-				Marshal.FreeHGlobal(pointer);
+				try {
+					// The memory is new, so there is no old structure in it to free.
+					Marshal.StructureToPtr(structure, pointer, false);
+					Marshal.Copy(pointer, bytes, 0, size);
+				} finally {
+					Marshal.FreeHGlobal(pointer);
+				}
 				return bytes;
 			} catch (Exception ex) {
 				Log.A(ex);
