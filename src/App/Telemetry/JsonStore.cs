@@ -267,7 +267,7 @@ namespace App.Telemetry
 					var text = Encoding.ASCII.GetString(data, index, count);
 					if (text.Length < 1) {
 						Log.h("No end char.");
-						return AsciiBytesToString(data);
+						return AsciiBytesToStringRange(data, index, count);
 					}
 					if (text[text.Length - 1] != 0) {
 						Log.h("End char is not 0.");
@@ -421,7 +421,7 @@ namespace App.Telemetry
 					var text = Encoding.UTF8.GetString(data, index, count);
 					if (text.Length < 1) {
 						Log.h("No end char.");
-						return Utf8BytesToString(data);
+						return Utf8BytesToStringRange(data, index, count);
 					}
 					if (text[text.Length - 1] != 0) {
 						Log.h("End char is not 0.");
