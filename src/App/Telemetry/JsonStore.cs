@@ -721,7 +721,9 @@ namespace App.Telemetry
 					}
 				}
 				var bytes = Encoding.UTF8.GetBytes(text);
-				for (var index = 0; index < bytes.Length; index++) {
+				// Text within size in characters can still take more bytes; truncate cuts those too.
+				var count = truncate ? Math.Min(bytes.Length, size) : bytes.Length;
+				for (var index = 0; index < count; index++) {
 					buffer[index] = bytes[index];
 				}
 				return buffer;
