@@ -81,7 +81,7 @@ namespace AcRaceMonitor.Tests
 				for (int i = 0; i < 20; i++) {
 					Assert.True(storage.SaveStructToPath(path, new NamedLap { Driver = "driver " + i, LapTime = 138250 + i }));
 				}
-				Assert.Equal(true, storage.CheckValue(path, (uint)Marshal.SizeOf(typeof(NamedLap))));
+				Assert.True(storage.CheckValue(path, (uint)Marshal.SizeOf(typeof(NamedLap))));
 			}
 		}
 
