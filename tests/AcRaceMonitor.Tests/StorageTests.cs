@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
+using System.Text;
 using System.Threading.Tasks;
 using App.Telemetry;
 using ProtoBuf;
@@ -15,6 +17,20 @@ namespace AcRaceMonitor.Tests
 		[ProtoMember(1)] public string Track;
 		[ProtoMember(2)] public int LapTime;
 		[ProtoMember(3)] public List<int> Sectors = new List<int>();
+	}
+
+	public class LapNote
+	{
+		public string Track;
+		public int Lap { get; set; }
+		public string Label { get { return Track + " #" + Lap; } }
+		public string Driver { get; set; }
+	}
+
+	public struct NamedLap
+	{
+		public string Driver;
+		public int LapTime;
 	}
 
 	public sealed class TempFolder : IDisposable
@@ -57,6 +73,19 @@ namespace AcRaceMonitor.Tests
 		}
 
 		[Fact]
+		public void SecureStorageSavesAStructWithAStringField()
+		{
+			using (var folder = new TempFolder()) {
+				var storage = new SecureStorage("pa55word", false);
+				string path = folder.File("named.bin");
+				for (int i = 0; i < 20; i++) {
+					Assert.True(storage.SaveStructToPath(path, new NamedLap { Driver = "driver " + i, LapTime = 138250 + i }));
+				}
+				Assert.True(storage.CheckValue(path, (uint)Marshal.SizeOf(typeof(NamedLap))));
+			}
+		}
+
+		[Fact]
 		public void BlowfishHelpersCodeWholeBlocksInPlace()
 		{
 			byte[] plain = Enumerable.Range(1, 21).Select(i => (byte)i).ToArray();
@@ -67,6 +96,14 @@ namespace AcRaceMonitor.Tests
 			Assert.True(SecureStorage.DecryptWithBlowfish("blowfish-key", data));
 			Assert.Equal(plain, data);
 			Assert.False(SecureStorage.EncryptWithBlowfish("short", data));
+
+			// A range inside the buffer: its whole blocks are encrypted, the bytes around it kept.
+			Assert.True(CipherHelper.EncryptRangeInPlace("blowfish-key", data, 2, 17));
+			Assert.Equal(plain.Take(2), data.Take(2));
+			Assert.NotEqual(plain.Skip(2).Take(16), data.Skip(2).Take(16));
+			Assert.Equal(plain.Skip(18), data.Skip(18));
+			Assert.True(SecureStorage.DecryptWithBlowfishRange("blowfish-key", data, 2, 17));
+			Assert.Equal(plain, data);
 		}
 
 		[Theory]
@@ -92,6 +129,36 @@ namespace AcRaceMonitor.Tests
 		}
 
 		[Fact]
+		public void TextRangesDecodeOnlyTheirOwnBytes()
+		{
+			byte[] data = Encoding.ASCII.GetBytes("spa\0monza");
+			Assert.Equal("spa", JsonStore.AsciiBytesToStringRange(data, 0, 4, true));
+			// No terminator at the end of the range: the range is decoded as it is.
+			Assert.Equal("monz", JsonStore.AsciiBytesToStringRange(data, 4, 4, true));
+		}
+
+		[Fact]
+		public void CopyTakesFieldsAndWritablePropertiesOnly()
+		{
+			var copy = new LapNote();
+			copy.CopyFieldsAndProperties(new LapNote { Track = "spa/gp", Lap = 4, Driver = "Ana" });
+			Assert.Equal("spa/gp #4", copy.Label);
+			Assert.Equal("Ana", copy.Driver);
+		}
+
+		[Fact]
+		public void TextFileHeldOpenForReadingIsCheckedAsText()
+		{
+			using (var folder = new TempFolder()) {
+				string path = folder.File("setup.ini");
+				File.WriteAllText(path, "[FUEL]\nVALUE=40\n");
+				using (new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read)) {
+					Assert.False(JsonStore.ContainsBinaryData(path));
+				}
+			}
+		}
+
+		[Fact]
 		public void LzmaRoundTripsBytesTextAndFiles()
 		{
 			byte[] bytes = Enumerable.Range(0, 5000).Select(i => (byte)(i % 251)).ToArray();
@@ -106,8 +173,13 @@ namespace AcRaceMonitor.Tests
 
 			using (var folder = new TempFolder()) {
 				File.WriteAllBytes(folder.File("in.bin"), bytes);
-				Assert.True(LzmaCodec.CompressFile(folder.File("in.bin"), folder.File("in.lzma")));
-				Assert.True(LzmaCodec.DecompressFile(folder.File("in.lzma"), folder.File("out.bin")));
+				// Inputs held open for reading elsewhere are still read.
+				using (new FileStream(folder.File("in.bin"), FileMode.Open, FileAccess.Read, FileShare.Read)) {
+					Assert.True(LzmaCodec.CompressFile(folder.File("in.bin"), folder.File("in.lzma")));
+				}
+				using (new FileStream(folder.File("in.lzma"), FileMode.Open, FileAccess.Read, FileShare.Read)) {
+					Assert.True(LzmaCodec.DecompressFile(folder.File("in.lzma"), folder.File("out.bin")));
+				}
 				Assert.Equal(bytes, File.ReadAllBytes(folder.File("out.bin")));
 				Assert.False(LzmaCodec.CompressFile(folder.File("missing.bin"), folder.File("x.lzma")));
 			}
@@ -141,6 +213,10 @@ namespace AcRaceMonitor.Tests
 				string proto = folder.File("lap.pb"), json = folder.File("lap.json");
 				Assert.True(FileSystem.SaveObject(proto, Lap()));
 				AssertLap(Lap(), FileSystem.LoadObject<StoredLap>(proto));
+				AssertLap(Lap(), FileSystem.LoadObjectChecked<StoredLap>(proto, out bool error));
+				Assert.False(error);
+				Assert.Null(FileSystem.LoadObjectChecked<StoredLap>(folder.File("missing.pb"), out error));
+				Assert.True(error);
 				Assert.True(FileSystem.WriteJsonFile(json, Lap()));
 				AssertLap(Lap(), FileSystem.ReadJson<StoredLap>(json));
 

@@ -52,11 +52,19 @@ namespace App.Telemetry
 
         /// <summary>
         /// Releases the handle if the owner never called Close. Close returns at once when nothing
-        /// is open, so an explicit Close before this costs nothing.
+        /// is open, so an explicit Close before this costs nothing. The stream may have been
+        /// finalized first; the writer's flush onto it then throws, and that is dropped here, as
+        /// an exception leaving a finalizer ends the process.
         /// </summary>
         ~FileSystem()
         {
-            Close();
+            try
+            {
+                Close();
+            }
+            catch (Exception)
+            {
+            }
         }
 
         /// <summary>
@@ -1816,7 +1824,7 @@ namespace App.Telemetry
         /// <returns>Loaded object.</returns>
         public static T LoadObjectChecked<T>(string file, out bool e) where T : new()
         {
-            e = false;
+            e = true;
 
             if (StringHelper.IsNullOrEmpty(file))
             {
@@ -1831,7 +1839,9 @@ namespace App.Telemetry
                 return default(T);
             }
 
-            return JsonStore.ProtoDeserializeOut<T>(bytes, out e, true);
+            T loaded = JsonStore.ProtoDeserializeOut<T>(bytes, out bool success, true);
+            e = !success;
+            return loaded;
         }
 
         /// <summary>

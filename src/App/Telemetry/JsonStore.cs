@@ -106,7 +106,8 @@ namespace App.Telemetry
 			}
 			foreach (var sourceProperty in sourceType.GetProperties()) {
 				var targetProperty = targetType.GetProperty(sourceProperty.Name);
-				if (targetProperty != null) {
+				// A get-only property cannot be written by SetValue, so it is skipped.
+				if (targetProperty != null && targetProperty.CanWrite) {
 					targetProperty.SetValue(target, sourceProperty.GetValue(source, null), null);
 				}
 			}
@@ -266,11 +267,11 @@ namespace App.Telemetry
 					var text = Encoding.ASCII.GetString(data, index, count);
 					if (text.Length < 1) {
 						Log.h("No end char.");
-						return AsciiBytesToString(data);
+						return AsciiBytesToStringRange(data, index, count);
 					}
 					if (text[text.Length - 1] != 0) {
 						Log.h("End char is not 0.");
-						return AsciiBytesToString(data);
+						return AsciiBytesToStringRange(data, index, count);
 					}
 					return text.Substring(0, text.Length - 1);
 				}
@@ -420,7 +421,7 @@ namespace App.Telemetry
 					var text = Encoding.UTF8.GetString(data, index, count);
 					if (text.Length < 1) {
 						Log.h("No end char.");
-						return Utf8BytesToString(data);
+						return Utf8BytesToStringRange(data, index, count);
 					}
 					if (text[text.Length - 1] != 0) {
 						Log.h("End char is not 0.");
@@ -444,9 +445,13 @@ namespace App.Telemetry
 				var size = Marshal.SizeOf(structure);
 				var bytes = new byte[size];
 				var pointer = Marshal.AllocHGlobal(size);
-				Marshal.StructureToPtr(structure, pointer, true);
-				Marshal.Copy(pointer, bytes, 0, size);
-				Marshal.FreeHGlobal(pointer);
+				try {
+					// The memory is new, so there is no old structure in it to free.
+					Marshal.StructureToPtr(structure, pointer, false);
+					Marshal.Copy(pointer, bytes, 0, size);
+				} finally {
+					Marshal.FreeHGlobal(pointer);
+				}
 				return bytes;
 			} catch (Exception ex) {
 				Log.A(ex);
@@ -716,7 +721,9 @@ namespace App.Telemetry
 					}
 				}
 				var bytes = Encoding.UTF8.GetBytes(text);
-				for (var index = 0; index < bytes.Length; index++) {
+				// Text within size in characters can still take more bytes; truncate cuts those too.
+				var count = truncate ? Math.Min(bytes.Length, size) : bytes.Length;
+				for (var index = 0; index < count; index++) {
 					buffer[index] = bytes[index];
 				}
 				return buffer;
@@ -1056,7 +1063,7 @@ namespace App.Telemetry
 				if (info.Length == 0) {
 					return false;
 				}
-				using (var stream = new FileStream(path, FileMode.Open)) {
+				using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read)) {
 					using (var reader = new StreamReader(stream)) {
 						var count = 0L;
 						int character;
